@@ -1,6 +1,5 @@
 using Core.Data;
 using Core.Elements;
-using Core.Enums.DataAccess;
 using Core.Helpers;
 using Core.Lang;
 using Core.Views;
@@ -709,7 +708,7 @@ class CountModal : ContentPage, INotifyPropertyChanged
 		ccItemMaster.ExpirationDate = datePicker.Date;
 		// The "u" format is "yyyy-MM-dd HH:mm:ssZ", so splitting on the space keeps just
 		// "yyyy-MM-dd".
-		ExpiryString = datePicker.Date.ToString("u").Split(" ")[0];
+		ExpiryString = datePicker.Date.Value.ToString("u").Split(" ")[0];
 	}
 
 	void LotOrSerialSetup()
@@ -1114,7 +1113,7 @@ class CountModal : ContentPage, INotifyPropertyChanged
                     // The label shows the picker's current date, but ccItemMaster.ExpirationDate
                     // is set only by DateSelected. Until a date is actually picked, Save still
                     // lists Date as missing.
-                    ExpiryString = datePicker.Date.ToString("u").Split(" ")[0];
+                    ExpiryString = datePicker.Date.Value.ToString("u").Split(" ")[0];
                     dateGrid.IsVisible = true;
                 }
 

@@ -687,7 +687,7 @@ namespace Core
                     };
 
                     stackLayout.SetAppThemeColor(
-                        Layout.BackgroundColorProperty,
+                        VisualElement.BackgroundColorProperty,
                         Colors.White,
                         ZenColor.ListCellBackgroundEvenDark);
 
@@ -824,7 +824,7 @@ namespace Core
 
             Popup = new XLabs.Forms.Controls.PopupLayout(true);
             Popup.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 Colors.White,
                 ZenColor.ListCellBackgroundEvenDark);
 
@@ -836,7 +836,7 @@ namespace Core
             };
 
             SkuHeader.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
 
@@ -846,7 +846,7 @@ namespace Core
             DescriptionHeader = new DataListCellLabel();
 
             DescriptionHeader.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
 
@@ -857,7 +857,7 @@ namespace Core
             LotHeader.Text = mLot;
 
             LotHeader.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
             LotHeader.FontAttributes = FontAttributes.Bold;
@@ -866,7 +866,7 @@ namespace Core
             ExpirationHeader.Text = mExpiration;
 
             ExpirationHeader.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
             ExpirationHeader.FontAttributes = FontAttributes.Bold;
@@ -876,7 +876,7 @@ namespace Core
             SerialHeader.Text = mSerial;
 
             SerialHeader.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
             SerialHeader.FontAttributes = FontAttributes.Bold;
@@ -887,7 +887,7 @@ namespace Core
             
             
             FoundHeader.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
             FoundHeader.HorizontalOptions = LayoutOptions.Center;
@@ -897,7 +897,7 @@ namespace Core
             DamagedHeader.Text = mDamaged;
 
             DamagedHeader.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
             DamagedHeader.HorizontalOptions = LayoutOptions.Center;
@@ -906,35 +906,35 @@ namespace Core
             Sku = new DataListCellLabel();
 
             Sku.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
 
             Description = new DataListCellLabel();
             
             Description.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
             
             Lot = new DataListCellLabel();
             
             Lot.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
 
             Expiration = new DataListCellLabel();
             
             Expiration.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
 
             Serial = new DataListCellLabel();
             
             Serial.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.PageBackground,
                 ZenColor.ListCellBackgroundEvenDark);
 
@@ -943,7 +943,7 @@ namespace Core
             Found.Keyboard = Keyboard.Numeric;
             
             Found.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.EntryBackground,
                 ZenColor.ListCellBackgroundOddDark);
             Found.HorizontalOptions = LayoutOptions.Center;
@@ -954,7 +954,7 @@ namespace Core
             Damaged.Keyboard = Keyboard.Numeric;
             
             Damaged.SetAppThemeColor(
-                Layout.BackgroundColorProperty,
+                VisualElement.BackgroundColorProperty,
                 ZenColor.EntryBackground,
                 ZenColor.ListCellBackgroundOddDark);
             Damaged.HorizontalOptions = LayoutOptions.Center;

@@ -1,17 +1,16 @@
 using Core.Data;
-using Core.Dialogs;
 using Core.Rest;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Core.Resx;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using CommunityToolkit.Mvvm.Messaging;
 
 using System.Collections.Concurrent;
+using ItemMaster = Core.Data.ItemMaster;
 
 namespace Core
 {

@@ -8,9 +8,7 @@ using Core.Classes;
 using Core.Views;
 using Core.Views.Elements;
 using Microsoft.Maui.Controls.PlatformConfiguration;
-using Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific;
-using ZXing.Net.Maui;
-using ZXing.Net.Maui.Controls;
+using Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific; using VisualElement = Microsoft.Maui.Controls.VisualElement;
 namespace Core;
 public class PickingPage : ContentPage
 {

@@ -413,7 +413,7 @@ namespace Core
                 cancelPressed = true;
                 // Date and time are joined into invariant text and parsed back: with 03/15/2025
                 // and 14:30 the string "03/15/2025 14:30:00" becomes 15 March 2025 at 2:30 PM.
-                string dateTime = $"{datePicker.Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)} {timePicker.Time.ToString()}";
+                string dateTime = $"{datePicker.Date.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)} {timePicker.Time.ToString()}";
                 DateTime requiredBy = DateTime.Parse(dateTime, CultureInfo.InvariantCulture);
                 // The popup is popped before the detail page is pushed, so the detail page goes
                 // onto the page's navigation stack rather than onto the modal.

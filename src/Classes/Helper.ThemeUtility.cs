@@ -1,4 +1,3 @@
-using Core.LocalData.Tables;
 using System.Security.Cryptography;
 
 namespace Core.Classes

@@ -1,5 +1,4 @@
 using Core.Elements;
-using Core.LocalData.Tables;
 using Core.Rest;
 using Core.ZenLocalization;
 using Microsoft.Maui.Controls;

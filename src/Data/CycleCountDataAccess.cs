@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Media;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Graphics.Platform;
 using System.Linq;

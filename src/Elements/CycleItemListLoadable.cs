@@ -9,6 +9,7 @@ using Core.Lang;
 using Core.Rest;
 using System.ComponentModel;
 using System.Linq;
+using ItemMaster = Core.Rest.ItemMaster;
 
 namespace Core.Elements {
     public class CycleItemListLoadable : DataListLoadable<ItemMaster>, INotifyPropertyChanged {

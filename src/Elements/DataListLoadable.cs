@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
 using Microsoft.Maui.Controls;
-using CommunityToolkit.Maui.Core.Extensions;
 using System.Threading.Tasks;
 using Core.Data;
 using Core.Rest;
 using Core.ZenLocalization;
-using ZXing.Net.Maui;
 using Core.Views;
 using Core.Views.Elements.DataLists.Cells;
-using CommunityToolkit.Maui.Storage;
 using Core.Lang;
 using Microsoft.Maui.Controls.Shapes;
 

@@ -1,4 +1,5 @@
 using Core.Data;
+using ItemMaster = Core.Data.ItemMaster;
 using Core.Lang;
 using Core.Rest;
 using Core.Views;
@@ -13,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using XLabs.Forms.Controls;
-using ZXing.Net.Maui;
 
 namespace Core.Elements
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using CommunityToolkit.Maui.Core.Extensions;
 using Core.Rest;
 using Core.ZenLocalization;
 using System.Threading.Tasks;

@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
 using Core.Data;
-using Core.Utilities;
 using System.Threading;
 using System.Net;
 using Newtonsoft.Json.Linq;

@@ -3,10 +3,6 @@ using Newtonsoft.Json;
 namespace Core.Rest
 {
 
-    public class User
-    {
-
-    }
     /// <summary>
     /// Uses the "userid"/"username" keys; UserMiniNewRest reads the same data from "id"/"name".
     /// </summary>

@@ -1,9 +1,5 @@
 namespace Core.Rest
 {
-    public class Warehouse
-    {
-
-    }
     public class WarehouseMini
     {
         [Newtonsoft.Json.JsonProperty("whid")]

@@ -2,16 +2,14 @@ using Core.Data;
 namespace Core.Views;
 using CommunityToolkit.Mvvm.Messaging;
 using Core.Data;
-using Core.Gds;
 using Core.Helpers;
 using Core.Lang;
-using Core.Messages;
 using Core.Rest;
-using Core.Utility;
 using Core.ViewModels;
 using Core.Views.Elements;
 using Core.ZenLocalization;
 using Newtonsoft.Json;
+using Roles = Core.Roles;
 
 public class SettingsToolBarMenu
 {
@@ -363,11 +361,11 @@ public class SettingsToolBarMenu
         // ConfigureAwait(false) means the remaining steps, including writing settings, may run off
         // the UI thread. RefreshCurrentPage marshals its own UI work back to the main thread.
         await SyncManager.ProcessInventoryData(false).ConfigureAwait(false);
-        await OfflineManager.SaveOfflineTableData(syncing: false).ConfigureAwait(false);
+        await OfflineManager.SaveOfflineTableData().ConfigureAwait(false);
         // No try/catch surrounds these awaits. In an async void handler, an exception here is not
         // caught by this method.
-        List<ZenDatabaseVersion> newVersions = await RestManager.GetZenDatabases();
-        SyncManager.DownloadDatabases(newVersions, syncing: false);
+        ZenDatabases newVersions = await RestManager.GetZenDatabases();
+        SyncManager.DownloadDatabases(newVersions);
         // lastsync is stored in UTC and is persisted only after the downloads and the lexicon
         // rebuild.
         App.Settings.lastsync = DateTime.UtcNow;

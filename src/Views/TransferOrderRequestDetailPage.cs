@@ -7,6 +7,7 @@ using Core.Rest;
 using Core.Views.Elements;
 using Core.Views.Elements.DataLists.Cells;
 using Core.ZenLocalization;
+using ItemMaster = Core.Data.ItemMaster;
 namespace Core.Views
 {
     /// <summary>
@@ -520,7 +521,7 @@ namespace Core.Views
                         }
                         // Records that this receive was edited offline, so the edit can be sent
                         // when a connection returns.
-                        _ = TransferOrderRequestDataAccess.SaveEditedTransferOrderRequest(new EditedOfflineTransferOrderRequest() { companyId = App.Settings.lastcompanyid, offlineTransferOrderId = toReceive.OfflineTransferOrderReceiveId, isCancelEdit = false });
+                        TransferOrderRequestDataAccess.SaveEditedTransferOrderRequest(new EditedOfflineTransferOrderRequest() { companyId = App.Settings.lastcompanyid, offlineTransferOrderId = toReceive.OfflineTransferOrderReceiveId, isCancelEdit = false });
 
                     }
                     catch(Exception ex)

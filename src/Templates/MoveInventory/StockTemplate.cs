@@ -6,7 +6,6 @@ using Core.Helpers;
 using Core.Views;
 using Core.Views.Elements;
 using Core.Views.Elements.DataLists.Cells;
-using Core.Views.Elements.Receiving;
 using Core.ZenLocalization;
 using Microsoft.Maui.Controls.Shapes;
 

@@ -63,8 +63,8 @@ namespace Core.Templates.ReceiveWOPO
             InitSupplierInfo();
             InitComboBoxes();
             InitList();
-            Add(itemComboBox!, 0, 0);
-            Add(itemList!, 0, 1);
+            this.Add(itemComboBox!, 0, 0);
+            this.Add(itemList!, 0, 1);
             
         }
 
@@ -874,7 +874,7 @@ namespace Core.Templates.ReceiveWOPO
                 {
                     // Expiry is stored as MM/dd/yyyy. The DateTime.Parse that reopens the modal
                     // reads this format back under the device culture.
-                    expDate = datePicker.Date.ToString("MM/dd/yyyy");
+                    expDate = datePicker.Date.Value.ToString("MM/dd/yyyy");
                 }
 
                 ReceivedNoPoItem? existingItem = CheckItemInList(noPoItem, lotNo, expDate);

@@ -1,0 +1,12 @@
+namespace Core
+{
+    /// <summary>
+    /// Inventory of one location.
+    /// </summary>
+    public class InventoryLocationPage : ContentPage
+    {
+        public InventoryLocationPage()
+        {
+        }
+    }
+}
