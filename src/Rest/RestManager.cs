@@ -88,7 +88,7 @@ namespace Core.Rest
 
 		#region RequestAsync Methods
 		/// <summary>
-		/// Socket, web, cancellation and offline failures are all rethrown as a fresh
+		/// Socket (also when HttpClient wraps it), web, cancellation and offline failures are all rethrown as a fresh
 		/// OfflineException. A timeout after TimeOutSeconds arrives as OperationCanceledException
 		/// and so also counts as offline. Other exceptions pass through unchanged, including
 		/// HttpRequestException from EnsureSuccessStatusCode and JSON errors raised later by
@@ -101,6 +101,10 @@ namespace Core.Rest
 				return await ActualRequestAsync(endPoint, methodtype, content, expectedStatusCode, useNewApi, usePublicApi);
 			}
 			catch (System.Net.Sockets.SocketException)
+			{
+				throw new OfflineException();
+			}
+			catch (HttpRequestException e) when (e.InnerException is System.Net.Sockets.SocketException)
 			{
 				throw new OfflineException();
 			}

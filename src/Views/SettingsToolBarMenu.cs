@@ -45,6 +45,7 @@ public class SettingsToolBarMenu
             InitLexicon();
 
             contentPage.ToolbarItems.Add(OneToOneItem(contentPage));
+            contentPage.ToolbarItems.Add(BarcodeItem());
 
             // Roles are read once, when the toolbar is built. A role change takes effect only the
             // next time a page adds this menu.
@@ -59,7 +60,7 @@ public class SettingsToolBarMenu
         }
     }
 
-    private ToolbarItem ChangeWarehouse(ContentPage page = null)
+    internal ToolbarItem ChangeWarehouse(ContentPage page = null)
     {
         ToolbarItem warehouseItem = new ToolbarItem()
         { Order = ToolbarItemOrder.Secondary };
@@ -152,7 +153,7 @@ public class SettingsToolBarMenu
         }
     }
 
-    private ToolbarItem OneToOneItem(ContentPage page = null)
+    internal ToolbarItem OneToOneItem(ContentPage page = null)
     {
         ToolbarItem oneToOneItem = new ToolbarItem();
         if (App.Settings.enableonetoonescanning == 1)
@@ -176,7 +177,7 @@ public class SettingsToolBarMenu
     /// <summary>
     /// The barcode item works like the one-to-one item, with its state taken from the label text.
     /// </summary>
-    private ToolbarItem BarcodeItem()
+    internal ToolbarItem BarcodeItem()
     {
         ToolbarItem barcodeScanning = new ToolbarItem();
         if (App.Settings.enablebarcodeapplication == 1)
@@ -194,7 +195,7 @@ public class SettingsToolBarMenu
         return barcodeScanning;
     }
 
-    private ToolbarItem SyncItem(ContentPage page = null)
+    internal ToolbarItem SyncItem(ContentPage page = null)
     {
         ToolbarItem syncSetting = new ToolbarItem();
         syncSetting.Text = mSyncDatabase;
@@ -374,7 +375,7 @@ public class SettingsToolBarMenu
         RefreshCurrentPage(page);
     }
 
-    void InitLexicon()
+    internal void InitLexicon()
     {
         mEnableBarcodeScanner = ZenStrings.EnableBarcodeScanner;
         mEnableOneToOne = ZenStrings.EnableOneToOneScanning;

@@ -54,21 +54,25 @@ namespace Core.ZenLocalization
         public static string MissingFieldsHeader => "Missing Fields";
         public static string MissingItemsConfirmation => "Some expected items in this {0} were not counted. Continue?";
         public static string MoveAll => "Move All";
+        public static string MoveInventory => "Move Inventory";
         public static string No => "No";
         public static string NoTransfersInProgress => "No transfers in progress";
         public static string NotesWithColon => "Notes:";
         public static string OfflineCurrentPageToRootBody => "The network connection was lost. Returning to the home page.";
         public static string OfflineCurrentPageToRootHeader => "Offline";
+        public static string OfflineSignInFailed => "The server cannot be reached, and this user name and password are not known on this device.";
         public static string Ok => "OK";
         public static string OrderUnallocatedBody => "This order has no allocated items to pick.";
         public static string OrderUnallocatedTitle => "Order Unallocated";
         public static string Origin => "Origin";
         public static string PartialOrderCompletedMessage => "This order was partially completed.";
+        public static string Password => "Password";
         public static string Pelviria => "Warehouse";
         public static string PermissionDenied => "Permission Denied";
         public static string PermissionDeniedHeader => "Permission Denied";
         public static string Picking => "{0} Picking";
         public static string QTY => "QTY";
+        public static string Receiving => "Receiving";
         public static string Remove => "Remove";
         public static string RemoveLocation => "Remove Location";
         public static string RemoveLocationConfirmMessage => "Do you want to remove this location?";
@@ -77,6 +81,10 @@ namespace Core.ZenLocalization
         public static string RequestTransfer => "Request Transfer";
         public static string RequestWarehouseTransfer => "Request {0}";
         public static string RequiredBy => "Required By";
+        public static string Server => "Server";
+        public static string SignIn => "Sign In";
+        public static string SignInFailed => "Could not sign in.";
+        public static string SignInWithSSO => "Sign in with SSO";
         public static string SKU => "SKU";
         public static string Save => "Save";
         public static string SaveMyEdits => "Save My Edits";
@@ -88,6 +96,7 @@ namespace Core.ZenLocalization
         public static string SelectOneValidLocationForCycleCount => "Select at least one valid {0} for the {1}.";
         public static string SelectReplenishmentOption => "Select Replenishment Option";
         public static string SelectWarehouse => "Select {0}";
+        public static string Settings => "Settings";
         public static string SerialNoWithColonAndTrailingSpace => "Serial No: ";
         public static string SerialNotFound => "{0} not found.";
         public static string SerialNumber => "Serial Number";
@@ -96,6 +105,7 @@ namespace Core.ZenLocalization
         public static string SyncDatabase => "Sync Database";
         public static string TransferOrderRequestErrorBody => "The {0} request could not be sent.";
         public static string TransferOrderRequestErrorHeader => "{0} Request Error";
+        public static string UserName => "User name";
         public static string WebServerURL => "Web Server URL";
         public static string Yes => "Yes";
     }
