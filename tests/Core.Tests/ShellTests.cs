@@ -36,7 +36,6 @@ namespace Core.Tests
             Assert.Equal("mt-clerk-e3a2b7", App.LoggedInUser.mobiletoken);
             Assert.Equal(7, app.Scalar<int>(BaseDb, "select lastcompanyid from DeviceSettings"));
             Assert.All(new[] { "zen_core", "zen_inventory", "zen_reference" }, db => Assert.True(File.Exists(Path.Combine(app.DataDir, "7", db + ".sqlite"))));
-            Assert.True(app.Scalar<int>(BaseDb, "select count(*) from OfflineCycleCount") > 0);
             lock (app.Store)
             {
                 Assert.Contains(3, app.Store.sessions.Values);

@@ -85,12 +85,16 @@ namespace Core.Tests
         public void Dispose()
         {
             global::Server.ServerStandIn.Stop(Server);
-            try
+            // The host keeps its cache folder beside the data folder.
+            foreach (string dir in new[] { DataDir, DataDir + "-cache" })
             {
-                Directory.Delete(DataDir, true);
-            }
-            catch (IOException)
-            {
+                try
+                {
+                    Directory.Delete(dir, true);
+                }
+                catch (IOException)
+                {
+                }
             }
         }
     }
