@@ -8,7 +8,8 @@ using Core.Classes;
 using Core.Views;
 using Core.Views.Elements;
 using Microsoft.Maui.Controls.PlatformConfiguration;
-using Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific; using VisualElement = Microsoft.Maui.Controls.VisualElement;
+using Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific;
+using VisualElement = Microsoft.Maui.Controls.VisualElement;
 namespace Core;
 public class PickingPage : ContentPage
 {

@@ -143,7 +143,7 @@ namespace Core.Data
             OfflineOrder offline = new OfflineOrder
             {
                 CompanyId = App.Settings.lastcompanyid,
-                WhId = App.LoggedInUser.whid
+                WhId = order.WarehouseId
             };
             CopyOrder(order, offline);
             BaseConn.Insert(offline);

@@ -13,6 +13,8 @@ namespace Core.Rest
         public string OrderNumber { get; set; }
         public DateTime OrderedDate { get; set; }
         public string CustomerFullName { get; set; }
+        /// <summary>The warehouse it is picked in.</summary>
+        public int WarehouseId { get; set; }
         public bool PartiallyAllocated { get; set; }
         public int PickClaimerId { get; set; }
         public int PickedCount { get; set; }
@@ -32,6 +34,7 @@ namespace Core.Rest
             OrderNumber = order.OrderNumber;
             OrderedDate = order.OrderedDate;
             CustomerFullName = order.CustomerFullName;
+            WarehouseId = order.Warehouse?.WarehouseId ?? 0;
             PartiallyAllocated = order.PartiallyAllocated;
             PickClaimerId = order.PickClaimerId;
             PickedCount = (int)order.PickedCount;
@@ -50,6 +53,7 @@ namespace Core.Rest
             OrderNumber = order.TransferOrderId.ToString();
             OrderedDate = order.CreatedDate;
             CustomerFullName = order.DestinationWarehouse?.WarehouseName;
+            WarehouseId = order.OriginWarehouse?.WarehouseId ?? 0;
             PartiallyAllocated = order.PartiallyAllocated;
             PickClaimerId = order.PickClaimerId;
             PickedCount = (int)order.PickedCount;
@@ -89,6 +93,8 @@ namespace Core.Rest
         public DateTime OrderedDate { get; set; }
         [JsonProperty("customerfullname")]
         public string CustomerFullName { get; set; }
+        [JsonProperty("warehouse")]
+        public WarehouseMini Warehouse { get; set; }
         [JsonProperty("partiallyallocated")]
         public bool PartiallyAllocated { get; set; }
         [JsonProperty("pickclaimerid")]
@@ -114,6 +120,8 @@ namespace Core.Rest
         public int TransferOrderId { get; set; }
         [JsonProperty("createddate")]
         public DateTime CreatedDate { get; set; }
+        [JsonProperty("originwarehouse")]
+        public WarehouseMini OriginWarehouse { get; set; }
         [JsonProperty("destinationwarehouse")]
         public WarehouseMini DestinationWarehouse { get; set; }
         [JsonProperty("partiallyallocated")]

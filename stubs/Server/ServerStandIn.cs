@@ -9,8 +9,9 @@ namespace Server
 {
     /// <summary>
     /// The server stand-in: the endpoints RestManager calls, over a Store loaded from seed.json.
-    /// Old API (services/rest) users are found by the SecureKey header, the database list by the
-    /// Auth0Session header (or sessionId) of a session opened by api/auth/mobile.
+    /// Old API (services/rest) users are found by the SecureKey header, new API (rest) users by
+    /// Authorization: Basic securekey:mobiletoken, the database list by the Auth0Session header (or
+    /// sessionId) of a session opened by api/auth/mobile.
     /// </summary>
     public static partial class ServerStandIn
     {
@@ -49,6 +50,10 @@ namespace Server
 
         static void Map(WebApplication app, Store s, Databases dbs)
         {
+            MapOrders(app, s);
+            MapCycleCounts(app, s);
+            MapTransferOrders(app, s);
+
             app.MapPut("/api/auth/mobile", async (HttpContext c) =>
             {
                 JToken body = await Body(c);
@@ -201,6 +206,35 @@ namespace Server
             string key = c.Request.Headers["SecureKey"];
             return string.IsNullOrEmpty(key) ? null : s.users.FirstOrDefault(u => u.securekey == key);
         }
+
+        /// <summary>The user of a new-API request: Authorization "Basic base64(securekey:mobiletoken)" and X-ZenMobileAuth: 1.</summary>
+        static User NewApiUser(Store s, HttpContext c)
+        {
+            string auth = c.Request.Headers.Authorization.ToString();
+            if (!auth.StartsWith("Basic ") || c.Request.Headers["X-ZenMobileAuth"] != "1")
+            {
+                return null;
+            }
+            string pair;
+            try
+            {
+                pair = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6)));
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+            return s.users.FirstOrDefault(u => !string.IsNullOrEmpty(u.securekey) && pair == u.securekey + ":" + u.mobiletoken);
+        }
+
+        /// <summary>Old-API warehouse mini: {whid, whname}.</summary>
+        static object WarehouseMini(Store s, int whid) => new { whid, whname = s.warehouses.FirstOrDefault(w => w.whid == whid)?.whname };
+
+        /// <summary>Old-API user mini: {userid, username}; userid 0 for none.</summary>
+        static object UserMini(Store s, int userid) => new { userid, username = s.users.FirstOrDefault(u => u.userid == userid)?.userloginname };
+
+        /// <summary>A stock line's expiry, null when it has none.</summary>
+        static DateTime? Expiry(InvItem line) => line.expirydate == DateTime.MinValue ? null : line.expirydate;
 
         static List<Role> RolesOf(Store s, User u)
             => s.userroles.Where(ur => ur.userid == u.userid).Join(s.roles, ur => ur.roleid, r => r.roleid, (ur, r) => r).ToList();

@@ -329,7 +329,7 @@ namespace Server
         public double receivedquantity { get; set; }
     }
 
-    /// <summary>Stock set aside for an order line (customerorderitemid or transferorderitemid) at a location.</summary>
+    /// <summary>Stock set aside for an order line (customerorderitemid or transferorderitemid) at a location; quantity includes what of it is picked.</summary>
     public class Allocation
     {
         public int allocationid { get; set; }

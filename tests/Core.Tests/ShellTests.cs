@@ -40,6 +40,25 @@ namespace Core.Tests
             {
                 Assert.Contains(3, app.Store.sessions.Values);
             }
+
+            // The offline tables. Orders left to pick in every warehouse, each filed under its
+            // own (transfer orders under their origin, numbered by id), with allocation lines and
+            // free serials.
+            string List(string sql) => app.Scalar<string>(BaseDb, $"select group_concat(v, ',') from ({sql} order by 1)");
+            Assert.Equal("CO-2001", List("select OrderNumber v from offlineorder where CompanyId = 7 and WhId = 2"));
+            Assert.Equal("1,3,CO-1001,CO-1002,CO-1003,CO-1004", List("select OrderNumber v from offlineorder where CompanyId = 7 and WhId = 1"));
+            Assert.Equal("1,2,4,5,6", List("select CustomerOrderItemId v from offlinecustomerorderitem"));
+            Assert.Equal("1,2", List("select TransferOrderItemId v from offlinetransferorderitem"));
+            Assert.Equal("SN-1001,SN-1002,SN-1003", List("select SerialNumber v from offlineserial where CustomerOrderId = 1 and ItemMasterId = 5 and LocationId = 4"));
+            // North Depot's open cycle count with its location's stock lines (a line per serial).
+            Assert.Equal("2", List("select CycleCountId v from offlinecyclecount where CompanyId = 7 and WarehouseId = 2"));
+            Assert.Equal(1, app.Scalar<int>(BaseDb, "select count(*) from offlinecyclecount"));
+            Assert.Equal("B-01", List("select LocationName v from offlinecyclecountlocation where CycleCountId = 2"));
+            Assert.Equal("CABLE-USB:25,SCANNER-X:1,SCANNER-X:1,WIDGET-100:80", List("select SKU || ':' || cast(Expected as int) v from offlineitemmaster"));
+            // Open transfer orders of every warehouse to receive; North Depot receives 1 and 3.
+            Assert.Equal("1,3", List("select TransferOrderId v from transferorderreceiveoffline where CompanyId = 7 and DestinationWarehouseId = 2"));
+            Assert.Equal("2", List("select TransferOrderId v from transferorderreceiveoffline where DestinationWarehouseId = 1"));
+            Assert.Equal("BOLT-M8:30,PAINT-RED:5,WIDGET-100:20", List("select i.Sku || ':' || cast(i.Quantity as int) v from transferorderitemreceiveoffline i join transferorderreceiveoffline r on r.OfflineTransferOrderReceiveId = i.OfflineTransferOrderReceiveId where r.DestinationWarehouseId = 2"));
         }
 
         [Fact]
