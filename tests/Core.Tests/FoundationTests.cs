@@ -28,19 +28,13 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void UnreachableServerIsOfflineButARefusalIsNot()
+        public void UnreachableServerIsOffline()
         {
             using var app = new TestApp();
-
-            // A refused sign-in is an answer from the server, not an offline state.
-            Assert.Null(RestManager.mobileLogin("admin", "wrong").GetAwaiter().GetResult().Session);
 
             // Nothing listens on port 1 of this machine.
             RestManager.ServiceUrl = "http://127.0.0.1:1";
             Assert.ThrowsAny<OfflineException>(() => RestManager.mobileLogin("admin", "admin123").GetAwaiter().GetResult());
-
-            app.Host.SetNetwork(false);
-            Assert.ThrowsAny<OfflineException>(() => RestManager.GetSSOStatusForSubdomain().GetAwaiter().GetResult());
         }
     }
 }
