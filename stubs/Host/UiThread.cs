@@ -12,7 +12,9 @@ namespace HostStandIn
     {
         readonly BlockingCollection<Action> queue = new();
         readonly Thread thread;
-        int pending, asyncOps, http;
+        int pending, asyncOps;
+        // Open HTTP requests by identity: the listener hears every host's requests in this process.
+        readonly ConcurrentDictionary<object, bool> http = new();
         long lastWork = Environment.TickCount64;
 
         /// <summary>Exceptions that escaped UI work (on a device they would crash the app).</summary>
@@ -25,8 +27,10 @@ namespace HostStandIn
                 if (l.Name == "HttpHandlerDiagnosticListener")
                     l.Subscribe(new Observer<KeyValuePair<string, object>>(e =>
                     {
-                        if (e.Key.EndsWith("HttpRequestOut.Start")) Interlocked.Increment(ref http);
-                        else if (e.Key.EndsWith("HttpRequestOut.Stop")) { Interlocked.Decrement(ref http); Touch(); }
+                        object request = e.Value?.GetType().GetProperty("Request")?.GetValue(e.Value);
+                        if (request == null) return;
+                        if (e.Key.EndsWith("HttpRequestOut.Start")) http[request] = true;
+                        else if (e.Key.EndsWith("HttpRequestOut.Stop") && http.TryRemove(request, out _)) Touch();
                     }));
             }));
             thread = new Thread(Loop) { IsBackground = true, Name = "UI" };
@@ -79,7 +83,7 @@ namespace HostStandIn
             while (Environment.TickCount64 < end)
             {
                 var quiet = Environment.TickCount64 - Interlocked.Read(ref lastWork);
-                if (pending == 0 && http == 0 && quiet >= 50 && (asyncOps == 0 || quiet >= settleMs || dialogPending()))
+                if (pending == 0 && http.IsEmpty && quiet >= 50 && (asyncOps == 0 || quiet >= settleMs || dialogPending()))
                     return true;
                 Thread.Sleep(10);
             }

@@ -84,6 +84,8 @@ namespace Core.Tests
 
         public void Dispose()
         {
+            // A request still open would end in the next test's host.
+            Host.WaitIdle();
             global::Server.ServerStandIn.Stop(Server);
             // The host keeps its cache folder beside the data folder.
             foreach (string dir in new[] { DataDir, DataDir + "-cache" })
