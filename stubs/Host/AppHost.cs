@@ -224,6 +224,18 @@ namespace HostStandIn
             WaitIdle();
         }
 
+        /// <summary>Swipes the top page's carousel to its next item (back: the previous one).</summary>
+        public void Swipe(bool back = false)
+        {
+            Ui.Invoke(() =>
+            {
+                var carousel = ((IVisualTreeElement)TopPage()).GetVisualTreeDescendants().OfType<CarouselView>().FirstOrDefault(c => c.IsVisible)
+                    ?? throw new InvalidOperationException("No carousel on the screen.");
+                carousel.Position = Math.Clamp(carousel.Position + (back ? -1 : 1), 0, Math.Max(0, Items(carousel).Count - 1));
+            });
+            WaitIdle();
+        }
+
         /// <summary>Switches the network between Internet and None (ConnectivityChanged is raised).</summary>
         public void SetNetwork(bool online)
         {

@@ -3,7 +3,7 @@ namespace HostStandIn
     /// <summary>
     /// Runs the app in the host stand-in and reads commands from stdin, printing the screen after each:
     ///   tap TEXT | type TARGET = VALUE | enter TARGET = VALUE (types and presses return) | answer TEXT |
-    ///   cancel | back | net on|off | quit
+    ///   cancel | back | swipe [back] | net on|off | quit
     /// Options: --server URL (the device settings' webserviceurl), --data DIR (the app's data folder).
     /// </summary>
     public static class Program
@@ -36,9 +36,10 @@ namespace HostStandIn
                         case "answer": host.Answer(rest); break;
                         case "cancel": host.Answer(null); break;
                         case "back": host.Back(); break;
+                        case "swipe": host.Swipe(rest.Trim() == "back"); break;
                         case "net": host.SetNetwork(rest.Trim() == "on"); break;
                         case "": break;
-                        default: Console.WriteLine("commands: tap TEXT | type TARGET = VALUE | enter TARGET = VALUE | answer TEXT | cancel | back | net on|off | quit"); break;
+                        default: Console.WriteLine("commands: tap TEXT | type TARGET = VALUE | enter TARGET = VALUE | answer TEXT | cancel | back | swipe [back] | net on|off | quit"); break;
                     }
                 }
                 catch (Exception e)
