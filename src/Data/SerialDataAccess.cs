@@ -35,16 +35,13 @@ namespace Core.Data
         }
 
         /// <summary>
-        /// The item's serials in stock at the location and not reserved for an order.
+        /// The item's free serials at the location, as last downloaded for a move
+        /// (rest/inventory/serials, kept in zen_base).
         /// </summary>
         public static List<Core.Rest.Serial> GetSerialsForItemMasterAndLocationId(int imasterid, int locationId)
         {
-            lock (locker)
-            {
-                return InventoryConn.Query<Serial>("select s.* from serials s inner join invitem i on i.invitemid = s.invitemid where i.imasterid = ? and i.invlocationid = ? and s.reservefororderid = 0 and s.reservefortransferid = 0",
-                        imasterid, locationId)
-                    .Select(s => new Core.Rest.Serial { SerialId = s.serialid, SerialNumber = s.serialno }).ToList();
-            }
+            return StockInvItemsDataAccess.GetStockItemSerials(imasterid, locationId)
+                .Select(s => new Core.Rest.Serial { SerialNumber = s.serialNumber }).ToList();
         }
     }
 }

@@ -33,6 +33,28 @@ namespace Core.Data
             }
         }
 
+        /// <summary>
+        /// The stock last downloaded for the location.
+        /// </summary>
+        public static List<InvItemsRestObject> GetStockItems(int invLocationId)
+        {
+            lock (locker)
+            {
+                return BaseConn.Query<InvItemsRestObject>("select * from InvItemsRestObject where companyid = ? and invLocationId = ? order by sku", App.Settings.lastcompanyid, invLocationId);
+            }
+        }
+
+        /// <summary>
+        /// The item's serials last downloaded for the location.
+        /// </summary>
+        public static List<SimpleSerialObject> GetStockItemSerials(int imasterid, int invLocationId)
+        {
+            lock (locker)
+            {
+                return BaseConn.Query<SimpleSerialObject>("select * from SimpleSerialObject where companyid = ? and imasterid = ? and invlocationid = ?", App.Settings.lastcompanyid, imasterid, invLocationId);
+            }
+        }
+
         public static void InsertStockItems(List<InvItemsRestObject> items)
         {
             lock (locker)

@@ -8,7 +8,7 @@ using System.Linq;
 namespace Core.Data
 {
     /// <summary>
-    /// Stock of an item at a location: read from rest/inventory/serials, kept in zen_base, and
+    /// Stock of an item at a location: read from rest/inventory/items and serials, kept in zen_base, and
     /// the line type of the move-inventory carousel (moveItemObj).
     /// </summary>
     public class InvItemsRestObject
@@ -34,6 +34,8 @@ namespace Core.Data
         public string category { get; set; }
 
         public string lotNumber { get; set; }
+
+        public DateTime? expirationDate { get; set; }
 
         public int companyid { get; set; }
 
@@ -114,7 +116,7 @@ namespace Core.Data
     public class MoveItemObject : PropertyChangedHelper
     {
         int _quantity;
-        bool _detailMissing;
+        bool _detailMissing, _moveAll;
 
         public int itemId { get; set; }
 
@@ -132,7 +134,21 @@ namespace Core.Data
 
         public double stock { get; set; }
 
-        public bool moveAll { get; set; }
+        /// <summary>
+        /// Moving all takes every serial, so no serial is missing any more.
+        /// </summary>
+        public bool moveAll
+        {
+            get => _moveAll;
+            set
+            {
+                _moveAll = value;
+                if (value)
+                {
+                    detailMissing = false;
+                }
+            }
+        }
 
         public string lotNumber { get; set; }
 

@@ -325,6 +325,22 @@ namespace Core.Rest
 			OfflineManager.SaveInvItemSerialsOffline(invItem.inventory, invLocationId, warehouseId);
 		}
 
+		/// <summary>
+		/// Downloads the stock and the serials held at one location into the offline tables
+		/// (InvItemsRestObject, SimpleSerialObject): the origin of a move.
+		/// </summary>
+		public static async Task GetLocationInventory(int invLocationId, int warehouseId)
+		{
+			List<InvItemsRestObject> stock = new List<InvItemsRestObject>();
+			int pages = await GetInventoryPageCount(invLocationId, warehouseId).ConfigureAwait(false);
+			for (int page = 1; page <= pages; page++)
+			{
+				stock.AddRange(JsonConvert.DeserializeObject<InvItemsRestObjectList>(await RequestAsync($"/inventory/items?perPage=100&page={page}&warehouseId={warehouseId}&locationId={invLocationId}", HttpMethodType.Get, useNewApi:true).ConfigureAwait(false)).inventory);
+			}
+			OfflineManager.SaveStockInvItemsOffline(stock, invLocationId, warehouseId);
+			await GetSerialInventory(invLocationId, warehouseId).ConfigureAwait(false);
+		}
+
 		#region Customer Orders
 
 
