@@ -11,13 +11,12 @@ namespace Core.Templates.MoveInventory
 {
     /// <summary>
     /// Last page of the move-inventory carousel: the lines with a quantity to move, the target
-    /// location, and Submit, which sends the model to the server (PUT inventory/move) and closes
-    /// the page when the move is accepted.
+    /// location, and Submit, which sends the model to the server (PUT inventory/move), shows its
+    /// answer and, when the move is accepted, starts the page afresh for the next move.
     /// </summary>
     public class ConfirmTemplate : Grid
     {
         ComboBox<ComboBoxListData> locationComboBox;
-        List<ComboBoxListData> locationData;
         Label targetLabel;
         ListView lineList;
         EnhancedButton submitButton;
@@ -36,14 +35,7 @@ namespace Core.Templates.MoveInventory
             Padding = 10;
             this.SetAppThemeColor(BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
-            locationData = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid)
-                .Select(l => new ComboBoxListData { Id = l.ilid, RowText = l.ilname }).ToList();
-
-            locationComboBox = new ComboBox<ComboBoxListData>(locationData, new ComboBoxActions
-            {
-                TextChanged = LocationComboBox_TextChanged,
-                ItemSelected = LocationComboBox_ItemSelected
-            }, true);
+            locationComboBox = OriginTemplate.LocationComboBox(LocationComboBox_ItemSelected);
 
             Label header = new Label { Text = $"{ZenStrings.Location}:", FontSize = 20 };
             header.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
@@ -99,13 +91,6 @@ namespace Core.Templates.MoveInventory
             }
         }
 
-        void LocationComboBox_TextChanged(object sender, TextChangedEventArgs e)
-        {
-            locationComboBox.DropDown.ItemsSource = string.IsNullOrEmpty(e.NewTextValue)
-                ? locationData
-                : locationData.FindAll(d => d.RowText.Contains(e.NewTextValue, StringComparison.CurrentCultureIgnoreCase));
-        }
-
         void LocationComboBox_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             if (e.SelectedItem is ComboBoxListData data && BindingContext is MoveInventoryCarouselObject carouselObject)
@@ -130,15 +115,19 @@ namespace Core.Templates.MoveInventory
             {
                 // Errors come back as the body ({code, message}) rather than as an exception.
                 string body = (string)await RestManager.MoveInventoryAsync(model);
-                ErrorResponse error = body.TrimStart().StartsWith("{") ? JsonConvert.DeserializeObject<ErrorResponse>(body) : null;
+                ErrorResponse answer = body.TrimStart().StartsWith("{") ? JsonConvert.DeserializeObject<ErrorResponse>(body) : null;
 
-                if (error != null && !string.IsNullOrEmpty(error.Code))
+                if (answer == null || !string.IsNullOrEmpty(answer.Code) || answer.Message == null)
                 {
-                    await new ZenAlert(error.Code, error.Message, ZenStrings.Ok).DisplayZenAlert();
+                    await new ZenAlert(ZenStrings.Error, answer?.Message ?? body, ZenStrings.Ok).DisplayZenAlert();
                 }
                 else
                 {
-                    await Navigation.PopAsync();
+                    await new ZenAlert(ZenStrings.MoveInventory, answer.Message, ZenStrings.Ok).DisplayZenAlert();
+                    for (Element parent = Parent; parent != null; parent = parent.Parent)
+                    {
+                        (parent as MoveInventoryPage)?.Reset();
+                    }
                 }
             }
             catch (OfflineException)

@@ -2,18 +2,18 @@ using CommunityToolkit.Mvvm.Messaging;
 using Core.Data;
 using Core.Elements;
 using Core.Helpers;
+using Core.Rest;
 using Core.ZenLocalization;
 
 namespace Core.Templates.MoveInventory
 {
     /// <summary>
     /// First page of the move-inventory carousel: choosing the origin location loads the stock
-    /// held there (from the local inventory database) into the model for the stock page.
+    /// held there (downloaded from the server, or as last downloaded when offline) into the model
+    /// for the stock page.
     /// </summary>
     public class OriginTemplate : Grid
     {
-        ComboBox<ComboBoxListData> locationComboBox;
-        List<ComboBoxListData> locationData;
         Label originLabel;
 
         public OriginTemplate()
@@ -28,32 +28,41 @@ namespace Core.Templates.MoveInventory
             Padding = 10;
             this.SetAppThemeColor(BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
-            locationData = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid)
-                .Select(l => new ComboBoxListData { Id = l.ilid, RowText = l.ilname }).ToList();
-
-            locationComboBox = new ComboBox<ComboBoxListData>(locationData, new ComboBoxActions
-            {
-                TextChanged = LocationComboBox_TextChanged,
-                ItemSelected = LocationComboBox_ItemSelected
-            }, true);
-
             Label header = new Label { Text = $"{ZenStrings.Origin}:", FontSize = 20 };
             header.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
             originLabel = new Label { FontSize = 20 };
             originLabel.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
 
             this.Add(new HorizontalStackLayout { Spacing = 10, Children = { header, originLabel } }, 0, 0);
-            this.Add(locationComboBox, 0, 1);
+            this.Add(LocationComboBox(LocationComboBox_ItemSelected), 0, 1);
         }
 
-        void LocationComboBox_TextChanged(object sender, TextChangedEventArgs e)
+        /// <summary>
+        /// A combo box over the locations of the user's warehouse, filtered as the user types (the
+        /// origin and confirm pages choose their location with it).
+        /// </summary>
+        internal static ComboBox<ComboBoxListData> LocationComboBox(EventHandler<SelectedItemChangedEventArgs> itemSelected)
         {
-            locationComboBox.DropDown.ItemsSource = string.IsNullOrEmpty(e.NewTextValue)
-                ? locationData
-                : locationData.FindAll(d => d.RowText.Contains(e.NewTextValue, StringComparison.CurrentCultureIgnoreCase));
+            List<ComboBoxListData> locationData = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid)
+                .Select(l => new ComboBoxListData { Id = l.ilid, RowText = l.ilname }).ToList();
+
+            ComboBox<ComboBoxListData> locationComboBox = null;
+            locationComboBox = new ComboBox<ComboBoxListData>(locationData, new ComboBoxActions
+            {
+                TextChanged = (sender, e) => locationComboBox.DropDown.ItemsSource = string.IsNullOrEmpty(e.NewTextValue)
+                    ? locationData
+                    : locationData.FindAll(d => d.RowText.Contains(e.NewTextValue, StringComparison.CurrentCultureIgnoreCase)),
+                ItemSelected = (sender, e) =>
+                {
+                    locationComboBox.DropDown.IsVisible = false;
+                    itemSelected(sender, e);
+                }
+            }, true);
+            locationComboBox.SearchBar.Placeholder = ZenStrings.ScanOrSearchLocation;
+            return locationComboBox;
         }
 
-        void LocationComboBox_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        async void LocationComboBox_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             if (e.SelectedItem is not ComboBoxListData data || BindingContext is not MoveInventoryCarouselObject carouselObject)
                 return;
@@ -62,7 +71,29 @@ namespace Core.Templates.MoveInventory
             model.originLocationId = data.Id;
             originLabel.Text = data.RowText;
 
-            List<InvItemsRestObject> stock = GetStockAtLocation(data.Id);
+            WeakReferenceMessenger.Default.Send(new SimpleMessage("runIndicator"));
+            try
+            {
+                await RestManager.GetLocationInventory(data.Id, (int)App.LoggedInUser.whid);
+            }
+            catch (OfflineException)
+            {
+                // Offline, the stock last downloaded for the location is shown.
+            }
+
+            List<InvItemsRestObject> stock = StockInvItemsDataAccess.GetStockItems(data.Id);
+            foreach (InvItemsRestObject line in stock)
+            {
+                line.moveItemObj = new MoveItemObject
+                {
+                    itemId = line.imasterid,
+                    itemMaster = ItemMasterDataAccess.GetItemMasterById(line.imasterid),
+                    sku = line.sku,
+                    stock = line.inStock,
+                    lotNumber = string.IsNullOrEmpty(line.lotNumber) ? null : line.lotNumber,
+                    expirationDate = line.expirationDate
+                };
+            }
             model.inventoryItems.Clear();
             model.inventoryItems.AddRange(stock);
             model.filteredInventoryItems.Clear();
@@ -71,43 +102,7 @@ namespace Core.Templates.MoveInventory
             // A new origin starts the stock and confirm pages afresh.
             WeakReferenceMessenger.Default.Send(new SimpleMessage("removeSelection"));
             WeakReferenceMessenger.Default.Send(new ComplexMessage<ZenObservableCollection<InvItemsRestObject>>("UpdateConfirmListForEasyMove", model.inventoryItems));
-        }
-
-        /// <summary>
-        /// One line per item, lot and expiry held at the location; the serial rows of an item add
-        /// up to its stock.
-        /// </summary>
-        static List<InvItemsRestObject> GetStockAtLocation(int locationId)
-        {
-            return InventoryDataAccess.GetSplitLocationInvItems(0)
-                .FindAll(s => Convert.ToInt32(s.LocationId) == locationId)
-                .GroupBy(s => new { s.IMasterId, s.LotNumber, s.ExpiryDate })
-                .Select(g =>
-                {
-                    ItemMaster itemMaster = ItemMasterDataAccess.GetItemMasterById(g.Key.IMasterId);
-                    double stock = g.Sum(s => s.Expected);
-                    return new InvItemsRestObject
-                    {
-                        imasterid = itemMaster.imasterid,
-                        sku = itemMaster.imastersku,
-                        upc = itemMaster.imasterupc,
-                        description = itemMaster.imasterdesc,
-                        invLocationId = locationId,
-                        warehouseId = (int)App.LoggedInUser.whid,
-                        inStock = (int)stock,
-                        lotNumber = g.Key.LotNumber,
-                        moveItemObj = new MoveItemObject
-                        {
-                            itemId = itemMaster.imasterid,
-                            itemMaster = itemMaster,
-                            sku = itemMaster.imastersku,
-                            stock = stock,
-                            lotNumber = string.IsNullOrEmpty(g.Key.LotNumber) ? null : g.Key.LotNumber,
-                            expirationDate = itemMaster.perishable != 0 ? g.Key.ExpiryDate : null
-                        }
-                    };
-                })
-                .ToList();
+            WeakReferenceMessenger.Default.Send(new SimpleMessage("endIndicator"));
         }
     }
 }

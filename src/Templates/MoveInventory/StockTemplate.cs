@@ -359,7 +359,7 @@ namespace Core.Templates.MoveInventory
                     selectionMade = false;
                     collection.SelectedItem = null;
                     await Navigation.PopModalAsync();
-                    itemComboBox.Focus();
+                    itemComboBox.SearchBar.Focus();
                     WeakReferenceMessenger.Default.Send(new ComplexMessage<ZenObservableCollection<InvItemsRestObject>>("UpdateConfirmListForEasyMove", model.inventoryItems));
                 }
 
