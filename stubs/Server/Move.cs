@@ -117,13 +117,13 @@ namespace Server
                             {
                                 continue;
                             }
-                            var to = s.stock.FirstOrDefault(i => i.invlocationid == target.ilid && i.imasterid == line.imasterid && (i.lotnumber ?? "") == (line.lotnumber ?? "") && i.expirydate == line.expirydate);
-                            if (to == null && n == line.stockquantity)
+                            if (n == line.stockquantity)
                             {
                                 // The whole line moves, with its serials and allocations.
                                 line.invlocationid = target.ilid;
                                 continue;
                             }
+                            var to = s.stock.FirstOrDefault(i => i.invlocationid == target.ilid && i.imasterid == line.imasterid && (i.lotnumber ?? "") == (line.lotnumber ?? "") && i.expirydate == line.expirydate);
                             if (to == null)
                             {
                                 to = new InvItem
