@@ -547,6 +547,7 @@ namespace Core
                     }
                     
                 }
+                ClaimDataAccess.DeleteOfflineOrderClaims();
 
                 List<OfflineClaims> cycleCountClaims = ClaimDataAccess.GetOfflineCycleCountClaims();
                 foreach(OfflineClaims cycleCountClaimed in cycleCountClaims)

@@ -264,14 +264,14 @@ public class PickingPage : ContentPage
                         {
                             await new ZenAlert("", mPartialOrderCompletedMessage, mOk).DisplayZenAlert();
                         }
+                        else if (items.Count == 0)
+                        {
+                            await new ZenAlert(mUnallocatedOrderTitle, mUnallocatedOrderBody, mOk).DisplayZenAlert();
+                        }
                         else if (claimer != null)
                         {
                             await Navigation.PushAsync(new PickTOPage(order.TransferOrderId, claimer.UserId == App.LoggedInUser.userid, ref order));
 
-                        }
-                        else if (items.Count == 0)
-                        {
-                            await new ZenAlert(mUnallocatedOrderTitle, mUnallocatedOrderBody, mOk).DisplayZenAlert();
                         }
                         else
                             await Navigation.PushAsync(new PickTOPage(order.TransferOrderId, order.PickClaimerId == App.LoggedInUser.userid, ref order));

@@ -211,6 +211,9 @@ namespace Core.Elements
                     PickingPage.transferPercentComplete.Add(orderProgress);
                 }
             }
+
+            _AsyncAction = RestManager.GetOrderCountsByIdAsync(order.CustomerOrderId, order.TransferOrderId);
+            _ = LoadItemDataListAsync();
         }
 
         /// <summary>

@@ -39,6 +39,7 @@ namespace HostStandIn
         static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic);
         readonly List<PendingDialog> dialogs = new();
         readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> realised = new();
+        readonly ConditionalWeakTable<Cell, object> appeared = new();
 
         public UiThread Ui { get; private set; }
         public HostConnectivity Network { get; private set; }
@@ -357,6 +358,8 @@ namespace HostStandIn
                     {
                         var cell = cells[i];
                         var view = (cell as ViewCell)?.View;
+                        // A renderer tells a cell when it comes on screen.
+                        if (appeared.TryAdd(cell, null)) cell.SendAppearing();
                         nodes.Add(new Node(cell, "row", view != null ? Texts(view) : cell is TextCell tc ? tc.Text + " | " + tc.Detail : cell.BindingContext?.ToString(), depth, i, list));
                         if (view != null) Walk(view, depth + 1, true, nodes);
                     }
