@@ -160,8 +160,8 @@ namespace Core.Tests
         public void QuantitiesCappedAndSerialsCounted()
         {
             using var app = OpenPicking();
-            App.Settings.enableonetoonescanning = 1;
             app.Host.Tap("CO-1001");
+            app.Host.Tap(ZenStrings.EnableOneToOneScanning);
 
             // Typed above the allocation, a scan past it: the allocation.
             app.Host.Type("#1", "50");
