@@ -203,7 +203,8 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
         grid.Add(g, 0, 2);
 
         // content and s are never attached, so only grid becomes the page content, with the
-        // spinner spanning all three rows.
+        // spinner spanning all three rows. The list stays in grid alone, so its navigation is the
+        // page's.
         var content = new StackLayout
         {
             HorizontalOptions = LayoutOptions.Fill,
@@ -213,7 +214,6 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
 
             Children =
             {
-                InventoryListView,
                 new StackLayout
                 {
                     Orientation = StackOrientation.Horizontal,
@@ -259,6 +259,7 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
     private Grid SetupSearchBar()
     {
         var searchBar = new ZenSearchBar(ZenStrings.SearchInventoryPlaceholder, true);
+        InventoryListView.SearchBar = searchBar;
         searchBar.Entry.TextChanged += (sender, arg) =>
         {
             SearchInventoryItems(sender, arg, this);
@@ -437,6 +438,7 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
                 ColumnDefinitions =
                 {
                     new ColumnDefinition { Width = new GridLength(0.5, GridUnitType.Star) }, 
+                    new ColumnDefinition { Width = new GridLength(0.5, GridUnitType.Star) },
                     new ColumnDefinition { Width = new GridLength(0.5, GridUnitType.Star) }
                 },
                 RowDefinitions =
@@ -452,14 +454,21 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
             };
             unexpectedBtn.SetAppThemeColor(Button.TextColorProperty, Colors.Black, Colors.White);
             unexpectedBtn.Pressed += (sender, e) => UnexpectedBtn_Pressed(imaster);
+            // Locations closes the popup and shows the item's stock per location.
+            var locationsBtn = new DialogButton("Locations") { BackgroundColor = ZenColor.ZenBlueGray, TextColor = Colors.White };
+            locationsBtn.Clicked += async (sender, e) =>
+            {
+                await CloseLocationDialog();
+                MainThread.BeginInvokeOnMainThread(async () => await Navigation.PushAsync(new InventoryLocationPage(imaster.IMasterId)));
+            };
             grid.Add(CancelBtn, 0, 0);
             grid.Add(unexpectedBtn, 1, 0);
-            // Users without the adjustments role get only the Close button, with no Add Unexpected
+            grid.Add(locationsBtn, 2, 0);
+            // Users without the adjustments role get Close and Locations, with no Add Unexpected
             // Item option.
             if(!UserRoleManager.CheckAuthorizeAdjustmentsRole(UserDataAccess.GetAllUserRoles(App.LoggedInUser.userid)))
-                content.Children.Add(CancelBtn);
-            else
-                content.Children.Add(grid);
+                unexpectedBtn.IsVisible = false;
+            content.Children.Add(grid);
 
             Spinner.IsRunning = false;
             Spinner.IsVisible = false;

@@ -211,6 +211,14 @@ namespace Core.Data
             }
         }
 
+        public static InvItem GetInvItemByOfflineInvItemId(int offlineInvItemId)
+        {
+            lock (locker)
+            {
+                return InventoryConn.Query<InvItem>("select * from invitem where offlineinvitemid = ?", offlineInvItemId).FirstOrDefault();
+            }
+        }
+
         /// <summary>
         /// Returns the new line's offlineinvitemid.
         /// </summary>

@@ -66,6 +66,11 @@ namespace Core.Elements
         //----------------------------------------------------------------
 
 
+        /// <summary>
+        /// The search bar the page shows: the focus guard of the search and a reload read it.
+        /// </summary>
+        public ZenSearchBar SearchBar { set => orderSearchBar = value; }
+
         public InventoryDataListLoadable(Page page, InvListElementsIndex elementsStartAndEnd) : base()
         {
             // Roles are read once, so a role change only takes effect when a new list is built.
@@ -183,12 +188,13 @@ namespace Core.Elements
                 int currentPage = 0;     // Start with a value of 0
                 int perPage = maxPartialListAmount;
                 List<InventoryItem> newItems = null;
+                bool offline = false;
 
 
                 // Pages continue while each one comes back full. A short or empty page ends the
                 // loop, so 120 items take pages 0, 1 and 2 (50, 50, 20), and an exact 100 needs a
                 // fourth, empty fetch.
-                while (newItems == null || newItems.Count == perPage)   // newItems.Count = No of Lines in Current Fetched Page
+                while (!offline && (newItems == null || newItems.Count == perPage))   // newItems.Count = No of Lines in Current Fetched Page
                 {
                     // "SData" Call --------------------------
 
@@ -201,10 +207,10 @@ namespace Core.Elements
                     }
                     catch (OfflineException oEx)
                     {
-                        // The offline data takes the place of the server pages. If it holds
-                        // exactly perPage items, the loop fetches again and adds the same set once
-                        // more.
+                        // The offline data takes the place of all the server pages, so paging
+                        // ends with it.
                         newItems = OfflineManager.GetInvetoryItems();
+                        offline = true;
                     }
                     catch (Exception Ex)
                     {
@@ -523,9 +529,9 @@ namespace Core.Elements
                 {
                     PressedOnce = true;             // If pressed Prev or Next Page, this one will turn false
                     currentElements.End -= maxPartialListAmount;   // List Biundaries (Minus)
-                    // Moving back goes 100 because Start already sits one page past the window
-                    // shown. For example, End 150 and Start 150 become End 100 and Start 50.
-                    currentElements.Start -= 100;   // List Biundaries (Minus)
+                    // Start goes back to one page before the new End, also after a short last
+                    // page. For example, End 150 and Start 120 become End 100 and Start 50.
+                    currentElements.Start = currentElements.End - maxPartialListAmount;   // List Biundaries (Minus)
 
                     if (currentElements.Start <= 0)
                     {

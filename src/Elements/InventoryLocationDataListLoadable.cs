@@ -21,7 +21,7 @@ namespace Core.Elements
         private bool _Modified = false;
         private int IMasterId;
 
-        public InventoryLocationDataListLoadable(int imasterid) : base(ListViewCachingStrategy.RetainElement)
+        public InventoryLocationDataListLoadable(int imasterid) : base(ListViewCachingStrategy.RetainElement, true)
         {
             IMasterId = imasterid;
             // This task starts the fetch at once, and LoadDataListAsync replaces it with a new

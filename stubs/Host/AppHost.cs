@@ -156,7 +156,7 @@ namespace HostStandIn
                 var node = Find(Scan().Where(n => n.Kind is "button" or "toolbar" or "tap" or "row" or "swipe"), text, nth);
                 switch (node.Element)
                 {
-                    case Button button: button.SendClicked(); break;
+                    case Button button: button.SendPressed(); button.SendReleased(); button.SendClicked(); break;
                     case ToolbarItem item: if (item.IsEnabled) ((IMenuItemController)item).Activate(); break;
                     case Microsoft.Maui.Controls.ISwipeItem swipe: swipe.OnInvoked(); break;
                     case Cell cell: ((ListView)cell.Parent).NotifyRowTapped(node.Index, cell); break;
