@@ -268,7 +268,8 @@ namespace Core.Data
         }
 
         /// <summary>
-        /// The offline inventory list: one row per item in stock at the user's warehouse.
+        /// The offline inventory list: one row per item in stock at the user's warehouse, by SKU as
+        /// the server lists them.
         /// </summary>
         public static List<InventoryItem> GetInventoryItems()
         {
@@ -301,7 +302,7 @@ namespace Core.Data
                 });
             }
 
-            return items;
+            return items.OrderBy(i => i.SKU, StringComparer.Ordinal).ToList();
         }
 
         /// <summary>

@@ -191,6 +191,8 @@ namespace Core.Tests
 
             Assert.Equal(1, app.Scalar<int>(BaseDb, "select count(*) from offlinestockadjustment"));
             Assert.Equal(12, Stock(app, 7007));
+            // The list reloads from the local inventory, by SKU.
+            Assert.True(app.Host.WaitUntil(() => Rows().FirstOrDefault() == "BIN-000:5" && Rows().Count == 50), app.Host.Screen());
 
             RestManager.ServiceUrl = app.Url;
             app.Host.SetNetwork(false);
