@@ -54,6 +54,7 @@ namespace Server
             MapCycleCounts(app, s);
             MapTransferOrders(app, s);
             MapMove(app, s);
+            MapStock(app, s);
 
             app.MapPut("/api/auth/mobile", async (HttpContext c) =>
             {
