@@ -395,10 +395,10 @@ namespace Core
                 activityIndicator.IsRunning = true;
                 selectedWarehouseId = warehouseComboBox.SelectedWhid;
                 // In create mode a warehouse has to be chosen, 0 meaning none; in that case the
-                // tap is ignored and the popup stays open. The indicator started on the line above
-                // keeps running on this early return.
+                // tap is ignored and the popup stays open.
                 if (cancelPressed || (selectedWarehouseId == 0 && !isEdit))
                 {
+                    activityIndicator.IsRunning = false;
                     return;
                 }
                 if (isEdit)
@@ -635,8 +635,8 @@ namespace Core
         /// <summary>
         /// Asks for confirmation, then cancels the swiped record. An offline request is deleted
         /// locally. A receive is flagged as cancelled and sent to the server, or, when the device
-        /// is offline, the flag and the edit are saved locally for upload later. This handler does
-        /// not reload the list.
+        /// is offline, the flag and the edit are saved locally for upload later. The list is then
+        /// reloaded.
         /// </summary>
         async void Delete_Invoked(object sender, EventArgs e)
         {
@@ -714,7 +714,7 @@ namespace Core
                             break;
                     }
                 }
-
+                ReloadList();
             }
         }
 

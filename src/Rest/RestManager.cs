@@ -567,7 +567,17 @@ namespace Core.Rest
 		public async static Task<TransferOrderResponse> CreateTransferOrderRequest(TransferOrderRequest request)
 		{
 			string requestJson = JsonConvert.SerializeObject(request);
-			return JsonConvert.DeserializeObject<TransferOrderResponse>(await RequestAsync("/transfer-orders/", HttpMethodType.Post, content: requestJson, useNewApi: true).ConfigureAwait(false));
+			// Same error-body handling as the edit request below.
+			var content = await RequestAsync("/transfer-orders/", HttpMethodType.Post, true, true, content: requestJson).ConfigureAwait(false);
+
+			var to = JsonConvert.DeserializeObject<TransferOrderResponse>(content);
+			if (to.TransferOrderId <= 0)
+			{
+				var errorResonse = JsonConvert.DeserializeObject<ErrorResponse>(content);
+				throw new ApiException(errorResonse.Message, errorResonse.Code, errorResonse.Parameter);
+			}
+
+			return to;
 		}
 
 		public async static Task<TransferOrderResponse> EditTransferOrderRequest(TransferOrderReceiveOffline order, List<TransferOrderRequestItem> items = null)
