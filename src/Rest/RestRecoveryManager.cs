@@ -92,8 +92,9 @@ namespace Core.Rest
         }
 
         /// <summary>
-        /// Cancels the transfer order, or sends its saved lines (id 0 for a new line). An edit
-        /// whose saved order is gone has nothing left to send.
+        /// Cancels the transfer order, or sends its saved lines (id 0 for a new line). An order
+        /// edited and then cancelled offline keeps only its first marker, so the saved order's
+        /// cancel flag decides. An edit whose saved order is gone has nothing left to send.
         /// </summary>
         static async Task SendEdit(EditedOfflineTransferOrderRequest edit)
         {
@@ -103,9 +104,9 @@ namespace Core.Rest
                 return;
             }
 
-            if (edit.isCancelEdit)
+            if (edit.isCancelEdit || order.Cancelled)
             {
-                await RestManager.CancelTransferOrders(order.TransferOrderId, edit);
+                await RestManager.CancelTransferOrders(order.TransferOrderId, new EditedOfflineTransferOrderRequest { userId = order.CancelledByUserId, userName = order.CancelledByUserName });
             }
             else
             {

@@ -362,11 +362,12 @@ public class SettingsToolBarMenu
         // ConfigureAwait(false) means the remaining steps, including writing settings, may run off
         // the UI thread. RefreshCurrentPage marshals its own UI work back to the main thread.
         await SyncManager.ProcessInventoryData(false).ConfigureAwait(false);
-        await OfflineManager.SaveOfflineTableData().ConfigureAwait(false);
         // No try/catch surrounds these awaits. In an async void handler, an exception here is not
         // caught by this method.
         ZenDatabases newVersions = await RestManager.GetZenDatabases();
+        // Replays the saved requests before the offline tables they point at are refilled.
         SyncManager.DownloadDatabases(newVersions);
+        await OfflineManager.SaveOfflineTableData().ConfigureAwait(false);
         // lastsync is stored in UTC and is persisted only after the downloads and the lexicon
         // rebuild.
         App.Settings.lastsync = DateTime.UtcNow;
