@@ -404,11 +404,24 @@ namespace HostStandIn
 
         /// <summary>
         /// What a platform renderer does for an item: the template's content (or the selector's choice) with the
-        /// item as BindingContext, as a logical child of the items view. Views are kept while their item is listed.
+        /// item as BindingContext, as a logical child of the items view. Views are kept while their item is listed and
+        /// the ItemsSource is not set again (a renderer then makes them anew).
         /// </summary>
         View Realise(ItemsView owner, List<object> items, int index)
         {
-            var map = realised.GetValue(owner, _ => new Dictionary<object, View>(ReferenceEqualityComparer.Instance));
+            var map = realised.GetValue(owner, _ =>
+            {
+                var views = new Dictionary<object, View>(ReferenceEqualityComparer.Instance);
+                owner.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == ItemsView.ItemsSourceProperty.PropertyName)
+                    {
+                        foreach (var old in views.Values) owner.RemoveLogicalChild(old);
+                        views.Clear();
+                    }
+                };
+                return views;
+            });
             foreach (var gone in map.Keys.Except(items, ReferenceEqualityComparer.Instance).ToList())
             {
                 owner.RemoveLogicalChild(map[gone]);
