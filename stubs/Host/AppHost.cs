@@ -368,6 +368,8 @@ namespace HostStandIn
                     return;
                 case ItemsView items:
                     var rows = Items(items);
+                    // A renderer shows the EmptyView (a view) while there are no items.
+                    if (rows.Count == 0 && items.EmptyView is View empty) Walk(empty, depth, inRow, nodes);
                     for (int i = 0; i < rows.Count; i++)
                     {
                         var view = Realise(items, rows, i);
