@@ -371,6 +371,8 @@ namespace HostStandIn
                     return;
                 case ItemsView items:
                     var rows = Items(items);
+                    // A renderer shows the EmptyView (a view) while there are no items.
+                    if (rows.Count == 0 && items.EmptyView is View empty) Walk(empty, depth, inRow, nodes);
                     for (int i = 0; i < rows.Count; i++)
                     {
                         var view = Realise(items, rows, i);
@@ -407,11 +409,24 @@ namespace HostStandIn
 
         /// <summary>
         /// What a platform renderer does for an item: the template's content (or the selector's choice) with the
-        /// item as BindingContext, as a logical child of the items view. Views are kept while their item is listed.
+        /// item as BindingContext, as a logical child of the items view. Views are kept while their item is listed and
+        /// the ItemsSource is not set again (a renderer then makes them anew).
         /// </summary>
         View Realise(ItemsView owner, List<object> items, int index)
         {
-            var map = realised.GetValue(owner, _ => new Dictionary<object, View>(ReferenceEqualityComparer.Instance));
+            var map = realised.GetValue(owner, _ =>
+            {
+                var views = new Dictionary<object, View>(ReferenceEqualityComparer.Instance);
+                owner.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == ItemsView.ItemsSourceProperty.PropertyName)
+                    {
+                        foreach (var old in views.Values) owner.RemoveLogicalChild(old);
+                        views.Clear();
+                    }
+                };
+                return views;
+            });
             foreach (var gone in map.Keys.Except(items, ReferenceEqualityComparer.Instance).ToList())
             {
                 owner.RemoveLogicalChild(map[gone]);
