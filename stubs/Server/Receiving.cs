@@ -1,4 +1,5 @@
 using System.Globalization;
+using Newtonsoft.Json.Linq;
 using SQLite;
 
 namespace Server
@@ -117,6 +118,87 @@ namespace Server
                 serialCount++;
             }
             return new { status = "success", lines = added.Count, serials = serialCount };
+        }
+
+        /// <summary>
+        /// PUT rest/transfer-orders/{id}/receive: {locationId, toreceiveitems (or containers): [{id, quantity,
+        /// serialNumbers}]}. Each line of a shipped, open order may take up to what was shipped and is not yet
+        /// received, a serialized item one serial a unit; the quantities become stock lines at the location
+        /// (the serials move onto them) and count as received; the order completes when all is received.
+        /// </summary>
+        static void MapReceiving(WebApplication app, Store s)
+        {
+            app.MapPut("/rest/transfer-orders/{id:int}/receive", async (HttpContext c, int id) =>
+            {
+                JToken body = await Body(c);
+                lock (s)
+                {
+                    if (NewApiUser(s, c) == null)
+                    {
+                        return Unauthorized();
+                    }
+                    var to = s.transferorders.FirstOrDefault(t => t.transferorderid == id);
+                    if (to == null)
+                    {
+                        return Error(404, "not_found", "No such transfer order");
+                    }
+                    if (!to.shipped || to.completed || to.cancelled)
+                    {
+                        return Error(400, "not_receivable", "The transfer order is not shipped, or is closed");
+                    }
+                    var location = s.locations.FirstOrDefault(l => l.ilid == ((int?)Get(body, "locationId") ?? 0) && l.warehouseid == to.destinationwhid);
+                    if (location == null)
+                    {
+                        return Error(400, "bad_location", "The location is not in the destination warehouse", "locationId");
+                    }
+                    var receipts = new List<(TransferOrderItem line, double qty, List<string> serials)>();
+                    foreach (var r in (Get(body, "toreceiveitems") ?? Get(body, "containers")) as JArray ?? new JArray())
+                    {
+                        var line = s.transferorderitems.FirstOrDefault(l => l.transferorderid == id && l.transferorderitemid == ((int?)r["id"] ?? 0));
+                        double qty = (double?)r["quantity"] ?? 0;
+                        var serials = (r["serialNumbers"] as JArray ?? new JArray()).Select(x => ((string)x ?? "").Trim().ToUpperInvariant()).Where(x => x != "").ToList();
+                        if (line == null || qty <= 0 || qty > line.shippedquantity - line.receivedquantity)
+                        {
+                            return Error(400, "bad_quantity", "A line is not on the order, or more is received than was shipped", "toreceiveitems");
+                        }
+                        if (s.items.First(i => i.imasterid == line.imasterid).serialized == 1 && serials.Distinct().Count() != qty)
+                        {
+                            return Error(400, "bad_serials", "A serialized line needs one serial number a unit", "serialNumbers");
+                        }
+                        receipts.Add((line, qty, serials));
+                    }
+                    foreach (var (line, qty, serials) in receipts)
+                    {
+                        var stock = new InvItem
+                        {
+                            invitemid = Store.NextId(s.stock, i => i.invitemid),
+                            whid = to.destinationwhid,
+                            imasterid = line.imasterid,
+                            invlocationid = location.ilid,
+                            deliveredquantity = qty,
+                            stockquantity = qty,
+                            datedelivered = DateTime.UtcNow,
+                            putaway = 1,
+                            accepted = 1,
+                            lotnumber = "",
+                        };
+                        s.stock.Add(stock);
+                        foreach (string no in serials)
+                        {
+                            var serial = s.serials.FirstOrDefault(x => x.imasterid == line.imasterid && x.serialno == no);
+                            if (serial == null)
+                            {
+                                s.serials.Add(serial = new Serial { serialid = Store.NextId(s.serials, x => x.serialid), serialno = no, imasterid = line.imasterid });
+                            }
+                            serial.invitemid = stock.invitemid;
+                            serial.reservefortransferid = 0;
+                        }
+                        line.receivedquantity += qty;
+                    }
+                    to.completed = s.transferorderitems.Where(l => l.transferorderid == id).All(l => l.receivedquantity >= l.shippedquantity);
+                    return Json(new { id = to.transferorderid, to.completed });
+                }
+            });
         }
 
         /// <summary>Base units in one unit of the given name (1 for the item's own unit).</summary>

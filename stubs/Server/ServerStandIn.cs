@@ -53,6 +53,7 @@ namespace Server
             MapOrders(app, s);
             MapCycleCounts(app, s);
             MapTransferOrders(app, s);
+            MapReceiving(app, s);
 
             app.MapPut("/api/auth/mobile", async (HttpContext c) =>
             {
