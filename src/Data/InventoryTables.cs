@@ -115,6 +115,8 @@ namespace Core.Data
         public string pohaltid { get; set; }
 
         public string suppliername { get; set; }
+
+        public int whid { get; set; }
     }
 
     [Table("purchaseorderline")]
@@ -128,6 +130,10 @@ namespace Core.Data
         public int polimasterid { get; set; }
 
         public string poluom { get; set; }
+
+        public double polquantity { get; set; }
+
+        public double polreceived { get; set; }
     }
 
     /// <summary>
@@ -160,6 +166,11 @@ namespace Core.Data
         /// "MM/dd/yyyy", or empty.
         /// </summary>
         public string expirydate { get; set; }
+
+        /// <summary>
+        /// The pohaltid of the purchase order received against; empty without one.
+        /// </summary>
+        public string ponumber { get; set; }
 
         /// <summary>
         /// Ties the line to its list row and serials while the receipt is being built.

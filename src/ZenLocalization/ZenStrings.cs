@@ -108,5 +108,9 @@ namespace Core.ZenLocalization
         public static string UserName => "User name";
         public static string WebServerURL => "Web Server URL";
         public static string Yes => "Yes";
+        public static string Receive => "Receive";
+        public static string Received => "Received";
+        public static string ReceiveWithoutPO => "Receive Without PO";
+        public static string Shipped => "Shipped";
     }
 }
