@@ -901,10 +901,10 @@ namespace Core.Templates.ReceiveWOPO
                         existingItem.deliveredquantity = noPoItem.deliveredquantity;
                         HandleSerials(existingItem);
                     }
-                    else if (existingItem.ViewModelId == receivedNoPoItem.ViewModelId && receivedNoPoItem.deliveredquantity > 0)
+                    else if (!isEdit && receivedNoPoItem.deliveredquantity > 0)
                     {
                         existingItem.deliveredquantity += receivedNoPoItem.deliveredquantity;
-                        HandleSerials(existingItem);
+                        HandleSerials(existingItem, true);
                     }
                     else
                     {
@@ -928,7 +928,7 @@ namespace Core.Templates.ReceiveWOPO
 
                     if (datePicker != null)
                     {
-                        existingItem.expirydate = noPoItem.expirydate;
+                        existingItem.expirydate = expDate;
                     }
 
                     // The row is removed and reinserted at the same index so the ListView redraws
@@ -944,6 +944,12 @@ namespace Core.Templates.ReceiveWOPO
                 }
                 else if (noPoItem.deliveredquantity > 0)
                 {
+                    // An edit that matches no line (a new lot or expiry) replaces its own row.
+                    if (isEdit)
+                    {
+                        model.ItemListView.Remove(GetViewItem(noPoItem));
+                        model.ReceiveNoPoItems.Remove(noPoItem);
+                    }
                     noPoItem.lotnumber = lotNo;
                     noPoItem.expirydate = expDate;
                     ReceiveNoPOViewModel newItem = new ReceiveNoPOViewModel(noPoItem);
