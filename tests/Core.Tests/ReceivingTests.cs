@@ -162,6 +162,36 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void SerialsShippedOnATransferOrderAreKnownAndMoveWithTheReceipt()
+        {
+            using var app = new TestApp();
+            lock (app.Store)
+            {
+                app.Store.transferorders.Add(new TransferOrder { transferorderid = 11000, originwhid = 2, destinationwhid = 1, shipped = true });
+                app.Store.transferorderitems.Add(new TransferOrderItem { transferorderitemid = 11000, transferorderid = 11000, imasterid = 5, quantity = 1, pickedquantity = 1, shippedquantity = 1 });
+            }
+            app.SignIn("admin", "admin123");
+            app.Host.Tap(ZenStrings.Receiving);
+            app.Host.Tap("TO# 11000");
+            app.Host.Tap("SCANNER-X");
+            app.Host.Type("#0", "1");
+            app.Host.Tap("Scan Serial Number");
+            // SN-2001 is in stock at North Depot: known serials are what a transfer order brings.
+            app.Host.Type("#0", "SN-2001", submit: true);
+            Assert.Contains(ZenStrings.SerialNumber + ": 1 of 1 Limit reached.", app.Host.Screen());
+            app.Host.Tap(ZenStrings.Done);
+            app.Host.Tap(ZenStrings.Save);
+            app.Host.Tap(ZenStrings.Receive);
+
+            Assert.IsType<ReceivePage>(app.Host.CurrentPage);
+            lock (app.Store)
+            {
+                var line = app.Store.stock.Single(i => i.invitemid == app.Store.serials.Single(x => x.serialno == "SN-2001").invitemid);
+                Assert.Equal((1, 2), (line.whid, line.invlocationid));
+            }
+        }
+
+        [Fact]
         public void OfflineReceiptIsKeptAsChangesAndUploadedOnReconnect()
         {
             using var app = Receiving();
