@@ -55,6 +55,7 @@ namespace Server
             MapTransferOrders(app, s);
             MapMove(app, s);
             MapStock(app, s);
+            MapReceiving(app, s);
 
             app.MapPut("/api/auth/mobile", async (HttpContext c) =>
             {
