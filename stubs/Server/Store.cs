@@ -114,6 +114,7 @@ namespace Server
         public string sectionname { get; set; }
     }
 
+    /// <summary>Empty text fields are stored as "" (the app reads them without a null check).</summary>
     [Table("itemmaster")]
     public class ItemMaster
     {
@@ -123,18 +124,18 @@ namespace Server
         public string imasterdesc { get; set; }
         public string imasteruom { get; set; }
         public double imasterprice { get; set; }
-        public string imasterimage { get; set; }
+        public string imasterimage { get; set; } = "";
         public int imasterkit { get; set; }
         public int perishable { get; set; }
         public int serialized { get; set; }
         public int tracklot { get; set; }
         public int clientid { get; set; }
         public int categoryid { get; set; }
-        public string userfield1 { get; set; }
-        public string userfield2 { get; set; }
-        public string userfield3 { get; set; }
-        public string userfield4 { get; set; }
-        public string userfield5 { get; set; }
+        public string userfield1 { get; set; } = "";
+        public string userfield2 { get; set; } = "";
+        public string userfield3 { get; set; } = "";
+        public string userfield4 { get; set; } = "";
+        public string userfield5 { get; set; } = "";
     }
 
     /// <summary>An alternate unit of an item: quantity base units, with its own barcode.</summary>
