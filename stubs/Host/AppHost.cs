@@ -39,6 +39,7 @@ namespace HostStandIn
         static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic);
         readonly List<PendingDialog> dialogs = new();
         readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> realised = new();
+        readonly ConditionalWeakTable<Cell, object> appeared = new();
 
         public UiThread Ui { get; private set; }
         public HostConnectivity Network { get; private set; }
@@ -156,7 +157,7 @@ namespace HostStandIn
                 var node = Find(Scan().Where(n => n.Kind is "button" or "toolbar" or "tap" or "row" or "swipe"), text, nth);
                 switch (node.Element)
                 {
-                    case Button button: button.SendClicked(); break;
+                    case Button button: button.SendPressed(); button.SendReleased(); button.SendClicked(); break;
                     case ToolbarItem item: if (item.IsEnabled) ((IMenuItemController)item).Activate(); break;
                     case Microsoft.Maui.Controls.ISwipeItem swipe: swipe.OnInvoked(); break;
                     case Cell cell: ((ListView)cell.Parent).NotifyRowTapped(node.Index, cell); break;
@@ -356,6 +357,8 @@ namespace HostStandIn
                     for (int i = 0; i < cells.Count; i++)
                     {
                         var cell = cells[i];
+                        // A renderer sends Appearing to a cell it shows.
+                        if (appeared.TryAdd(cell, null)) cell.SendAppearing();
                         var view = (cell as ViewCell)?.View;
                         nodes.Add(new Node(cell, "row", view != null ? Texts(view) : cell is TextCell tc ? tc.Text + " | " + tc.Detail : cell.BindingContext?.ToString(), depth, i, list));
                         if (view != null) Walk(view, depth + 1, true, nodes);
