@@ -559,6 +559,7 @@ namespace Core
                     {
                         await RestManager.UnClaimCycleCountAsync(cycleCountClaimed.cyclecountid);
                     }
+                    ClaimDataAccess.DeleteOfflineCycleCountClaim(cycleCountClaimed);
                 }
             }
             catch(Exception ex)

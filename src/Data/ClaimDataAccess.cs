@@ -181,5 +181,14 @@ namespace Core.Data
                 }
             }
         }
+
+        /// <summary>Deletes a cycle count claim once the server has it.</summary>
+        public static void DeleteOfflineCycleCountClaim(OfflineClaims claim)
+        {
+            lock (locker)
+            {
+                BaseConn.Delete(claim);
+            }
+        }
     }
 }

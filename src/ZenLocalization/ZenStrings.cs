@@ -55,6 +55,7 @@ namespace Core.ZenLocalization
         public static string MissingItemsConfirmation => "Some expected items in this {0} were not counted. Continue?";
         public static string MoveAll => "Move All";
         public static string MoveInventory => "Move Inventory";
+        public static string NewCycleCount => "New {0}";
         public static string No => "No";
         public static string NoTransfersInProgress => "No transfers in progress";
         public static string NotesWithColon => "Notes:";
@@ -105,6 +106,7 @@ namespace Core.ZenLocalization
         public static string SyncDatabase => "Sync Database";
         public static string TransferOrderRequestErrorBody => "The {0} request could not be sent.";
         public static string TransferOrderRequestErrorHeader => "{0} Request Error";
+        public static string Unclaim => "Unclaim";
         public static string UserName => "User name";
         public static string WebServerURL => "Web Server URL";
         public static string Yes => "Yes";
