@@ -825,7 +825,8 @@ class CountModal : ContentPage, INotifyPropertyChanged
 
 
 
-		if (unexpectedFromButton)
+		// Built once: AddChildren runs this again after a pick, and the combo shown stays the first.
+		if (unexpectedFromButton && itemSearchBar == null)
 		{
 			comboBoxItemMasterData = ItemMasterDataAccess.GetItemMasters();
 			comboData = [];
@@ -999,8 +1000,7 @@ class CountModal : ContentPage, INotifyPropertyChanged
             try
             {
                 // Picking a different unexpected item rebuilds the labels, steppers and entries
-                // for its tracking flags. EntrySetup also builds a new item search box when the
-                // page was opened from the button.
+                // for its tracking flags.
                 DataItemMaster = ItemMasterDataAccess.GetItemMasterById(ccItemMaster.IMasterId);
                 if(itemMaster.perishable == 1)
                 {

@@ -512,7 +512,7 @@ namespace Core
                                 if (notifyEmailAdded && !String.IsNullOrEmpty(foundView.Text))
                                 {
                                     Data.CycleCountLocationCountDataAccess.UpdateNotifyEmail(
-                                        foundView.Text, ccl.OfflineCycleCountId);
+                                        foundView.Text, Data.CycleCountLocationCountDataAccess.GetOfflineCycleCount(ccl.CycleCountId, ccl.OfflineCycleCountId)?.offlinecyclecountid ?? 0);
                                 }
 
                             }
@@ -571,8 +571,7 @@ namespace Core
             {
                 NumberOfTapsRequired = 1,
                 Command = new Command(async () => {
-                    // Same flow as the Remove label. In the offline branch, however, the removal
-                    // is not queued; only a local offline copy is deleted.
+                    // Same flow as the Remove label.
                     Guid idForNotifyEmail = Guid.NewGuid();
 
                     if (!savePressed)
@@ -618,6 +617,10 @@ namespace Core
                             }
                             catch (OfflineException exception)
                             {
+                                Data.CycleCountLocationCountDataAccess.AddRemoveCycleCountLocation(
+                                    ccl.CycleCountId, ccl.CycleCountLocationId,
+                                    ccl.OfflineCycleCountId, ccl.OfflineCycleCountLocationId);
+
                                 if (Data.CycleCountLocationCountDataAccess.IsCycleCountLocationSavedOffline(
                                         ccl.CycleCountLocationId,
                                         ccl.OfflineCycleCountLocationId))
@@ -631,7 +634,7 @@ namespace Core
                                 if (notifyEmailAdded && !String.IsNullOrEmpty(foundView.Text))
                                 {
                                     Data.CycleCountLocationCountDataAccess.UpdateNotifyEmail(
-                                        foundView.Text, ccl.OfflineCycleCountId);
+                                        foundView.Text, Data.CycleCountLocationCountDataAccess.GetOfflineCycleCount(ccl.CycleCountId, ccl.OfflineCycleCountId)?.offlinecyclecountid ?? 0);
                                 }
                             }
                             catch (Exception exception)
@@ -1112,7 +1115,10 @@ namespace Core
             else if (bar.Text.StartsWith("IM+"))
             {
                 // A scan prefixed with "IM+" carries an item master id. For example, "IM+42" looks
-                // up id 42. A non-numeric remainder throws and sets results to 1.
+                // up id 42. A non-numeric remainder throws and sets results to 1. It acts once the
+                // whole code is in, when the bar is not focused.
+                if (bar.IsFocused)
+                    return;
                 var text = bar.Text.Substring(3, bar.Text.Length - 3);
                 int results = 0;
                 Data.ItemMaster im = null;
@@ -1123,7 +1129,7 @@ namespace Core
                     if(im != null)
                     {
                         ItemToPass = null;
-                        var ItemList = (List<ItemMaster>)CycleCountItemList.Table.ItemsSource;
+                        var ItemList = CycleCountItemList.GroupedItems;
                         var ItemFoundInList = false;
                         foreach (var item in ItemList)
                         {
@@ -1408,17 +1414,8 @@ namespace Core
 
             grid.AddWithSpan(activityIndicator, 0, 0, 3, 1);
 
-            // On later appearances Content already exists, so only its logical children are
-            // replaced rather than Content itself.
-            if (Content != null)
-            {
-                Content.ClearLogicalChildren();
-                Content.AddLogicalChild(grid);
-            }
-            else
-            {
-                Content = grid;
-            }
+            // Every appearance shows the new grid, so the search bar shown is the one in itemSearchBar.
+            Content = grid;
 
             try
             {

@@ -91,6 +91,9 @@ namespace Core.Elements
             expected = new DataListCellLabel();
             found = new DataListCellLabel();
             damaged = new DataListCellLabel();
+            // A count changes the line in place; these follow it.
+            found.SetBinding(Label.TextProperty, nameof(ItemMaster.FoundString), stringFormat: ZenStrings.Found + ": {0}");
+            damaged.SetBinding(Label.TextProperty, nameof(ItemMaster.Damaged), stringFormat: ZenStrings.Damaged + ": {0}");
 
             grid.Add(new VerticalStackLayout { Children = { sku, description, lot, serial, expiry } }, 0, 0);
             grid.Add(new VerticalStackLayout { VerticalOptions = LayoutOptions.Center, Children = { expected, found, damaged } }, 1, 0);
@@ -122,8 +125,6 @@ namespace Core.Elements
             serial.Text = string.IsNullOrEmpty(item.Serial) ? "" : ZenStrings.SerialNoWithColonAndTrailingSpace + item.Serial;
             expiry.Text = item.ExpirationDate == null ? "" : ZenStrings.ExpiresWithColonAndTrailingSpace + item.ExpirationDate.Value.ToString("MM/dd/yyyy");
             expected.Text = ZenStrings.QTY + ": " + item.Expected;
-            found.Text = ZenStrings.Found + ": " + item.FoundString;
-            damaged.Text = ZenStrings.Damaged + ": " + item.Damaged;
         }
     }
 

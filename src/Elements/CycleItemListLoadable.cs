@@ -86,8 +86,8 @@ namespace Core.Elements {
                     if(groupedImaster == null) {
 
                         // The first row of a group is reused as the merged row, so its totals are
-                        // changed on the original object in allItems; running GroupItems again
-                        // adds to those totals again.
+                        // changed on the original object in allItems; GroupItems runs once, and
+                        // AddItem counts later lines into their row.
                         groupedImaster = currIm;
                     }
                     else {
@@ -129,11 +129,29 @@ namespace Core.Elements {
             RefreshList();
         }
 
+        /// <summary>
+        /// Adds a counted unexpected line. One with the item, lot, serial and expiry of a listed
+        /// line is counted into that line instead (a serial at most once), so the totals of the
+        /// other lines are not summed again.
+        /// </summary>
         public void AddItem(ItemMaster item) {
 
-            allItems.Add(item);
+            ItemMaster line = GroupedItems.Find(im => im.IMasterId == item.IMasterId && (im.LotNumber ?? "") == (item.LotNumber ?? "") && (im.Serial ?? "") == (item.Serial ?? "") && im.ExpirationDate == item.ExpirationDate);
+            if (line == null) {
 
-            GroupItems();
+                allItems.Add(item);
+                GroupedItems.Add(item);
+            }
+            else {
+
+                bool serial = !string.IsNullOrEmpty(line.Serial);
+                line.Found += (!serial || line.Found != 1) ? item.Found : 0;
+                line.Damaged += (!serial || line.Damaged != 1) ? item.Damaged : 0;
+                line.FoundString = line.Found.ToString();
+                line.AccountedForInCycleCount = true;
+            }
+
+            RefreshList();
         }
 
         public void RefreshList() {

@@ -68,7 +68,7 @@ namespace Core.Rest
     /// <summary>
     /// One expected or counted line of a cycle count location (item, lot, serial, expiry).
     /// </summary>
-    public class ItemMaster
+    public class ItemMaster : Helpers.PropertyChangedHelper
     {
         [JsonProperty("imasterid")]
         public int IMasterId { get; set; }
@@ -89,13 +89,15 @@ namespace Core.Rest
         [JsonProperty("found")]
         public int Found { get; set; }
         [JsonProperty("damaged")]
-        public int Damaged { get; set; }
+        public int Damaged { get => damaged; set => SetProperty(ref damaged, value); }
+        int damaged;
         [JsonProperty("anomaly")]
         public int Anomaly { get; set; }
         /// <summary>
         /// The counted value as text; "-" until the line is counted.
         /// </summary>
-        public string FoundString { get; set; } = "-";
+        public string FoundString { get => foundString; set => SetProperty(ref foundString, value); }
+        string foundString = "-";
         public bool AccountedForInCycleCount { get; set; }
         public int ColorIndex { get; set; }
     }
