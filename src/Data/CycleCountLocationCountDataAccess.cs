@@ -294,12 +294,14 @@ namespace Core.Data
         }
 
         /// <summary>
-        /// Queues the removal of a location from its count.
+        /// Queues the removal of a location from its count; the saved count has one location less.
         /// </summary>
         public static void AddRemoveCycleCountLocation(int cycleCountId, int cycleCountLocationId, int offlineCycleCountId, int offlineCycleCountLocationId)
         {
             lock (locker)
             {
+                BaseConn.Execute("update offlinecyclecount set LocationCount = LocationCount - 1 where CompanyId = ? and (CycleCountId = ? and ? > 0 or offlinecyclecountid = ? and ? = 0)",
+                    App.Settings.lastcompanyid, cycleCountId, cycleCountId, offlineCycleCountId, cycleCountId);
                 BaseConn.Insert(new OfflineRemovedCycleCountLocation
                 {
                     CompanyId = App.Settings.lastcompanyid,

@@ -251,6 +251,9 @@ namespace Core.Tests
             Menu(app, ZenStrings.RemoveLocation);
             app.Host.Type("Add Notification Email", "boss@acme.test");
             app.Host.Tap(ZenStrings.Yes);
+            // Nothing is left to count in count 1: it leaves the list.
+            Assert.IsType<CycleCountPage>(app.Host.CurrentPage);
+            Assert.DoesNotContain("04/10/2025", app.Host.Screen());
             lock (app.Store)
             {
                 Assert.False(Count1(app).completed);
