@@ -57,8 +57,15 @@ namespace Core
                 itemClicked = false;
             };
 
-            // The detail page sends updateLocationList after a location is removed.
-            MessagingCenter.Subscribe<CycleCountDetailPage>(this, "updateLocationList", sender => LoadLocations());
+            // The detail page sends updateLocationList after a location is removed (pages closed
+            // earlier may still be subscribed).
+            MessagingCenter.Subscribe<CycleCountDetailPage>(this, "updateLocationList", sender =>
+            {
+                if (Navigation.NavigationStack.Contains(this))
+                {
+                    LoadLocations();
+                }
+            });
 
             Content = new Grid { Padding = 10, Children = { locationList } };
         }
