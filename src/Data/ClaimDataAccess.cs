@@ -192,5 +192,14 @@ namespace Core.Data
                 }
             }
         }
+
+        /// <summary>Deletes a cycle count claim once the server has it.</summary>
+        public static void DeleteOfflineCycleCountClaim(OfflineClaims claim)
+        {
+            lock (locker)
+            {
+                BaseConn.Delete(claim);
+            }
+        }
     }
 }
