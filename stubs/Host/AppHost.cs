@@ -357,8 +357,6 @@ namespace HostStandIn
                     for (int i = 0; i < cells.Count; i++)
                     {
                         var cell = cells[i];
-                        // A renderer sends Appearing to a cell it shows.
-                        if (appeared.TryAdd(cell, null)) cell.SendAppearing();
                         var view = (cell as ViewCell)?.View;
                         // A renderer tells a cell when it comes on screen.
                         if (appeared.TryAdd(cell, null)) cell.SendAppearing();

@@ -230,7 +230,7 @@ namespace Core.Tests
         {
             using var app = Open(s =>
             {
-                s.locations.Add(new Server.InvLocation { ilid = 20, ilname = "C-01", ildescription = "Cage", warehouseid = 1, lft = 11, rgt = 12 });
+                s.locations.Add(new Server.InvLocation { ilid = 20, ilname = "C-01", ildescription = "Cage", warehouseid = 1, lft = 13, rgt = 14 });
                 s.stock.Add(new InvItem { invitemid = 20, whid = 1, imasterid = 2, invlocationid = 20, deliveredquantity = 30, stockquantity = 30, putaway = 1, accepted = 1, lotnumber = "" });
             });
             app.Host.SetNetwork(false);
