@@ -237,11 +237,14 @@ namespace HostStandIn
             WaitIdle();
         }
 
-        /// <summary>Switches the network between Internet and None (ConnectivityChanged is raised).</summary>
+        /// <summary>
+        /// Switches the network between Internet and None (ConnectivityChanged is raised) and waits for the
+        /// reconnect work: done once nothing has run for 3 s (it awaits file and database work between requests).
+        /// </summary>
         public void SetNetwork(bool online)
         {
             Network.Set(online);
-            WaitIdle();
+            Ui.WaitIdle(() => Dialogs.Count > 0, 60000, 3000, 3000);
         }
 
         /// <summary>The top page as text: title, toolbar, its views and list rows, pending dialogs and errors.</summary>

@@ -73,17 +73,17 @@ namespace HostStandIn
         public void Invoke(Action a) => Invoke(() => { a(); return 0; });
 
         /// <summary>
-        /// Waits until no UI work is queued, no HTTP request is open and the queue has been quiet for a moment,
+        /// Waits until no UI work is queued, no HTTP request is open and the queue has been quiet for quietMs,
         /// while no async void method runs, a dialog waits for an answer (dialogPending), or the queue has
         /// been quiet for settleMs (an async method waiting for the user, e.g. on a popup page).
         /// </summary>
-        public bool WaitIdle(Func<bool> dialogPending, int timeoutMs = 60000, int settleMs = 1000)
+        public bool WaitIdle(Func<bool> dialogPending, int timeoutMs = 60000, int settleMs = 1000, int quietMs = 50)
         {
             var end = Environment.TickCount64 + timeoutMs;
             while (Environment.TickCount64 < end)
             {
                 var quiet = Environment.TickCount64 - Interlocked.Read(ref lastWork);
-                if (pending == 0 && http.IsEmpty && quiet >= 50 && (asyncOps == 0 || quiet >= settleMs || dialogPending()))
+                if (pending == 0 && http.IsEmpty && quiet >= quietMs && (asyncOps == 0 || quiet >= settleMs || dialogPending()))
                     return true;
                 Thread.Sleep(10);
             }

@@ -18,6 +18,7 @@ namespace Core.Tests
             var app = new TestApp();
             app.SignIn("admin", "admin123");
             app.Host.Tap("Customer Orders Picking");
+            Assert.True(app.Host.WaitUntil(() => Rows(app).Contains("CO-1001")), app.Host.Screen());
             return app;
         }
 
