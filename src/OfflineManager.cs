@@ -531,6 +531,7 @@ namespace Core
                     {
                         await RestManager.UnClaimCustomerOrderByIdAysnc(customerOrderClaimed.customerorderid);
                     }
+                    ClaimDataAccess.DeleteOfflineClaim(customerOrderClaimed);
                     
                 }
 
@@ -545,9 +546,9 @@ namespace Core
                     {
                         await RestManager.UnClaimTransferorderByIdAsync(transferOrderClaimed.transferorderid);
                     }
+                    ClaimDataAccess.DeleteOfflineClaim(transferOrderClaimed);
                     
                 }
-                ClaimDataAccess.DeleteOfflineOrderClaims();
 
                 List<OfflineClaims> cycleCountClaims = ClaimDataAccess.GetOfflineCycleCountClaims();
                 foreach(OfflineClaims cycleCountClaimed in cycleCountClaims)
@@ -560,7 +561,7 @@ namespace Core
                     {
                         await RestManager.UnClaimCycleCountAsync(cycleCountClaimed.cyclecountid);
                     }
-                    ClaimDataAccess.DeleteOfflineCycleCountClaim(cycleCountClaimed);
+                    ClaimDataAccess.DeleteOfflineClaim(cycleCountClaimed);
                 }
             }
             catch(Exception ex)

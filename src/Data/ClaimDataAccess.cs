@@ -51,17 +51,6 @@ namespace Core.Data
         }
 
         /// <summary>
-        /// Drops the customer and transfer order claims once they are replayed.
-        /// </summary>
-        public static void DeleteOfflineOrderClaims()
-        {
-            lock (locker)
-            {
-                BaseConn.Execute("delete from offlineclaims where companyid = ? and (customerorderid > 0 or transferorderid > 0)", App.Settings.lastcompanyid);
-            }
-        }
-
-        /// <summary>
         /// Looks up by the first positive id among coid, toid and ccid. If none is positive, it
         /// matches offlinecyclecountid = offccid, even when that is 0. First() throws when nothing
         /// matches, and that is returned as null.
@@ -193,8 +182,8 @@ namespace Core.Data
             }
         }
 
-        /// <summary>Deletes a cycle count claim once the server has it.</summary>
-        public static void DeleteOfflineCycleCountClaim(OfflineClaims claim)
+        /// <summary>Deletes a claim once the server has it.</summary>
+        public static void DeleteOfflineClaim(OfflineClaims claim)
         {
             lock (locker)
             {
