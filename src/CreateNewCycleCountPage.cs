@@ -532,8 +532,8 @@ namespace Core
                     else if (l.AlreadyInCycleCount)
                         arealdyInCycleCount.Add(l.ilid);
 
-                // Nothing happens when no location is newly added: savePressed stays true, so
-                // later Save taps return early until the page is recreated.
+                // Nothing is saved when no location is newly added, and savePressed is cleared so
+                // Save works once one is chosen.
                 if (locationIds.Count > 0)
                 {
                     int t_iReturn = 0;
@@ -652,6 +652,8 @@ namespace Core
                             }
                     }
                 }
+                else
+                    savePressed = false;
 
             }
             else

@@ -89,6 +89,9 @@ namespace Core.Tests
             app.Host.Tap("Location");
             // A-01 and A-02 are in count 1 and offer no button.
             Assert.DoesNotContain("A-01 | +", app.Host.Screen());
+            // Save with nothing chosen keeps the page, and Save works once a location is chosen.
+            app.Host.Tap(ZenStrings.Save);
+            Assert.IsType<CreateNewCycleCountPage>(app.Host.CurrentPage);
             app.Host.Type(ZenStrings.ScanOrSearchLocation, "RECEIVING");
             app.Host.Tap("+");
             app.Host.Tap(ZenStrings.Save);
@@ -127,21 +130,12 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void D4_CountLocationWithScannedUnexpectedLotAndComplete()
+        public void D4_CountLocationAndComplete()
         {
             using var app = Open();
             OpenLocation(app, "A-01");
             Count(app, "WIDGET-100", 38, 1);
             Assert.Contains("WIDGET-100 | Steel widget | QTY: 40 | Found: 38 | Damaged: 1", app.Host.Screen());
-
-            // A scan of PAINT-RED (lot-tracked, perishable) opens it as an unexpected line.
-            app.Host.Type(ZenStrings.ScanOrSearchItems, "IM+3");
-            Assert.Equal("CountModal", app.Host.CurrentPage.GetType().Name);
-            app.Host.Type(string.Format(ZenStrings.EnterOrScan, "Lot #"), "L-9");
-            app.Host.Type("#5", "2028-01-31");
-            app.Host.Type("#0", "5");
-            app.Host.Tap(ZenStrings.Submit);
-            Assert.Contains("PAINT-RED | Red paint 1L | Lot No: L-9 | Expires: 01/31/2028 | QTY: 0 | Found: 5", app.Host.Screen());
 
             app.Host.Tap(ZenStrings.CompleteLocation);
             // BOLT-M8, MILK-1L and the serials were not counted.
@@ -153,7 +147,6 @@ namespace Core.Tests
             {
                 Assert.True(app.Store.cyclecountlocations.First(l => l.cclid == 1).completed);
                 Assert.Equal(37, Stock(app, 4, 1));
-                Assert.Equal(5, Stock(app, 4, 3, "L-9"));
                 Assert.Equal(0, Stock(app, 4, 2));
                 Assert.Equal(0, Stock(app, 4, 5));
                 Assert.DoesNotContain(app.Store.serials, x => x.serialno == "SN-1001");

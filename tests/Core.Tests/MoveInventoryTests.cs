@@ -51,7 +51,11 @@ namespace Core.Tests
         {
             using var app = OpenAtOrigin("A-01");
             SetQuantity(app, "BOLT-M8", "20");
-            SetQuantity(app, "SCANNER-X", "2");
+            // SCANNER-X by its label, typed key by key as a keyboard-wedge scanner sends it.
+            app.Host.Type("#0", "IM+");
+            app.Host.Type("#0", "IM+5");
+            app.Host.Type("#0", "2");
+            app.Host.Tap(ZenStrings.Save);
             app.Host.Type(string.Format(ZenStrings.ScanSerial, ZenStrings.SerialNumber), "SN-1001", true);
             app.Host.Type(string.Format(ZenStrings.ScanSerial, ZenStrings.SerialNumber), "SN-1002", true);
             app.Host.Tap(ZenStrings.Done);

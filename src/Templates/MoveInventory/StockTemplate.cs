@@ -517,12 +517,12 @@ namespace Core.Templates.MoveInventory
                 return;
 
             // Codes of the form "IM+<number>" select by item master id; text after the "+" that is
-            // not a number makes int.Parse throw.
+            // no item's id selects nothing.
             if (searchFor.StartsWith("IM+"))
             {
-                int id = int.Parse(searchFor.Substring(searchFor.IndexOf('+') + 1));
+                string id = searchFor.Substring(searchFor.IndexOf('+') + 1);
 
-                InvItemsRestObject item = bindingContext.Model.filteredInventoryItems.Find(item => item.imasterid == id);
+                InvItemsRestObject item = bindingContext.Model.filteredInventoryItems.Find(item => item.imasterid.ToString() == id);
 
                 if (item != null)
                 {
@@ -576,12 +576,12 @@ namespace Core.Templates.MoveInventory
             {
                 if (text.StartsWith("IM+"))
                 {
-                    int id = int.Parse(text.Substring(text.IndexOf('+') + 1));
+                    string id = text.Substring(text.IndexOf('+') + 1);
 
                     bindingContext.Model.filteredInventoryItems.Clear();
-                    // The id filter matches on substring, so "IM+12" also lists ids 112 and 1203,
-                    // while Unfocus later picks only the exact id.
-                    bindingContext.Model.filteredInventoryItems.AddRange(bindingContext.Model.inventoryItems.FindAll(item => item.imasterid.ToString().Contains(id.ToString())));
+                    // The id text matches on substring, so "IM+12" also lists ids 112 and 1203 and a
+                    // bare "IM+" lists every item, while Unfocus later picks only the exact id.
+                    bindingContext.Model.filteredInventoryItems.AddRange(bindingContext.Model.inventoryItems.FindAll(item => item.imasterid.ToString().Contains(id)));
 
                 }
                 else
