@@ -512,7 +512,9 @@ namespace Core
                                 if (notifyEmailAdded && !String.IsNullOrEmpty(foundView.Text))
                                 {
                                     Data.CycleCountLocationCountDataAccess.UpdateNotifyEmail(
-                                        foundView.Text, Data.CycleCountLocationCountDataAccess.GetOfflineCycleCount(ccl.CycleCountId, ccl.OfflineCycleCountId)?.offlinecyclecountid ?? 0);
+                                        foundView.Text,
+                                        Data.CycleCountLocationCountDataAccess.GetOfflineCycleCount(
+                                            ccl.CycleCountId, ccl.OfflineCycleCountId)?.offlinecyclecountid ?? 0);
                                 }
 
                             }
@@ -634,7 +636,9 @@ namespace Core
                                 if (notifyEmailAdded && !String.IsNullOrEmpty(foundView.Text))
                                 {
                                     Data.CycleCountLocationCountDataAccess.UpdateNotifyEmail(
-                                        foundView.Text, Data.CycleCountLocationCountDataAccess.GetOfflineCycleCount(ccl.CycleCountId, ccl.OfflineCycleCountId)?.offlinecyclecountid ?? 0);
+                                        foundView.Text,
+                                        Data.CycleCountLocationCountDataAccess.GetOfflineCycleCount(
+                                            ccl.CycleCountId, ccl.OfflineCycleCountId)?.offlinecyclecountid ?? 0);
                                 }
                             }
                             catch (Exception exception)

@@ -40,7 +40,7 @@ namespace Core
             {
                 ItemTemplate = new DataTemplate(() =>
                 {
-                    DataListCellLabel name = new DataListCellLabel { Padding = new Thickness(10, 0) };
+                    var name = new DataListCellLabel { Padding = new Thickness(10, 0) };
                     name.SetBinding(Label.TextProperty, "Location.Name");
                     return new ViewCell { View = name };
                 })

@@ -79,8 +79,8 @@ namespace Core
                 Command = new Command(async () =>
                 {
                     // Locations already in an open count are shown but cannot be added again.
-                    List<int> counted = OfflineManager.GetAllCycleCountLocations().Select(l => l.Location.Id).ToList();
-                    List<InvLocation> locations = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid);
+                    var counted = OfflineManager.GetAllCycleCountLocations().Select(l => l.Location.Id).ToList();
+                    var locations = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid);
                     locations.ForEach(l => l.AlreadyInCycleCount = counted.Contains(l.ilid));
                     await Navigation.PushModalAsync(new CreateNewCycleCountPage(locations));
                 }),

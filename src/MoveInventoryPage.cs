@@ -31,7 +31,7 @@ namespace Core
         /// </summary>
         public void Reset()
         {
-            MoveInventoryModel model = new MoveInventoryModel();
+            var model = new MoveInventoryModel();
             carousel.ItemsSource = new List<MoveInventoryCarouselObject>
             {
                 new MoveInventoryCarouselObject { Type = typeof(OriginTemplate), Model = model },

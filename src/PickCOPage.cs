@@ -12,8 +12,8 @@ namespace Core
         public static PickCODataListLoadable CustomerOrderItemList { get; set; }
         public static ComboBox<ComboBoxListData> orderSearchBar { get; set; }
 
-        readonly int customerOrderId;
-        readonly PickCODataListLoadable list = CustomerOrderItemList = new PickCODataListLoadable();
+        int customerOrderId;
+        PickCODataListLoadable list = CustomerOrderItemList = new PickCODataListLoadable();
 
         public PickCOPage(int customerOrderId, string orderNumber, bool claimedByCurrentUser, ref Order order)
             : base(orderNumber, claimedByCurrentUser, order)
@@ -22,22 +22,33 @@ namespace Core
             orderSearchBar = searchBar;
         }
 
-        protected override View List => list;
+        protected override View List
+        {
+            get { return list; }
+        }
 
-        protected override Task<UserMini> ClaimAsync() => RestManager.ClaimCustomerOrderByIdAsync(customerOrderId);
+        protected override Task<UserMini> ClaimAsync()
+        {
+            return RestManager.ClaimCustomerOrderByIdAsync(customerOrderId);
+        }
 
-        protected override Task<UserMini> UnclaimAsync() => RestManager.UnClaimCustomerOrderByIdAysnc(customerOrderId);
+        protected override Task<UserMini> UnclaimAsync()
+        {
+            return RestManager.UnClaimCustomerOrderByIdAysnc(customerOrderId);
+        }
 
         protected override async Task<List<PickLine>> LoadLinesAsync()
         {
-            List<CustomerOrderItemAllocation> items = await RestManager.GetCustomerOrderAllocationByIdAsync(customerOrderId);
-            Dictionary<Tuple<int, int>, List<Serial>> serials = await RestManager.GetAvailableSerialsForCustomerOrder(customerOrderId);
+            var items = await RestManager.GetCustomerOrderAllocationByIdAsync(customerOrderId);
+            var serials = await RestManager.GetAvailableSerialsForCustomerOrder(customerOrderId);
             return Lines(items, serials);
         }
 
         protected override List<PickLine> LoadOfflineLines()
-            => Lines(OfflineManager.GetCustomerOrderItemsAllocationById(customerOrderId).OrderBy(item => item.Location.Name).ToList(),
+        {
+            return Lines(OfflineManager.GetCustomerOrderItemsAllocationById(customerOrderId).OrderBy(item => item.Location.Name).ToList(),
                 CustomerOrderPickDataAccess.GetAvailableOfflineCustomerOrderSerials(customerOrderId));
+        }
 
         List<PickLine> Lines(List<CustomerOrderItemAllocation> items, Dictionary<Tuple<int, int>, List<Serial>> serials)
         {
@@ -46,11 +57,13 @@ namespace Core
         }
 
         static List<CustomerOrderItemPick> Picks(List<PickLine> picks)
-            => picks.Select(p => new CustomerOrderItemPick { CustomerOrderItemId = p.LineId, LocationId = p.LocationId, LotNumber = p.LotNumber, ExpirationDate = p.ExpirationDate ?? default, Quantity = p.Quantity, Serials = p.SerialNumbers() }).ToList();
+        {
+            return picks.Select(p => new CustomerOrderItemPick { CustomerOrderItemId = p.LineId, LocationId = p.LocationId, LotNumber = p.LotNumber, ExpirationDate = p.ExpirationDate ?? default, Quantity = p.Quantity, Serials = p.SerialNumbers() }).ToList();
+        }
 
         protected override async Task SendAsync(List<PickLine> picks)
         {
-            List<CustomerOrderItemPick> sent = Picks(picks);
+            var sent = Picks(picks);
             await RestManager.PickCustomerOrderByIdAsync(customerOrderId, sent);
             CustomerOrderDataAccess.SaveCustomerOrderPickFromRest(customerOrderId, sent);
         }
@@ -58,9 +71,9 @@ namespace Core
         protected override void SaveOffline(List<PickLine> picks)
         {
             CustomerOrderPickDataAccess.SaveOfflineCustomerOrderPicks(customerOrderId, Picks(picks));
-            foreach (CustomerOrderItemAllocation item in list._Items)
+            foreach (var item in list._Items)
             {
-                PickLine line = picks.Find(p => p.LineId == item.CustomerOrderItemId && p.LocationId == item.Location.Id && p.LotNumber == item.LotNumber);
+                var line = picks.Find(p => p.LineId == item.CustomerOrderItemId && p.LocationId == item.Location.Id && p.LotNumber == item.LotNumber);
                 if (line != null)
                 {
                     item.AllocatedQuantity = line.Allocated;
@@ -70,7 +83,10 @@ namespace Core
             }
         }
 
-        protected override void ShowLines(List<PickLine> shown) => list.Show(shown);
+        protected override void ShowLines(List<PickLine> shown)
+        {
+            list.Show(shown);
+        }
     }
 
     /// <summary>

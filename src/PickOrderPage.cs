@@ -35,14 +35,20 @@ namespace Core
         /// <summary>Opens the serial panel of this line (set by the page).</summary>
         public Action<PickLine> OpenSerials { get; set; }
 
-        public string Text => $"{LocationName} | {SKU} | {Description}"
-            + (string.IsNullOrEmpty(LotNumber) ? "" : " | " + ZenStrings.LotNoWithColonAndTrailingSpace + LotNumber)
-            + (ExpirationDate == null ? "" : " | " + ZenStrings.ExpiresWithColonAndTrailingSpace + ExpirationDate.Value.ToString("MM/dd/yyyy"))
-            + $" | Picked {Picked} of {Picked + Allocated}";
+        public string Text
+        {
+            get
+            {
+                return $"{LocationName} | {SKU} | {Description}"
+                    + (string.IsNullOrEmpty(LotNumber) ? "" : " | " + ZenStrings.LotNoWithColonAndTrailingSpace + LotNumber)
+                    + (ExpirationDate == null ? "" : " | " + ZenStrings.ExpiresWithColonAndTrailingSpace + ExpirationDate.Value.ToString("MM/dd/yyyy"))
+                    + $" | Picked {Picked} of {Picked + Allocated}";
+            }
+        }
 
         public PickLine(int lineId, Rest.ItemMaster item, LocationMini location, string lotNumber, DateTime? expirationDate, double allocated, double picked, Dictionary<Tuple<int, int>, List<Serial>> serials)
         {
-            Data.ItemMaster local = ItemMasterDataAccess.GetItemMasterById(item.IMasterId);
+            var local = ItemMasterDataAccess.GetItemMasterById(item.IMasterId);
             LineId = lineId;
             IMasterId = item.IMasterId;
             SKU = item.SKU ?? local?.imastersku;
@@ -61,7 +67,10 @@ namespace Core
             }
         }
 
-        public List<string> SerialNumbers() => Serials.Select(s => s.SN).ToList();
+        public List<string> SerialNumbers()
+        {
+            return Serials.Select(s => s.SN).ToList();
+        }
     }
 
     /// <summary>
@@ -70,9 +79,9 @@ namespace Core
     /// </summary>
     public class PickLineCell : ViewCell
     {
-        readonly DataListCellLabel label = new DataListCellLabel();
-        readonly ItemPicker picker = new ItemPicker(false, false);
-        readonly EnhancedButton serialButton = new EnhancedButton { Text = ZenStrings.SerialNumber, BackgroundColor = ZenColor.ZenBlueGray, TextColor = ZenColor.ButtonText };
+        DataListCellLabel label = new DataListCellLabel();
+        ItemPicker picker = new ItemPicker(false, false);
+        EnhancedButton serialButton = new EnhancedButton { Text = ZenStrings.SerialNumber, BackgroundColor = ZenColor.ZenBlueGray, TextColor = ZenColor.ButtonText };
         PickLine line;
 
         public PickLineCell()
@@ -135,12 +144,11 @@ namespace Core
     /// </summary>
     public abstract class PickOrderPage : ContentPage
     {
-        const string mUnclaim = "Unclaim";
-        protected readonly Order order;
-        protected readonly ComboBox<ComboBoxListData> searchBar;
+        protected Order order;
+        protected ComboBox<ComboBoxListData> searchBar;
         protected List<PickLine> lines = new List<PickLine>();
-        readonly ActivityIndicator activityIndicator;
-        readonly bool claimedByCurrentUser;
+        ActivityIndicator activityIndicator;
+        bool claimedByCurrentUser;
         bool opened;
 
         protected PickOrderPage(string title, bool claimedByCurrentUser, Order order)
@@ -155,9 +163,9 @@ namespace Core
             searchBar.SearchBar.Placeholder = ZenStrings.ScanOrSearchItems;
             searchBar.SearchBar.Completed += (sender, e) => Scanned();
 
-            EnhancedButton submit = new EnhancedButton { Text = ZenStrings.Submit, BackgroundColor = ZenColor.SaveButtonBackground, TextColor = ZenColor.ButtonText };
+            var submit = new EnhancedButton { Text = ZenStrings.Submit, BackgroundColor = ZenColor.SaveButtonBackground, TextColor = ZenColor.ButtonText };
             submit.Clicked += async (sender, e) => await Run(Submit);
-            EnhancedButton unclaim = new EnhancedButton { Text = mUnclaim, BackgroundColor = ZenColor.CancelButtonBackground, TextColor = ZenColor.ButtonText };
+            var unclaim = new EnhancedButton { Text = ZenStrings.Unclaim, BackgroundColor = ZenColor.CancelButtonBackground, TextColor = ZenColor.ButtonText };
             unclaim.Clicked += async (sender, e) => await Run(Unclaim);
             activityIndicator = new ActivityIndicator { Color = ZenColor.SaveButtonBackground, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
 
@@ -257,7 +265,7 @@ namespace Core
             {
                 lines = LoadOfflineLines();
             }
-            foreach (PickLine line in lines)
+            foreach (var line in lines)
             {
                 line.OpenSerials = OpenSerials;
             }
@@ -273,7 +281,10 @@ namespace Core
                 || (l.SKU ?? "").Contains(text, StringComparison.OrdinalIgnoreCase));
         }
 
-        void ShowLines() => ShowLines(Matching(searchBar.SearchBar.Text));
+        void ShowLines()
+        {
+            ShowLines(Matching(searchBar.SearchBar.Text));
+        }
 
         /// <summary>With one-to-one scanning a scan adds one to the first matching line with room left, then clears for the next scan.</summary>
         void Scanned()
@@ -282,7 +293,7 @@ namespace Core
             {
                 return;
             }
-            PickLine line = Matching(searchBar.SearchBar.Text).Find(l => l.Quantity < l.Allocated);
+            var line = Matching(searchBar.SearchBar.Text).Find(l => l.Quantity < l.Allocated);
             if (line != null)
             {
                 line.Quantity += 1;
@@ -298,20 +309,20 @@ namespace Core
             {
                 return;
             }
-            PickSerialLayout layout = new PickSerialLayout(line.AvailableSerials, line.Quantity, line.Serials);
-            PopupElement popup = new PopupElement(layout, true, true);
+            var layout = new PickSerialLayout(line.AvailableSerials, line.Quantity, line.Serials);
+            var popup = new PopupElement(layout, true, true);
             layout.CloseButton.Clicked += async (sender, e) => await popup.ClosePopupElement();
             await Navigation.PushModalAsync(popup);
         }
 
         async Task Submit()
         {
-            List<PickLine> picks = lines.FindAll(l => l.Quantity > 0);
+            var picks = lines.FindAll(l => l.Quantity > 0);
             if (picks.Count == 0)
             {
                 return;
             }
-            PickLine missing = picks.Find(l => l.Serialized && l.Serials.Count != l.Quantity);
+            var missing = picks.Find(l => l.Serialized && l.Serials.Count != l.Quantity);
             if (missing != null)
             {
                 await new ZenAlert(ZenStrings.SerialNumber, $"{missing.SKU}: {missing.Serials.Count} of {missing.Quantity}", ZenStrings.Ok).DisplayZenAlert();
@@ -321,13 +332,13 @@ namespace Core
             {
                 await SendAsync(picks);
                 await Load();
-                OrderCount counts = await RestManager.GetOrderCountsByIdAsync(order.CustomerOrderId, order.TransferOrderId);
+                var counts = await RestManager.GetOrderCountsByIdAsync(order.CustomerOrderId, order.TransferOrderId);
                 order.PickedCount = (int)counts.PickedCount;
                 order.OrderedCount = (int)counts.OrderedCount;
             }
             catch (OfflineException)
             {
-                foreach (PickLine pick in picks)
+                foreach (var pick in picks)
                 {
                     pick.Allocated -= pick.Quantity;
                     pick.Picked += pick.Quantity;
@@ -335,7 +346,7 @@ namespace Core
                 }
                 SaveOffline(picks);
                 CustomerOrderPickDataAccess.UpdateOfflineOrder(order);
-                foreach (PickLine pick in picks)
+                foreach (var pick in picks)
                 {
                     pick.Quantity = 0;
                     pick.Serials.Clear();

@@ -12,8 +12,8 @@ namespace Core
         public static PickTODataListLoadable TransferOrderItemList { get; set; }
         public static ComboBox<ComboBoxListData> orderSearchBar { get; set; }
 
-        readonly int transferOrderId;
-        readonly PickTODataListLoadable list = TransferOrderItemList = new PickTODataListLoadable();
+        int transferOrderId;
+        PickTODataListLoadable list = TransferOrderItemList = new PickTODataListLoadable();
 
         public PickTOPage(int transferOrderId, bool claimedByCurrentUser, ref Order order)
             : base(order.OrderNumber, claimedByCurrentUser, order)
@@ -22,22 +22,33 @@ namespace Core
             orderSearchBar = searchBar;
         }
 
-        protected override View List => list;
+        protected override View List
+        {
+            get { return list; }
+        }
 
-        protected override Task<UserMini> ClaimAsync() => RestManager.ClaimTransferOrderByIdAsync(transferOrderId);
+        protected override Task<UserMini> ClaimAsync()
+        {
+            return RestManager.ClaimTransferOrderByIdAsync(transferOrderId);
+        }
 
-        protected override Task<UserMini> UnclaimAsync() => RestManager.UnClaimTransferorderByIdAsync(transferOrderId);
+        protected override Task<UserMini> UnclaimAsync()
+        {
+            return RestManager.UnClaimTransferorderByIdAsync(transferOrderId);
+        }
 
         protected override async Task<List<PickLine>> LoadLinesAsync()
         {
-            List<TransferOrderItemAllocation> items = await RestManager.GetTransferOrderAllocationByIdAsync(transferOrderId);
-            Dictionary<Tuple<int, int>, List<Serial>> serials = await RestManager.GetAvailableSerialsForTransferOrder(transferOrderId);
+            var items = await RestManager.GetTransferOrderAllocationByIdAsync(transferOrderId);
+            var serials = await RestManager.GetAvailableSerialsForTransferOrder(transferOrderId);
             return Lines(items, serials);
         }
 
         protected override List<PickLine> LoadOfflineLines()
-            => Lines(OfflineManager.GetTransferOrderItemsAllocationById(transferOrderId).OrderBy(item => item.Location.Name).ToList(),
+        {
+            return Lines(OfflineManager.GetTransferOrderItemsAllocationById(transferOrderId).OrderBy(item => item.Location.Name).ToList(),
                 CustomerOrderPickDataAccess.GetAvailableOfflineTransferOrderSerials(transferOrderId));
+        }
 
         List<PickLine> Lines(List<TransferOrderItemAllocation> items, Dictionary<Tuple<int, int>, List<Serial>> serials)
         {
@@ -46,11 +57,13 @@ namespace Core
         }
 
         static List<TransferOrderItemPick> Picks(List<PickLine> picks)
-            => picks.Select(p => new TransferOrderItemPick { TransferOrderItemId = p.LineId, LocationId = p.LocationId, LotNumber = p.LotNumber, ExpirationDate = p.ExpirationDate ?? default, Quantity = p.Quantity, Serials = p.SerialNumbers() }).ToList();
+        {
+            return picks.Select(p => new TransferOrderItemPick { TransferOrderItemId = p.LineId, LocationId = p.LocationId, LotNumber = p.LotNumber, ExpirationDate = p.ExpirationDate ?? default, Quantity = p.Quantity, Serials = p.SerialNumbers() }).ToList();
+        }
 
         protected override async Task SendAsync(List<PickLine> picks)
         {
-            List<TransferOrderItemPick> sent = Picks(picks);
+            var sent = Picks(picks);
             await RestManager.PickTransferOrderByIdAsync(transferOrderId, sent);
             CustomerOrderDataAccess.SaveTransferOrderPickFromRest(transferOrderId, sent);
         }
@@ -58,9 +71,9 @@ namespace Core
         protected override void SaveOffline(List<PickLine> picks)
         {
             TransferOrderPickDataAccess.SaveOfflineTransferOrderPicks(transferOrderId, Picks(picks));
-            foreach (TransferOrderItemAllocation item in list._Items)
+            foreach (var item in list._Items)
             {
-                PickLine line = picks.Find(p => p.LineId == item.TransferOrderItemId && p.LocationId == item.Location.Id && p.LotNumber == item.LotNumber);
+                var line = picks.Find(p => p.LineId == item.TransferOrderItemId && p.LocationId == item.Location.Id && p.LotNumber == item.LotNumber);
                 if (line != null)
                 {
                     item.AllocatedQuantity = line.Allocated;
@@ -70,7 +83,10 @@ namespace Core
             }
         }
 
-        protected override void ShowLines(List<PickLine> shown) => list.Show(shown);
+        protected override void ShowLines(List<PickLine> shown)
+        {
+            list.Show(shown);
+        }
     }
 
     /// <summary>

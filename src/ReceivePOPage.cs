@@ -59,12 +59,12 @@ namespace Core
             this.SetAppThemeColor(BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
             locations = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid);
-            InvLocation start = LocationDataAccess.GetGoodsInLocationsForWarehouse(App.LoggedInUser.whid).FirstOrDefault()
+            var start = LocationDataAccess.GetGoodsInLocationsForWarehouse(App.LoggedInUser.whid).FirstOrDefault()
                 ?? LocationDataAccess.GetDefaultLocation(App.LoggedInUser.whid);
             locationPicker = new Picker { Title = ZenStrings.Location, ItemsSource = locations.Select(l => l.ilname).ToList() };
             locationPicker.SelectedIndex = Math.Max(0, locations.FindIndex(l => l.ilid == start?.ilid));
 
-            List<ComboBoxListData> itemData = lines.Select(l => new ComboBoxListData { Id = l.Item.imasterid, RowText = l.Sku }).ToList();
+            var itemData = lines.Select(l => new ComboBoxListData { Id = l.Item.imasterid, RowText = l.Sku }).ToList();
             ComboBox<ComboBoxListData> searchBar = null;
             searchBar = new ComboBox<ComboBoxListData>(itemData, new ComboBoxActions
             {
@@ -83,22 +83,22 @@ namespace Core
             searchBar.SearchBar.Completed += (sender, e) => ItemScanned(searchBar.SearchBar);
             itemSearchBar = searchBar;
 
-            ListView lineList = new ListView
+            var lineList = new ListView
             {
                 RowHeight = 90,
                 ItemsSource = lines,
                 ItemTemplate = new DataTemplate(() =>
                 {
-                    DataListCellLabel sku = new DataListCellLabel { FontAttributes = FontAttributes.Bold };
+                    var sku = new DataListCellLabel { FontAttributes = FontAttributes.Bold };
                     sku.SetBinding(Label.TextProperty, nameof(ReceiveLine.Sku));
-                    DataListCellLabel description = new DataListCellLabel();
+                    var description = new DataListCellLabel();
                     description.SetBinding(Label.TextProperty, nameof(ReceiveLine.Description));
-                    DataListCellLabel progress = new DataListCellLabel();
+                    var progress = new DataListCellLabel();
                     progress.SetBinding(Label.TextProperty, nameof(ReceiveLine.Progress));
-                    DataListCellLabel quantity = new DataListCellLabel { HorizontalTextAlignment = TextAlignment.Center };
+                    var quantity = new DataListCellLabel { HorizontalTextAlignment = TextAlignment.Center };
                     quantity.SetBinding(Label.TextProperty, nameof(ReceiveLine.ToReceive), stringFormat: ZenStrings.QTY + ": {0}");
 
-                    DataListCellGrid grid = new DataListCellGrid
+                    var grid = new DataListCellGrid
                     {
                         Padding = new Thickness(10, 5),
                         ColumnDefinitions = { new ColumnDefinition(new GridLength(3, GridUnitType.Star)), new ColumnDefinition(GridLength.Star) }
@@ -118,7 +118,7 @@ namespace Core
                 }
             };
 
-            EnhancedButton receiveButton = new EnhancedButton
+            var receiveButton = new EnhancedButton
             {
                 Text = ZenStrings.Receive,
                 BackgroundColor = ZenColor.SaveButtonBackground,
@@ -126,7 +126,7 @@ namespace Core
             };
             receiveButton.Clicked += Receive_Clicked;
 
-            Grid content = new Grid
+            var content = new Grid
             {
                 Padding = 10,
                 RowSpacing = 10,
@@ -151,9 +151,9 @@ namespace Core
         /// </summary>
         void ItemScanned(Entry searchEntry)
         {
-            string text = searchEntry.Text?.Trim() ?? "";
+            var text = searchEntry.Text?.Trim() ?? "";
             searchEntry.Text = string.Empty;
-            ReceiveLine line = lines.FirstOrDefault(l => text == $"IM+{l.Item.imasterid}"
+            var line = lines.FirstOrDefault(l => text == $"IM+{l.Item.imasterid}"
                 || string.Equals(l.Item.imastersku, text, StringComparison.CurrentCultureIgnoreCase)
                 || string.Equals(l.Item.imasterupc, text, StringComparison.CurrentCultureIgnoreCase));
             if (line == null)
@@ -161,7 +161,7 @@ namespace Core
                 return;
             }
 
-            bool basic = line.Item.serialized != 1 && (transferOrder != null || line.Item.tracklot != 1 && line.Item.perishable != 1);
+            var basic = line.Item.serialized != 1 && (transferOrder != null || line.Item.tracklot != 1 && line.Item.perishable != 1);
             if (App.Settings.enableonetoonescanning == 1 && basic)
             {
                 line.ToReceive = Math.Min(line.ToReceive + 1, line.Remaining);
@@ -174,10 +174,10 @@ namespace Core
 
         async void LineModal(ReceiveLine line)
         {
-            VerticalStackLayout stack = new VerticalStackLayout { Spacing = 10 };
+            var stack = new VerticalStackLayout { Spacing = 10 };
             stack.Add(new ZenLabel { Text = $"{line.Sku}: {line.Description}" });
 
-            ItemPicker picker = new ItemPicker(startHigh: false, trackedByDecimal: false);
+            var picker = new ItemPicker(startHigh: false, trackedByDecimal: false);
             picker.PickerEntry.Max = line.Remaining;
             picker.PickerEntry.Text = line.ToReceive.ToString();
             stack.Add(picker);
@@ -196,7 +196,7 @@ namespace Core
             }
             if (line.Item.serialized == 1)
             {
-                EnhancedButton serialButton = new EnhancedButton
+                var serialButton = new EnhancedButton
                 {
                     Text = string.Format(ZenStrings.ScanSerial, Lexicon.GetField("ITEMMASTER", "IMFSERIALNO")),
                     BackgroundColor = ZenColor.SaveButtonBackground,
@@ -204,21 +204,21 @@ namespace Core
                 };
                 serialButton.Clicked += async (sender, e) =>
                 {
-                    double delivered = double.TryParse(picker.PickerEntry.Text, out double value) ? value : 0;
-                    ReceivePOSerialLayout serialLayout = line.PurchaseOrderLine != null
+                    var delivered = double.TryParse(picker.PickerEntry.Text, out double value) ? value : 0;
+                    var serialLayout = line.PurchaseOrderLine != null
                         ? new ReceivePOSerialLayout(line.PurchaseOrderLine, delivered, line.Serials)
                         : new ReceivePOSerialLayout(line.TransferOrderItem, delivered, line.Serials);
-                    PopupElement serialPopup = new PopupElement(serialLayout, true, true);
+                    var serialPopup = new PopupElement(serialLayout, true, true);
                     serialLayout.CloseButton.Clicked += (closeSender, closeEvent) => serialPopup.ClosePopupElement();
                     await Navigation.PushModalAsync(serialPopup);
                 };
                 stack.Add(serialButton);
             }
 
-            PopupElement popup = new PopupElement(stack, true, true);
-            EnhancedButton cancelButton = new EnhancedButton { Text = ZenStrings.Cancel, BackgroundColor = ZenColor.CancelButtonBackground, TextColor = ZenColor.ButtonText };
+            var popup = new PopupElement(stack, true, true);
+            var cancelButton = new EnhancedButton { Text = ZenStrings.Cancel, BackgroundColor = ZenColor.CancelButtonBackground, TextColor = ZenColor.ButtonText };
             cancelButton.Clicked += (sender, e) => popup.ClosePopupElement();
-            EnhancedButton saveButton = new EnhancedButton { Text = ZenStrings.Save, BackgroundColor = ZenColor.SaveButtonBackground, TextColor = ZenColor.ButtonText };
+            var saveButton = new EnhancedButton { Text = ZenStrings.Save, BackgroundColor = ZenColor.SaveButtonBackground, TextColor = ZenColor.ButtonText };
             saveButton.Clicked += (sender, e) =>
             {
                 line.ToReceive = int.TryParse(picker.PickerEntry.Text, out int quantity) ? quantity : 0;
@@ -234,14 +234,14 @@ namespace Core
 
         async void Receive_Clicked(object sender, EventArgs e)
         {
-            List<ReceiveLine> received = lines.Where(l => l.ToReceive > 0).ToList();
+            var received = lines.Where(l => l.ToReceive > 0).ToList();
             if (receiving || received.Count == 0)
             {
                 return;
             }
 
             // Serials must match the quantity in base units, and a purchase order's lot must be given.
-            string missing = string.Join(", ", received.Where(l =>
+            var missing = string.Join(", ", received.Where(l =>
                 l.Item.serialized == 1 && l.Serials.Count != l.ToReceive * ItemMasterUOMDataAccess.GetMultiplerForBaseUOM(l.Item.imasterid, l.Uom)
                 || purchaseOrder != null && l.Item.tracklot == 1 && !StringHelper.StringContainsText(l.LotNumber)).Select(l => l.Sku));
             if (missing.Length > 0)
@@ -251,10 +251,10 @@ namespace Core
             }
 
             receiving = true;
-            InvLocation location = locations[locationPicker.SelectedIndex];
+            var location = locations[locationPicker.SelectedIndex];
             if (transferOrder != null)
             {
-                List<TransferOrderItemReceiveExtra> items = received.Select(l => new TransferOrderItemReceiveExtra(l.TransferOrderItem)
+                var items = received.Select(l => new TransferOrderItemReceiveExtra(l.TransferOrderItem)
                 {
                     ReceivedQuantity = l.ToReceive,
                     SerialNumbers = string.Join(",", l.Serials.Select(s => s.SN))
@@ -272,7 +272,7 @@ namespace Core
             }
             else
             {
-                string now = $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}";
+                var now = $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}";
                 InventoryDataAccess.InsertReceivedNoPo(
                     received.Select(l => new ReceivedNoPoItem
                     {
@@ -319,8 +319,14 @@ namespace Core
         public ItemMaster Item { get; }
         public string Uom { get; }
         public int Remaining { get; }
-        public string Sku => Item.imastersku;
-        public string Description => Item.imasterdesc;
+        public string Sku
+        {
+            get { return Item.imastersku; }
+        }
+        public string Description
+        {
+            get { return Item.imasterdesc; }
+        }
         public string Progress { get; set; }
         public PurchaseOrderLine PurchaseOrderLine { get; set; }
         public TransferOrderItemReceive TransferOrderItem { get; set; }
@@ -330,8 +336,8 @@ namespace Core
 
         public int ToReceive
         {
-            get => _toReceive;
-            set => SetProperty(ref _toReceive, value);
+            get { return _toReceive; }
+            set { SetProperty(ref _toReceive, value); }
         }
 
         public ReceiveLine(ItemMaster item, string uom, int remaining)

@@ -13,13 +13,12 @@ namespace Core
     /// Entry to receiving: the open purchase orders of the local inventory database and the shipped
     /// transfer orders coming to the user's warehouse (from the server, or from the offline tables
     /// when it cannot be reached). A row opens ReceivePOPage; the button below receives without a
-    /// purchase order. The list reloads on "RefreshReceivePage" and when the page shows again.
+    /// purchase order. The list reloads on "RefreshReceivePage".
     /// </summary>
     public class ReceivePage : ContentPage
     {
         ListView receivableList;
         Dictionary<Receivable, object> sources = new Dictionary<Receivable, object>();
-        bool appeared;
 
         public ReceivePage()
         {
@@ -32,16 +31,16 @@ namespace Core
                 RowHeight = 70,
                 ItemTemplate = new DataTemplate(() =>
                 {
-                    Label icon = new Label { FontFamily = "GoogleIcons", FontSize = 30, VerticalTextAlignment = TextAlignment.Center };
+                    var icon = new Label { FontFamily = "GoogleIcons", FontSize = 30, VerticalTextAlignment = TextAlignment.Center };
                     icon.SetBinding(Label.TextProperty, nameof(Receivable.MaterialIcon));
-                    DataListCellLabel altId = new DataListCellLabel { FontAttributes = FontAttributes.Bold };
+                    var altId = new DataListCellLabel { FontAttributes = FontAttributes.Bold };
                     altId.SetBinding(Label.TextProperty, nameof(Receivable.AltId));
-                    DataListCellLabel from = new DataListCellLabel();
+                    var from = new DataListCellLabel();
                     from.SetBinding(Label.TextProperty, nameof(Receivable.SupplierOrWarehouse));
-                    DataListCellLabel shipVia = new DataListCellLabel();
+                    var shipVia = new DataListCellLabel();
                     shipVia.SetBinding(Label.TextProperty, nameof(Receivable.ShipVia));
 
-                    DataListCellGrid grid = new DataListCellGrid
+                    var grid = new DataListCellGrid
                     {
                         Padding = new Thickness(10, 5),
                         ColumnDefinitions = { new ColumnDefinition(new GridLength(40)), new ColumnDefinition(GridLength.Star) }
@@ -54,7 +53,7 @@ namespace Core
             };
             receivableList.ItemSelected += Receivable_Selected;
 
-            EnhancedButton withoutPO = new EnhancedButton
+            var withoutPO = new EnhancedButton
             {
                 Text = ZenStrings.ReceiveWithoutPO,
                 BackgroundColor = ZenColor.SaveButtonBackground,
@@ -62,7 +61,7 @@ namespace Core
             };
             withoutPO.Clicked += async (sender, e) => await Navigation.PushAsync(new ReceiveWOPOGeneralPage());
 
-            Grid content = new Grid
+            var content = new Grid
             {
                 Padding = 10,
                 RowSpacing = 10,
@@ -83,23 +82,13 @@ namespace Core
             LoadList();
         }
 
-        protected override void OnAppearing()
-        {
-            base.OnAppearing();
-            if (appeared)
-            {
-                LoadList();
-            }
-            appeared = true;
-        }
-
         public async void LoadList()
         {
-            int whid = App.LoggedInUser.whid;
+            var whid = App.LoggedInUser.whid;
             List<TransferOrderReceive> transferOrders;
             try
             {
-                int totalPages = await RestManager.GetTotalPagesForTransferOrderCount();
+                var totalPages = await RestManager.GetTotalPagesForTransferOrderCount();
                 transferOrders = await RestManager.GetReceivableTransferOrders(whid, totalPages);
             }
             catch (Exception)
@@ -107,12 +96,12 @@ namespace Core
                 transferOrders = OfflineManager.GetTransferOrderReceives();
             }
 
-            Dictionary<Receivable, object> loaded = new Dictionary<Receivable, object>();
-            foreach (TransferOrderReceive transferOrder in transferOrders.Where(t => t.Shipped > 0 && !t.Completed && !t.Cancelled))
+            var loaded = new Dictionary<Receivable, object>();
+            foreach (var transferOrder in transferOrders.Where(t => t.Shipped > 0 && !t.Completed && !t.Cancelled))
             {
                 loaded.Add(new Receivable(transferOrder), transferOrder);
             }
-            foreach (PurchaseOrderHeader purchaseOrder in PurchaseOrderDataAccess.GetPurchaseOrders(whid))
+            foreach (var purchaseOrder in PurchaseOrderDataAccess.GetPurchaseOrders(whid))
             {
                 loaded.Add(new Receivable(purchaseOrder), purchaseOrder);
             }

@@ -22,7 +22,7 @@ namespace Core
             new SettingsToolBarMenu().AddSettingsToolBar(this);
             this.SetAppThemeColor(BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
-            ReceiveWOPOModel model = new ReceiveWOPOModel();
+            var model = new ReceiveWOPOModel();
             carousel = new CarouselView
             {
                 Loop = false,

@@ -17,13 +17,13 @@ namespace Core
     /// </summary>
     public class StockAdjustPage : ContentPage
     {
-        readonly StockAdjustItem item;
-        readonly bool isUnexpectedItem;
-        readonly Entry foundEntry, damagedEntry, lotEntry, serialEntry;
-        readonly Picker locationPicker;
-        readonly DatePicker expiryPicker;
-        readonly List<InvLocation> locations;
-        readonly VerticalStackLayout layout = new VerticalStackLayout { Padding = 20, Spacing = 10 };
+        StockAdjustItem item;
+        bool isUnexpectedItem;
+        Entry foundEntry, damagedEntry, lotEntry, serialEntry;
+        Picker locationPicker;
+        DatePicker expiryPicker;
+        List<InvLocation> locations;
+        VerticalStackLayout layout = new VerticalStackLayout { Padding = 20, Spacing = 10 };
 
         public StockAdjustPage(StockAdjustItem item, bool isUnexpectedItem)
         {
@@ -38,7 +38,7 @@ namespace Core
             if (!isUnexpectedItem)
             {
                 // The line as the popup shows it: location, expected quantity, lot, expiry, serial.
-                foreach (string text in new[] { item.Location, item.Expected, item.LotNo, item.Date, item.SerialNo }.Where(t => !string.IsNullOrEmpty(t)))
+                foreach (var text in new[] { item.Location, item.Expected, item.LotNo, item.Date, item.SerialNo }.Where(t => !string.IsNullOrEmpty(t)))
                 {
                     layout.Add(new ZenLabel { Text = text });
                 }
@@ -108,13 +108,18 @@ namespace Core
         }
 
         static string Unprefixed(string text, string prefix)
-            => text != null && text.StartsWith(prefix) ? text.Substring(prefix.Length) : text ?? "";
+        {
+            return text != null && text.StartsWith(prefix) ? text.Substring(prefix.Length) : text ?? "";
+        }
 
-        static double Number(string text) => double.TryParse(text, out double value) ? value : 0;
+        static double Number(string text)
+        {
+            return double.TryParse(text, out double value) ? value : 0;
+        }
 
         async Task Save()
         {
-            StockAdjustment sa = BuildAdjustment();
+            var sa = BuildAdjustment();
             try
             {
                 await RestManager.UpdateStockLevelsAsync(sa);
@@ -126,7 +131,7 @@ namespace Core
             catch (Exception ex)
             {
                 // The server refuses a location that is in an active cycle count with 409.
-                string message = (ex as HttpRequestException)?.StatusCode == HttpStatusCode.Conflict
+                var message = (ex as HttpRequestException)?.StatusCode == HttpStatusCode.Conflict
                     ? string.Format(ZenStrings.LocationInActiveCycleCount, Lexicon.GetConcept("LOCATION"), Lexicon.GetConcept("CYCLECOUNT").ToLower())
                     : ZenStrings.StockAdjustmentError;
                 await new ZenAlert("", message, ZenStrings.Ok).DisplayZenAlert();
@@ -134,7 +139,7 @@ namespace Core
             }
 
             // This page and the stock popup under it close; the list shows the new stock.
-            INavigation navigation = Application.Current.MainPage.Navigation;
+            var navigation = Application.Current.MainPage.Navigation;
             while (navigation.ModalStack.Count > 0)
             {
                 await navigation.PopModalAsync();

@@ -73,6 +73,9 @@ namespace Core.ZenLocalization
         public static string PermissionDeniedHeader => "Permission Denied";
         public static string Picking => "{0} Picking";
         public static string QTY => "QTY";
+        public static string Receive => "Receive";
+        public static string ReceiveWithoutPO => "Receive Without PO";
+        public static string Received => "Received";
         public static string Receiving => "Receiving";
         public static string Remove => "Remove";
         public static string RemoveLocation => "Remove Location";
@@ -101,6 +104,7 @@ namespace Core.ZenLocalization
         public static string SerialNoWithColonAndTrailingSpace => "Serial No: ";
         public static string SerialNotFound => "{0} not found.";
         public static string SerialNumber => "Serial Number";
+        public static string Shipped => "Shipped";
         public static string StockAdjustmentError => "The stock adjustment could not be saved.";
         public static string Submit => "Submit";
         public static string SyncDatabase => "Sync Database";
@@ -110,9 +114,5 @@ namespace Core.ZenLocalization
         public static string UserName => "User name";
         public static string WebServerURL => "Web Server URL";
         public static string Yes => "Yes";
-        public static string Receive => "Receive";
-        public static string Received => "Received";
-        public static string ReceiveWithoutPO => "Receive Without PO";
-        public static string Shipped => "Shipped";
     }
 }

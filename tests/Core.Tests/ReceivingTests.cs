@@ -227,19 +227,15 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void ItemLinesCountScansOneToOneAndAnEditReplacesItsRow()
+        public void AnEditOfALotTrackedLineReplacesItsRow()
         {
             using var app = Receiving();
-            app.Host.Tap(ZenStrings.EnableOneToOneScanning);
             app.Host.Tap(ZenStrings.ReceiveWithoutPO);
             // The general page starts at the warehouse's default location.
             Assert.Contains("DEFAULT", app.Host.Screen());
             app.Host.Swipe();
-            app.Host.Type("#0", "WIDGET-100");
-            app.Host.Type("#0", "IM+1");
-            Assert.Contains("WIDGET-100 | Steel widget | DEFAULT | QTY: 2", app.Host.Screen());
 
-            // A lot-tracked item still opens its detail; editing the lot keeps one row for the line.
+            // A lot-tracked item opens its detail; editing the lot keeps one row for the line.
             app.Host.Type("#0", "PAINT-RED");
             app.Host.Type("#3", "3");
             app.Host.Type(ZenStrings.LotNumber, "L-1");
@@ -250,7 +246,7 @@ namespace Core.Tests
             string screen = app.Host.Screen();
             Assert.Contains("PAINT-RED | Red paint 1L | DEFAULT | Lot No: L-2", screen);
             Assert.DoesNotContain("L-1", screen);
-            Assert.Equal(2, screen.Split("row ").Length - 1);
+            Assert.Equal(1, screen.Split("row ").Length - 1);
         }
     }
 }

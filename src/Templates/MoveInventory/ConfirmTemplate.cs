@@ -37,7 +37,7 @@ namespace Core.Templates.MoveInventory
 
             locationComboBox = OriginTemplate.LocationComboBox(LocationComboBox_ItemSelected);
 
-            Label header = new Label { Text = $"{ZenStrings.Location}:", FontSize = 20 };
+            var header = new Label { Text = $"{ZenStrings.Location}:", FontSize = 20 };
             header.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
             targetLabel = new Label { FontSize = 20 };
             targetLabel.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
@@ -46,7 +46,7 @@ namespace Core.Templates.MoveInventory
             {
                 ItemTemplate = new DataTemplate(() =>
                 {
-                    TextCell cell = new TextCell();
+                    var cell = new TextCell();
                     cell.SetBinding(TextCell.TextProperty, "sku");
                     cell.SetBinding(TextCell.DetailProperty, "moveItemObj.qtyToMoveOutOfStock");
                     return cell;
@@ -105,7 +105,7 @@ namespace Core.Templates.MoveInventory
             if (submitting || BindingContext is not MoveInventoryCarouselObject carouselObject)
                 return;
 
-            MoveInventoryModel model = carouselObject.Model;
+            var model = carouselObject.Model;
             if (model.targetLocationId == 0 || !model.inventoryItems.Any(i => i.moveItemObj != null && i.moveItemObj.quantity > 0))
                 return;
 
@@ -114,8 +114,8 @@ namespace Core.Templates.MoveInventory
             try
             {
                 // Errors come back as the body ({code, message}) rather than as an exception.
-                string body = (string)await RestManager.MoveInventoryAsync(model);
-                ErrorResponse answer = body.TrimStart().StartsWith("{") ? JsonConvert.DeserializeObject<ErrorResponse>(body) : null;
+                var body = (string)await RestManager.MoveInventoryAsync(model);
+                var answer = body.TrimStart().StartsWith("{") ? JsonConvert.DeserializeObject<ErrorResponse>(body) : null;
 
                 if (answer == null || !string.IsNullOrEmpty(answer.Code) || answer.Message == null)
                 {
@@ -124,7 +124,7 @@ namespace Core.Templates.MoveInventory
                 else
                 {
                     await new ZenAlert(ZenStrings.MoveInventory, answer.Message, ZenStrings.Ok).DisplayZenAlert();
-                    for (Element parent = Parent; parent != null; parent = parent.Parent)
+                    for (var parent = Parent; parent != null; parent = parent.Parent)
                     {
                         (parent as MoveInventoryPage)?.Reset();
                     }

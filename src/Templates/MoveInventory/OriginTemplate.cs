@@ -28,7 +28,7 @@ namespace Core.Templates.MoveInventory
             Padding = 10;
             this.SetAppThemeColor(BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
-            Label header = new Label { Text = $"{ZenStrings.Origin}:", FontSize = 20 };
+            var header = new Label { Text = $"{ZenStrings.Origin}:", FontSize = 20 };
             header.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
             originLabel = new Label { FontSize = 20 };
             originLabel.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
@@ -43,7 +43,7 @@ namespace Core.Templates.MoveInventory
         /// </summary>
         internal static ComboBox<ComboBoxListData> LocationComboBox(EventHandler<SelectedItemChangedEventArgs> itemSelected)
         {
-            List<ComboBoxListData> locationData = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid)
+            var locationData = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid)
                 .Select(l => new ComboBoxListData { Id = l.ilid, RowText = l.ilname }).ToList();
 
             ComboBox<ComboBoxListData> locationComboBox = null;
@@ -67,7 +67,7 @@ namespace Core.Templates.MoveInventory
             if (e.SelectedItem is not ComboBoxListData data || BindingContext is not MoveInventoryCarouselObject carouselObject)
                 return;
 
-            MoveInventoryModel model = carouselObject.Model;
+            var model = carouselObject.Model;
             model.originLocationId = data.Id;
             originLabel.Text = data.RowText;
 
@@ -81,8 +81,8 @@ namespace Core.Templates.MoveInventory
                 // Offline, the stock last downloaded for the location is shown.
             }
 
-            List<InvItemsRestObject> stock = StockInvItemsDataAccess.GetStockItems(data.Id);
-            foreach (InvItemsRestObject line in stock)
+            var stock = StockInvItemsDataAccess.GetStockItems(data.Id);
+            foreach (var line in stock)
             {
                 line.moveItemObj = new MoveItemObject
                 {

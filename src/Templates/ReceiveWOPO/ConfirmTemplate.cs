@@ -29,9 +29,9 @@ namespace Core.Templates.ReceiveWOPO
             Padding = 10;
             this.SetAppThemeColor(BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
-            Label supplierHeader = new Label { Text = $"{Lexicon.GetConcept("SUPPLIER")}:", FontSize = 20 };
+            var supplierHeader = new Label { Text = $"{Lexicon.GetConcept("SUPPLIER")}:", FontSize = 20 };
             supplierHeader.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
-            Label supplierLabel = new Label { FontSize = 20 };
+            var supplierLabel = new Label { FontSize = 20 };
             supplierLabel.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
             supplierLabel.SetBinding(Label.TextProperty, "Model.Supplier.suppliername");
 
@@ -61,7 +61,7 @@ namespace Core.Templates.ReceiveWOPO
             if (submitted || BindingContext is not ReceiveWOPOCarouselObject carouselObject)
                 return;
 
-            ReceiveWOPOModel model = carouselObject.Model;
+            var model = carouselObject.Model;
             if (model.ReceiveNoPoItems.Count == 0)
                 return;
 

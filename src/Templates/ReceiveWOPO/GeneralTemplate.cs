@@ -61,7 +61,7 @@ namespace Core.Templates.ReceiveWOPO
 
         static View Header(string text, Label value)
         {
-            Label header = new Label { Text = text, FontSize = 20 };
+            var header = new Label { Text = text, FontSize = 20 };
             header.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
             value.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
             return new HorizontalStackLayout { Spacing = 10, Children = { header, value } };

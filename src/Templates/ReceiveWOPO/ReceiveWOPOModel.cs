@@ -17,8 +17,8 @@ namespace Core.Templates.ReceiveWOPO
 
         public Supplier Supplier
         {
-            get => _supplier;
-            set => SetProperty(ref _supplier, value);
+            get { return _supplier; }
+            set { SetProperty(ref _supplier, value); }
         }
 
         /// <summary>
@@ -34,8 +34,8 @@ namespace Core.Templates.ReceiveWOPO
 
         public ObservableCollection<ReceiveNoPOViewModel> ItemListView
         {
-            get => _itemListView;
-            set => SetProperty(ref _itemListView, value);
+            get { return _itemListView; }
+            set { SetProperty(ref _itemListView, value); }
         }
     }
 
