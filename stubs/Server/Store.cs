@@ -267,7 +267,6 @@ namespace Server
         public string poluom { get; set; }
         public double polquantity { get; set; }
         public double polreceived { get; set; }
-        public double polprice { get; set; }
     }
 
     // Store-only rows (served through REST, not written to the files).
