@@ -61,7 +61,7 @@ namespace Core
                             }
                             else //found, so update it
                             {
-                                CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(serialFound, order.CustomerOrderId);
+                                CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(serial, order.CustomerOrderId);
                             }
                         }
                     }
@@ -110,7 +110,7 @@ namespace Core
                             }
                             else //found, so update it
                             {
-                                CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(serialFound, 0, order.TransferOrderId);
+                                CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(serial, 0, order.TransferOrderId);
                             }
                         }
                     }
@@ -486,6 +486,7 @@ namespace Core
         public static async Task<bool> SaveTransferOrderReceivesOffline()
         {
             List<TransferOrderReceive> transferOrdersForReceiving = new List<TransferOrderReceive>();
+            bool ret = true;
             try
             {
                 int totalPages = await RestManager.GetTotalPagesForTransferOrderCount();
@@ -496,6 +497,7 @@ namespace Core
             {
                 //We want to continue though in the case we get an error and offline is empty, we can still receive online
                 //We can get an offlineexception if the warehouse is incorrect in which case an error message is displayed
+                ret = false;
             }
             foreach (TransferOrderReceive rec in transferOrdersForReceiving)
             {
@@ -513,7 +515,7 @@ namespace Core
                     }
                 }                
             }
-            return true;
+            return ret;
         }
 
         public static async Task ProcessClaims()
@@ -573,34 +575,34 @@ namespace Core
             bool ret = await SaveOrdersOffline();
             if (!ordersOnly)
             {
-                ret = await SaveCycleCountsOffline();
-                ret = await SaveTransferOrderReceivesOffline();
+                ret &= await SaveCycleCountsOffline();
+                ret &= await SaveTransferOrderReceivesOffline();
             }
 
             return ret;
         }
-        private static async void SaveOrdersOfflineSynchronous()
+        private static async Task SaveOrdersOfflineSynchronous()
         {
             await SaveOrdersOffline();
         }
 
-        private static async void SaveCycleCountsOfflineSynchronous()
+        private static async Task SaveCycleCountsOfflineSynchronous()
         {
             await SaveCycleCountsOffline();
         }
 
-        private static async void SaveTransferOrderReceivesOfflineSynchronous()
+        private static async Task SaveTransferOrderReceivesOfflineSynchronous()
         {
             await SaveTransferOrderReceivesOffline();
         }
 
-        public static async void SaveOfflineTableDataSynchronously(bool ordersOnly = false)
+        public static async Task SaveOfflineTableDataSynchronously(bool ordersOnly = false)
         {
-            SaveOrdersOfflineSynchronous();
+            await SaveOrdersOfflineSynchronous();
             if (!ordersOnly)
             {
-                SaveCycleCountsOfflineSynchronous();
-                SaveTransferOrderReceivesOfflineSynchronous();
+                await SaveCycleCountsOfflineSynchronous();
+                await SaveTransferOrderReceivesOfflineSynchronous();
                 await RestManager.GetInventoryAsync();
             }
         }
@@ -624,12 +626,12 @@ namespace Core
         {
             if (stock != null)
             {
+                StockInvItemsDataAccess.DeleteStockItemSerials(invLocationId);
                 foreach (InvItemsRestObject item in stock)
                 {
                     item.imasterid = item.item.id;
                     if (item.serials != null)
                     {
-                        StockInvItemsDataAccess.DeleteStockItemSerials(invLocationId);
                         foreach (SimpleSerialObject serial in item.serials)
                         {
                             serial.companyid = App.Settings.lastcompanyid;

@@ -100,17 +100,19 @@ namespace Core
                     // The connection is closed before the file is overwritten and reopened after,
                     // so no open handle points at the replaced file.
                     ReferenceDataAccess.CloseConnection();
-                    SaveDatabase(dbs.ReferenceData.Database, dbs.ReferenceData.MD5, "zen_reference");
+                    bool saved = SaveDatabase(dbs.ReferenceData.Database, dbs.ReferenceData.MD5, "zen_reference");
                     ReferenceDataAccess.ResetConnection();
+                    if (!saved)
+                    {
+                        throw new IOException(mErrorDownloadRefernceDatabase);
+                    }
                     Messager.SendMessage(SyncMessager.DownloadReferenceSuccess);
                 }
                 catch (Exception ex)
                 {
-                    // If the reference save throws, DownloadDatabasesFailure is sent at once and
-                    // again at the end, so listeners may see it twice.
                     if (!string.IsNullOrEmpty(dbs.ReferenceData.Database))
                     {
-                        Messager.SendMessage(SyncMessager.DownloadDatabasesFailure);
+                        Messager.SendMessage(SyncMessager.DownloadReferenceFailure);
                         downloadError = true;
                     }
                 }
@@ -128,8 +130,12 @@ namespace Core
                 try
                 {
                     InventoryDataAccess.CloseConnection();
-                    SaveDatabase(dbs.InvData.Database, dbs.InvData.MD5, "zen_inventory");
+                    bool saved = SaveDatabase(dbs.InvData.Database, dbs.InvData.MD5, "zen_inventory");
                     InventoryDataAccess.ResetConnection();
+                    if (!saved)
+                    {
+                        throw new IOException(mErrorDownloadInventoryDatabase);
+                    }
                     Messager.SendMessage(SyncMessager.DownloadInventorySuccess);
                 }
                 catch (Exception ex)
@@ -152,8 +158,12 @@ namespace Core
                 try
                 {
                     CoreDataAccess.CloseConnection();
-                    SaveDatabase(dbs.CoreData.Database, dbs.CoreData.MD5, "zen_core");
+                    bool saved = SaveDatabase(dbs.CoreData.Database, dbs.CoreData.MD5, "zen_core");
                     CoreDataAccess.ResetConnection();
+                    if (!saved)
+                    {
+                        throw new IOException(mErrorDownloadCoreDatabase);
+                    }
                     Messager.SendMessage(SyncMessager.DownloadCoreSuccess);
                 }
                 catch (Exception ex)
@@ -279,8 +289,8 @@ namespace Core
             }
             catch (Exception ex)
             {
-                // Every failure returns false rather than throwing, so callers still report
-                // success since they ignore the return value.
+                // Every failure returns false rather than throwing; DownloadDatabases reports it
+                // as that database's failure.
                 return false;
             }
 
@@ -363,9 +373,7 @@ namespace Core
             }
             catch (Exception ex)
             {
-                // Returns null on any failure; ProcessInventoryData would then fail when hashing
-                // it.
-                return null;
+                throw;
             }
         }
 

@@ -116,8 +116,9 @@ namespace Core.Data
             {
                 try
                 {
-                    // This fails when the table or its row 1 is missing. The catch then creates
-                    // the table and inserts row 1 with the defaults.
+                    // This fails when the table or its row 1 is missing, or when the table lacks a
+                    // column the class has gained. The catch then creates the table or adds the
+                    // column, and inserts row 1 with the defaults when there is none.
                     BaseConn.Update(BaseConn.Get<DeviceSettings>(1));
                     BaseConn.Get<DeviceSettings>(1);
                 }
@@ -137,7 +138,10 @@ namespace Core.Data
                     ds.enableonetoonescanning = 0;
                     ds.enablepartialorders = 0;
                     ds.enabledarkmode = 0;
-                    BaseConn.Insert(ds);
+                    if (BaseConn.Find<DeviceSettings>(1) == null)
+                    {
+                        BaseConn.Insert(ds);
+                    }
                 }
 
                 //Offline Claim

@@ -37,9 +37,13 @@ namespace Core.Data
                     {
                         foreach (string serial in item.Serials)
                         {
-                            Serial serialObj = InventoryConn.Query<Serial>("select * from serials where serialno = ?", serial).First();
-                            serialObj.reservefororderid = item.CustomerOrderItemId;
-                            InventoryConn.Update(serialObj);
+                            // A serial the server holds but the last download lacks has no row to mark.
+                            Serial serialObj = InventoryConn.Query<Serial>("select * from serials where serialno = ?", serial).FirstOrDefault();
+                            if (serialObj != null)
+                            {
+                                serialObj.reservefororderid = item.CustomerOrderItemId;
+                                InventoryConn.Update(serialObj);
+                            }
                         }
                     }
                 }
@@ -69,9 +73,12 @@ namespace Core.Data
 				    {
 					    foreach (string serial in item.Serials)
 					    {
-						    Serial serialObj = InventoryConn.Query<Serial>("select * from serials where serialno = ?", serial).First();
-						    serialObj.reservefortransferid = item.TransferOrderItemId;
-						    InventoryConn.Update(serialObj);
+						    Serial serialObj = InventoryConn.Query<Serial>("select * from serials where serialno = ?", serial).FirstOrDefault();
+						    if (serialObj != null)
+						    {
+							    serialObj.reservefortransferid = item.TransferOrderItemId;
+							    InventoryConn.Update(serialObj);
+						    }
 					    }
 				    }
 			    }

@@ -26,7 +26,7 @@ namespace Core.Data
         {
             lock (locker)
             {
-                return CoreConn.Query<User>("select * from users where userloginname = ? and userpassword = ?", username, password).First();
+                return CoreConn.Query<User>("select * from users where userloginname = ? and userpassword = ?", username, password).FirstOrDefault();
             }
         }
 

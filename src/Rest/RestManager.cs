@@ -135,6 +135,7 @@ namespace Core.Rest
 			// the timeout.
 			if (Connectivity.NetworkAccess == NetworkAccess.None)
 			{
+				oldApiPublic = false;
 				throw new OfflineException();
 			}
 
@@ -1049,8 +1050,7 @@ namespace Core.Rest
 		{
 			// This must be set before RequestAsync so the public branch uses the "services/rest"
 			// prefix and the Auth0Session header for this call only. ActualRequestAsync clears it
-			// again, but only if the request gets that far; an OfflineException thrown on the
-			// no-network check leaves it set for the next public call.
+			// again, also when its no-network check stops the request.
 			oldApiPublic = true;
 			string sessionId = App.restfulSession.id;
 			int coreversion = CoreDataAccess.GetVersion();

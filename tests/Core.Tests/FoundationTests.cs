@@ -14,9 +14,11 @@ namespace Core.Tests
             using var app = new TestApp();
             Assert.Equal(1, app.Scalar<int>(BaseDb, "select enablebarcodeapplication from DeviceSettings where devicesettinsid = 1"));
 
-            // An older zen_base: the pick table without the company and warehouse columns, with a row in it.
+            // An older zen_base: the pick table without the company and warehouse columns, with a row in it,
+            // and the settings row without a column added since.
             using (var db = new SQLiteConnection(Path.Combine(app.DataDir, BaseDb)))
             {
+                db.Execute("alter table DeviceSettings drop column enabledarkmode");
                 db.Execute("drop table customerorderpick");
                 db.Execute("create table customerorderpick (customerorderpickid integer primary key autoincrement, customerorderid int, quantity float)");
                 db.Execute("insert into customerorderpick (customerorderid, quantity) values (42, 3)");

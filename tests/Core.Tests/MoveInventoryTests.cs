@@ -78,6 +78,16 @@ namespace Core.Tests
                 Assert.Equal(5, at["SN-1002"]);
                 Assert.Equal(4, at["SN-1003"]);
             }
+
+            // A second serialized item at A-02: a move from there keeps the serials of both.
+            lock (app.Store)
+            {
+                app.Store.items.First(i => i.imasterid == 2).serialized = 1;
+                app.Store.serials.Add(new global::Server.Serial { serialid = 6, serialno = "SN-3001", imasterid = 2, invitemid = 3 });
+            }
+            app.Host.Type(ZenStrings.ScanOrSearchLocation, "A-02");
+            app.Host.Tap("A-02");
+            Assert.Equal(3, app.Scalar<int>("offlinestorage/zen_base.sqlite", "select count(*) from SimpleSerialObject where invlocationid = 5"));
         }
 
         [Fact]

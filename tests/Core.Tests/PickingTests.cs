@@ -86,6 +86,8 @@ namespace Core.Tests
             app.Host.Tap(ZenStrings.SerialNumber);
             app.Host.Type("Scan Serial Number", "sn-1002", true);
             app.Host.Tap(ZenStrings.Done);
+            // SN-1002 reached the server after the last download.
+            app.Scalar<int>("7/zen_inventory.sqlite", "delete from serials where serialno = 'SN-1002'");
             app.Host.Tap(ZenStrings.Submit);
 
             string screen = app.Host.Screen();

@@ -99,6 +99,20 @@ namespace Core.Tests
             // The downloaded zen_inventory holds the uploaded receipt as stock.
             Assert.Equal(1, app.Scalar<int>(InventoryDb, "select count(*) from invitem where imasterid = 6 and invlocationid = 4 and stockquantity = 7"));
             Assert.True(app.Host.Ui.Invoke(() => DeviceSettingsDataAccess.GetDeviceSettings().lastsync) >= before);
+
+            // The server's file is gone and the local zen_core is older: its download fails and so does the sync.
+            foreach (string file in Directory.GetFiles(((global::Server.Databases)app.Server.Services.GetService(typeof(global::Server.Databases))).Folder))
+            {
+                File.Delete(file);
+            }
+            app.Scalar<int>(CoreDb, "PRAGMA user_version = 0");
+            var sent = new List<string>();
+            foreach (string message in new[] { SyncMessager.DownloadCoreSuccess, SyncMessager.DownloadCoreFailure, SyncMessager.DownloadDatabasesSuccess, SyncMessager.DownloadDatabasesFailure })
+            {
+                MessagingCenter.Subscribe<SyncMessager>(this, message, _ => sent.Add(message));
+            }
+            app.Host.Tap(ZenStrings.SyncDatabase);
+            Assert.Equal(new[] { SyncMessager.DownloadCoreFailure, SyncMessager.DownloadDatabasesFailure }, sent);
         }
 
         [Fact]
