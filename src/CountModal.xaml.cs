@@ -87,16 +87,16 @@ class CountModal : ContentPage, INotifyPropertyChanged
 		get { return expectedLotOrSerialString; }
 		set
 		{
-			// The flags are re-read by the Rest item's IMasterId on every set. Here tracklot is
-			// checked before serialized, while the callers check serialized first.
+			// The flags are re-read by the Rest item's IMasterId on every set. Serialized is
+			// checked first, as the callers do.
 			ItemMaster im = ItemMasterDataAccess.GetItemMasterById(ItemMaster.IMasterId);
-			if(im.tracklot == 1)
-			{
-				expectedLotOrSerialString = $"{Lexicon.GetField("ITEMMASTER", "IMFLOTNO", true)}: {value}";
-			}
-			else if(im.serialized == 1)
+			if(im.serialized == 1)
 			{
 				expectedLotOrSerialString = $"{Lexicon.GetField("ITEMMASTER", "IMFSERIALNO", true)}: {value}";
+			}
+			else if(im.tracklot == 1)
+			{
+				expectedLotOrSerialString = $"{Lexicon.GetField("ITEMMASTER", "IMFLOTNO", true)}: {value}";
 			}
 			else
 			{
@@ -1110,9 +1110,9 @@ class CountModal : ContentPage, INotifyPropertyChanged
 
                 if (itemMaster.perishable == 1)
                 {
-                    // The label shows the picker's current date, but ccItemMaster.ExpirationDate
-                    // is set only by DateSelected. Until a date is actually picked, Save still
-                    // lists Date as missing.
+                    // The label shows the picker's current date, and it is stored too, since
+                    // DateSelected fires only when another date is picked.
+                    ccItemMaster.ExpirationDate = datePicker.Date;
                     ExpiryString = datePicker.Date.Value.ToString("u").Split(" ")[0];
                     dateGrid.IsVisible = true;
                 }

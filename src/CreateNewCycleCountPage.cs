@@ -266,10 +266,9 @@ namespace Core
                 {
                     if (locationSearchSelected)
                     {
-                        // This filters whatever list is currently shown, not the full locations
-                        // list, so each keystroke narrows the previous result; clearing the text
-                        // restores the full list.
-                        List<InvLocation> iLocations = (List<InvLocation>)locationListView.ItemsSource;
+                        // This filters the full locations list, so a shorter text shows again what
+                        // it matches.
+                        List<InvLocation> iLocations = locations;
                         List<InvLocation> searchedLocations = iLocations.FindAll(delegate (InvLocation loc)
                         {
                             // ilname and ildescription are lowercased without null checks, so both

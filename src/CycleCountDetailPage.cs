@@ -1119,8 +1119,8 @@ namespace Core
             else if (bar.Text.StartsWith("IM+"))
             {
                 // A scan prefixed with "IM+" carries an item master id. For example, "IM+42" looks
-                // up id 42. A non-numeric remainder throws and sets results to 1. It acts once the
-                // whole code is in, when the bar is not focused.
+                // up id 42. A non-numeric remainder or an unknown id sets results to 1. It acts once
+                // the whole code is in, when the bar is not focused.
                 if (bar.IsFocused)
                     return;
                 var text = bar.Text.Substring(3, bar.Text.Length - 3);
@@ -1171,6 +1171,8 @@ namespace Core
                         }
                         
                     }
+                    else
+                        results = 1;
                 }
                 catch(Exception ex)
                 {
@@ -1594,7 +1596,7 @@ namespace Core
             {
                 CloseDialog();
                 // Refreshes the cycle count totals before the list reload message is sent.
-                RestManager.GetCycleCountsCountAsync();
+                await RestManager.GetCycleCountsCountAsync();
 
                 WeakReferenceMessenger.Default
                     .Send(new MessageHelper<SimpleMessage>(new SimpleMessage("CycleDataListReload")));

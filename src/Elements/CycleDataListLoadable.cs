@@ -123,10 +123,9 @@ namespace Core.Elements {
                     // Add all cycle counts to the DB
                     try {
 
-                        // ConfigureAwait(false) means the code after this may resume off the main
-                        // thread, which is why the ItemsSource assignment below is marshalled
-                        // back.
-                        await OfflineManager.SaveCycleCountsOffline().ConfigureAwait(false);
+                        // The code after this resumes on the main thread, where searches read
+                        // _CycleCounts.
+                        await OfflineManager.SaveCycleCountsOffline().ConfigureAwait(true);
                     }
                     catch (Exception) {
 
@@ -277,9 +276,9 @@ namespace Core.Elements {
                     // 312.
                     List<CycleCount> sortedCycleCounts = _CycleCounts.FindAll(orders => orders.CycleCountId.ToString().Contains(searchTerm));
 
-                    // If every count matches, the full list stays bound and _Modified is left
-                    // unchanged.
-                    if (sortedCycleCounts.Count != _CycleCounts.Count) {
+                    // If every count matches and no earlier search narrowed the list, the full list
+                    // stays bound and _Modified is left unchanged.
+                    if (sortedCycleCounts.Count != _CycleCounts.Count || _Modified) {
 
                         for (int i = 0; i < sortedCycleCounts.Count; i++) {
                             sortedCycleCounts[i].ColorIndex = i;

@@ -115,9 +115,8 @@ namespace Core.Elements {
 
                 mergeList.RemoveAll(iMaster => {
 
-                    // Removal also requires a matching SKU, unlike the grouping match, so rows
-                    // differing only by SKU remain in mergeList.
-                    if (iMaster.IMasterId == im.IMasterId && iMaster.SKU == im.SKU && iMaster.LotNumber == im.LotNumber && iMaster.Serial == im.Serial && iMaster.ExpirationDate == im.ExpirationDate) {
+                    // The same match as the grouping, so a row summed into a group is listed once.
+                    if (iMaster.IMasterId == im.IMasterId && iMaster.LotNumber == im.LotNumber && iMaster.Serial == im.Serial && iMaster.ExpirationDate == im.ExpirationDate) {
 
                         return true;
                     }

@@ -76,6 +76,9 @@ namespace Core.Tests
             screen = app.Host.Screen();
             Assert.Contains("row 0: 12 | ", screen);
             Assert.DoesNotContain("A-01, A-02", screen);
+            // A term that every count matches lists them all again.
+            app.Host.Type("Count Number", "1");
+            Assert.Contains("A-01, A-02", app.Host.Screen());
 
             app.Host.Type("Count Number", "");
             Assert.Contains("A-01, A-02", app.Host.Screen());
@@ -190,14 +193,21 @@ namespace Core.Tests
             app.Host.Type("#0", "11");
             app.Host.Type("#2", "1");
             app.Host.Tap(ZenStrings.Submit);
-            app.Host.Type(ZenStrings.ScanOrSearchItems, "IM+1");
+            // An item added from the menu, picked a second time: the shown box keeps its drop-down.
+            Menu(app, ZenStrings.AddUnexpectedItem);
+            app.Host.Type(ZenStrings.ScanOrSearchItems, "BOLT-M8");
+            app.Host.Type(ZenStrings.ScanOrSearchItems, "WIDGET-100");
+            Assert.DoesNotContain("row 0: BOLT-M8", app.Host.Screen());
             app.Host.Tap(ZenStrings.Submit);
 
             string screen = app.Host.Screen();
             Assert.Contains("Lot No: L-2024-01 | Expires: 06/30/2027 | QTY: 12 | Found: 11 | Damaged: 1", screen);
             Assert.Contains("WIDGET-100 | Steel widget | QTY: 0 | Found: 1", screen);
 
-            Count(app, "BOLT-M8", 50);
+            // BOLT-M8 by its label, typed key by key: "IM" filters the list first, yet its own line opens.
+            app.Host.Type(ZenStrings.ScanOrSearchItems, "IM");
+            app.Host.Type(ZenStrings.ScanOrSearchItems, "IM+2");
+            app.Host.Tap(ZenStrings.Submit);
             Count(app, "L-2024-02", 8);
             app.Host.Tap(ZenStrings.CompleteLocation);
             // Every expected line is counted: the last confirm (no e-mail: A-01 is still open).
@@ -215,8 +225,8 @@ namespace Core.Tests
 
         /// <summary>
         /// Offline, a count made of a chosen location is saved and created on reconnect; a
-        /// location completed and the last one removed (with the e-mail) are queued and sent, and
-        /// the claim made offline reaches the server.
+        /// location completed and the last one removed by its red X (with the e-mail) are queued
+        /// and sent, and the claim made offline reaches the server.
         /// </summary>
         [Fact]
         public void OfflineCreateCountAndRemovalAreReplayed()
@@ -241,7 +251,7 @@ namespace Core.Tests
             app.Host.Tap(ZenStrings.CompleteLocation);
             app.Host.Tap(ZenStrings.Ok);
             app.Host.Tap("A-02");
-            Menu(app, ZenStrings.RemoveLocation);
+            Menu(app, "redx.png");
             app.Host.Type("Add Notification Email", "boss@acme.test");
             app.Host.Tap(ZenStrings.Yes);
             // Nothing is left to count in count 1: it leaves the list.
