@@ -81,9 +81,9 @@ namespace Core.Elements
         {
             // The refresh indicator starts here; only LoadDataListAsync ends it.
             _Table.BeginRefresh();
-            // Fire and forget: the load runs on a pool thread and any exception is lost with the
-            // task.
-            Task.Run(async () => await LoadDataListAsync());
+            // The load runs on the UI thread, so the ItemsSource and EndRefresh calls in it touch
+            // the list there.
+            MainThread.BeginInvokeOnMainThread(async () => await LoadDataListAsync());
         }
 
 
