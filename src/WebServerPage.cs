@@ -97,8 +97,8 @@ namespace Core
             //subDomainRootUrl contains https://subdomain. 
             //can then split on / to get subdomain value
             //subDomainRootUrl[2] contains the "subdomain" 
-            //portion of the url.
-            preloadedSubdomain = rootUrl[0].Split('/')[2];
+            //portion of the url; an address without a scheme has none.
+            preloadedSubdomain = rootUrl[0].Split('/').ElementAtOrDefault(2);
 
             // https://
             var httpSecure = new Label
@@ -174,11 +174,9 @@ namespace Core
                 int childIndex = !userAndPassComboUsed ? 1 : 0;
                 var webServerEntry = (Entry)((HorizontalStackLayout)wrapperOfWebServerUrlEntry).Children[childIndex];
 
-                // The address is saved before the checks below, so even an empty entry is written
-                // to the settings. Each branch then clears savePressed so the next dialog can save
-                // again.
-                SaveServerName(webServerEntry.Text);
-
+                // The address is saved only after the checks below, so an empty entry or an
+                // unchanged subdomain keeps the stored one. Each branch then clears savePressed so
+                // the next dialog can save again.
                 if (string.IsNullOrEmpty(webServerEntry.Text) || string.IsNullOrWhiteSpace(webServerEntry.Text))
                 {
                     savePressed = false;
@@ -192,7 +190,10 @@ namespace Core
                 }
 
                 else
+                {
+                    SaveServerName(webServerEntry.Text);
                     savePressed = false;
+                }
             }
 
             // Cancel also ends here, so the SSO check always runs against the address now stored.
@@ -276,7 +277,7 @@ namespace Core
                     // The subdomain is taken from the URL the same way as in the constructor, and
                     // it selects the SSO callback that CheckIfSSOSubDomainEnabled passes to the
                     // Auth0 client.
-                    App.SetSSOCallback(App.subDomain = settings.webserviceurl.Split('.')[0].Split('/')[2]);
+                    App.SetSSOCallback(App.subDomain = settings.webserviceurl.Split('.')[0].Split('/').ElementAtOrDefault(2));
                 }
             }
         }

@@ -115,6 +115,19 @@ namespace Core.Tests
             host.Tap(ZenStrings.Save);
             Assert.Equal("https://acme.pelviria.com", app.Scalar<string>(BaseDb, "select webserviceurl from DeviceSettings"));
             Assert.IsType<LoginPage>(host.CurrentPage);
+
+            // An empty entry keeps the address; one typed without a scheme is saved and shown again.
+            host.Tap(ZenStrings.Server);
+            host.Type("#0", "");
+            host.Tap(ZenStrings.Save);
+            Assert.Equal("https://acme.pelviria.com", app.Scalar<string>(BaseDb, "select webserviceurl from DeviceSettings"));
+            host.Type(ZenStrings.UserName, "admin");
+            host.Tap(ZenStrings.Server);
+            host.Type("#0", "acme.example.com");
+            host.Tap(ZenStrings.Save);
+            host.Tap(ZenStrings.Server);
+            Assert.Contains("acme.example.com", host.Screen());
+            Assert.Empty(host.Ui.Errors);
         }
 
         [Fact]
