@@ -102,8 +102,8 @@ public class SettingsToolBarMenu
             try
             {
                 // The local user's warehouse is set before the server call, so on OfflineException
-                // or any other failure it stays switched locally and the rest of this method still
-                // runs.
+                // it stays switched locally; any other failure switches it back. The rest of this
+                // method still runs.
                 App.LoggedInUser.whid = warehouseComboBox.SelectedWhid;
                 await RestManager.ChangeWarehouse(App.LoggedInUser.userid, warehouseComboBox.SelectedWhid);
             }
@@ -112,11 +112,12 @@ public class SettingsToolBarMenu
             }
             catch (Exception ex)
             {
+                App.LoggedInUser.whid = oldWhid;
                 await new ZenAlert("", "Could not change warehouse").DisplayZenAlert();
             }
 
             // Runs whether or not the server call succeeded, so the local warehouse always follows
-            // the chosen id.
+            // App.LoggedInUser.whid.
             WarehouseDataAccess.setWarehouse();
 
             // Only these four list pages are removed after a switch; they are popped only when the
@@ -359,21 +360,31 @@ public class SettingsToolBarMenu
             return;
         }
 
-        // ConfigureAwait(false) means the remaining steps, including writing settings, may run off
-        // the UI thread. RefreshCurrentPage marshals its own UI work back to the main thread.
-        await SyncManager.ProcessInventoryData(false).ConfigureAwait(false);
-        // No try/catch surrounds these awaits. In an async void handler, an exception here is not
-        // caught by this method.
-        ZenDatabases newVersions = await RestManager.GetZenDatabases();
-        // Replays the saved requests before the offline tables they point at are refilled.
-        SyncManager.DownloadDatabases(newVersions);
-        await OfflineManager.SaveOfflineTableData().ConfigureAwait(false);
-        // lastsync is stored in UTC and is persisted only after the downloads and the lexicon
-        // rebuild.
-        App.Settings.lastsync = DateTime.UtcNow;
-        Lexicon.Build();
-        DeviceSettingsDataAccess.UpdateSettings(App.Settings);
-        RefreshCurrentPage(page);
+        try
+        {
+            // ConfigureAwait(false) means the remaining steps, including writing settings, may run off
+            // the UI thread. RefreshCurrentPage marshals its own UI work back to the main thread.
+            await SyncManager.ProcessInventoryData(false).ConfigureAwait(false);
+            ZenDatabases newVersions = await RestManager.GetZenDatabases();
+            // Replays the saved requests before the offline tables they point at are refilled.
+            SyncManager.DownloadDatabases(newVersions);
+            await OfflineManager.SaveOfflineTableData().ConfigureAwait(false);
+            // lastsync is stored in UTC and is persisted only after the downloads and the lexicon
+            // rebuild.
+            App.Settings.lastsync = DateTime.UtcNow;
+            Lexicon.Build();
+            DeviceSettingsDataAccess.UpdateSettings(App.Settings);
+            RefreshCurrentPage(page);
+        }
+        catch (Exception ex)
+        {
+            // A step that fails, e.g. when the connection drops, ends the sync without stamping
+            // lastsync, and the user is told.
+            if (page != null)
+            {
+                MainThread.BeginInvokeOnMainThread(async () => await page.DisplayAlert(ZenStrings.Error, ZenStrings.ConnectionError, ZenStrings.Ok));
+            }
+        }
     }
 
     internal void InitLexicon()

@@ -61,7 +61,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void ChangeWarehouseRefusedByServerIsShownAndStillSwitchesLocally()
+        public void ChangeWarehouseRefusedByServerIsShownAndKeepsTheWarehouse()
         {
             using var app = new TestApp();
             app.SignIn("admin", "admin123");
@@ -77,8 +77,8 @@ namespace Core.Tests
             Assert.Contains("Could not change warehouse", app.Host.Screen());
             app.Host.Tap(ZenStrings.Ok);
 
-            Assert.Contains("North Depot", app.Host.Screen());
-            Assert.Equal(2, app.Scalar<int>(CoreDb, "select whid from users where userid = 1"));
+            Assert.Contains("Main Warehouse", app.Host.Screen());
+            Assert.Equal(1, app.Scalar<int>(CoreDb, "select whid from users where userid = 1"));
             Assert.Equal(1, ServerWarehouseOf(app, 1));
         }
 
@@ -107,6 +107,12 @@ namespace Core.Tests
             using var app = new TestApp();
             app.SignIn("admin", "admin123");
             ReceiveLocally(app);
+            // The server drops away while the network is up: the sync says so.
+            Core.Rest.RestManager.ServiceUrl = "http://127.0.0.1:9";
+            app.Host.Tap(ZenStrings.SyncDatabase);
+            Assert.Equal(ZenStrings.Error, Assert.Single(app.Host.Dialogs).Title);
+            app.Host.Answer(ZenStrings.Ok);
+            Core.Rest.RestManager.ServiceUrl = app.Url;
             app.Host.SetNetwork(false);
 
             app.Host.Tap(ZenStrings.SyncDatabase);
