@@ -40,7 +40,7 @@ namespace Core.Elements
 
             // Upper-cased so matching ignores scanner case; the box is cleared before checks so it
             // is ready for the next scan.
-            var serialNo = SerialScan.Text.ToUpper();
+            var serialNo = SerialScan.Text?.ToUpper();
             SerialScan.Text = "";
 
             // Exact equality with a double quantity: once the count reaches it, further scans are
