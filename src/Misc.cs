@@ -348,6 +348,11 @@ namespace Core
             MessagingCenter.Send<PortraitPage>(this, "LockPortraitMode");
             BackgroundColor = Colors.Green;
         }
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            MessagingCenter.Send<PortraitPage>(this, "LockPortraitMode");
+        }
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
@@ -358,6 +363,11 @@ namespace Core
     public class LandscapePage : ContentPage{
         public LandscapePage()
         {
+            MessagingCenter.Send<LandscapePage>(this, "LockLandscapeMode");
+        }
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
             MessagingCenter.Send<LandscapePage>(this, "LockLandscapeMode");
         }
         protected override void OnDisappearing()
