@@ -51,7 +51,7 @@ namespace Core.Elements
                 SerialScan.Entry.Text = SerialScan.Entry.Text.Trim();
             }
 
-            var serialNo = SerialScan.Entry.Text.ToUpper();
+            var serialNo = SerialScan.Entry.Text?.ToUpper();
             SerialScan.Entry.Text = "";
 
             // At the target count, scans are dropped without a message.
@@ -121,7 +121,7 @@ namespace Core.Elements
                 serialNumber = serialNumber.Trim();
             }
 
-            var serialNo = serialNumber;
+            var serialNo = serialNumber?.ToUpper();
             // The scan box is cleared so text typed by hand does not mix with the passed serial.
             SerialScan.Entry.Text = "";
 

@@ -57,7 +57,7 @@ namespace Core.Elements
                 SerialScan.Entry.Text = SerialScan.Entry.Text.Trim();
             }
 
-            var serialNo = SerialScan.Entry.Text.ToUpper();
+            var serialNo = SerialScan.Entry.Text?.ToUpper();
             SerialScan.Entry.Text = "";
 
             // Scans stop once the count equals the base-unit target; no message is shown.

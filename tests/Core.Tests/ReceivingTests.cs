@@ -1,5 +1,6 @@
 using Core.ZenLocalization;
 using Server;
+using System.Globalization;
 
 namespace Core.Tests
 {
@@ -114,6 +115,10 @@ namespace Core.Tests
             using var app = Receiving();
             double before = Stock(app, 1, 1);
             ReceiveWithoutPO(app, ("WIDGET-100", 3), ("WIDGET-100", 2));
+            // Saved with its quantity cleared, an entry adds nothing.
+            app.Host.Type("#0", "WIDGET-100");
+            app.Host.Type("#1", "");
+            app.Host.Tap(ZenStrings.Save);
             Assert.Contains("WIDGET-100 | Steel widget | DEFAULT | QTY: 5", app.Host.Screen());
             app.Host.Swipe();
             Assert.Contains("Fresh Foods Co", app.Host.Screen());
@@ -229,7 +234,12 @@ namespace Core.Tests
         [Fact]
         public void AnEditOfALotTrackedLineReplacesItsRow()
         {
-            using var app = Receiving();
+            using var app = new TestApp();
+            // Red paint tracked by serial as well, on a device whose culture puts the day first.
+            lock (app.Store) app.Store.items.Single(i => i.imasterid == 3).serialized = 1;
+            app.SignIn("admin", "admin123");
+            app.Host.Ui.Invoke(() => CultureInfo.CurrentCulture = new CultureInfo("en-GB"));
+            app.Host.Tap(ZenStrings.Receiving);
             app.Host.Tap(ZenStrings.ReceiveWithoutPO);
             // The general page starts at the warehouse's default location.
             Assert.Contains("DEFAULT", app.Host.Screen());
@@ -239,8 +249,11 @@ namespace Core.Tests
             app.Host.Type("#0", "PAINT-RED");
             app.Host.Type("#3", "3");
             app.Host.Type(ZenStrings.LotNumber, "L-1");
+            app.Host.Type("#1", "2027-03-31");
+            Assert.Contains("[Scan Serial Number]", app.Host.Screen());
             app.Host.Tap(ZenStrings.Save);
             app.Host.Tap("PAINT-RED");
+            Assert.Contains("DatePicker: 2027-03-31", app.Host.Screen());
             app.Host.Type(ZenStrings.LotNumber, "L-2");
             app.Host.Tap(ZenStrings.Save);
             string screen = app.Host.Screen();

@@ -11,6 +11,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using System.Collections.ObjectModel;
+using System.Globalization;
 
 namespace Core.Templates.ReceiveWOPO
 {
@@ -684,7 +685,7 @@ namespace Core.Templates.ReceiveWOPO
 
             BoxView lineSeperator = new BoxView { Color = ZenColor.PopupLineSeperator, HorizontalOptions = LayoutOptions.Fill, VerticalOptions = LayoutOptions.Fill };
 
-            ItemPicker deliverPicker = new ItemPicker(startHigh: false, trackedByDecimal: true);
+            ItemPicker deliverPicker = new ItemPicker(startHigh: false, trackedByDecimal: false);
 
             deliverPicker.PickerEntry.Text = noPoItem.deliveredquantity.ToString();
 
@@ -736,7 +737,7 @@ namespace Core.Templates.ReceiveWOPO
                     datePicker = new DatePicker();
                     if (StringHelper.StringContainsText(noPoItem.expirydate))
                     {
-                        datePicker.Date = DateTime.Parse(noPoItem.expirydate);
+                        datePicker.Date = DateTime.ParseExact(noPoItem.expirydate, "MM/dd/yyyy", CultureInfo.InvariantCulture);
                     }
                     datePicker.SetAppThemeColor(DatePicker.BackgroundColorProperty, ZenColor.EntryBackground,
                                                     ZenColor.EntryBackgroundDark);
@@ -757,7 +758,7 @@ namespace Core.Templates.ReceiveWOPO
                 }
 
                 // Lot takes row 4 when present, and expiry follows it or takes row 4 itself. The
-                // serial button gets row 4 only when neither lot nor expiry is tracked.
+                // serial button takes the last row added, after lot and expiry.
                 if (item.tracklot == 1 && item.perishable == 1)
                 {
                     modalGrid.Add(lotEntry, 0, 4);
@@ -771,9 +772,9 @@ namespace Core.Templates.ReceiveWOPO
                 {
                     modalGrid.Add(datePicker, 0, 4);
                 }
-                else
+                if (serialButton != null)
                 {
-                    modalGrid.Add(serialButton, 0, 4);
+                    modalGrid.Add(serialButton, 0, modalGrid.RowDefinitions.Count - 1);
                 }
             }
 
@@ -794,7 +795,7 @@ namespace Core.Templates.ReceiveWOPO
                 serialButton.Clicked += (sender2, e2) =>
                 {
                     var mainStack = new StackLayout { HorizontalOptions = LayoutOptions.Fill, VerticalOptions = LayoutOptions.Fill };
-                    var serialPanel = new ReceiveNoPOSerialLayout(item.imasterid, Convert.ToDouble(deliverPicker.PickerEntry.Text), Serials, noPoItem.delivereduom);
+                    var serialPanel = new ReceiveNoPOSerialLayout(item.imasterid, double.TryParse(deliverPicker.PickerEntry.Text, out double delivered) ? delivered : 0, Serials, noPoItem.delivereduom);
                     mainStack.Children.Add(serialPanel);
 
                     var serialPopup = new PopupElement(mainStack, true, true);
@@ -857,8 +858,9 @@ namespace Core.Templates.ReceiveWOPO
             {
                 ComboBoxListData? location = locationComboBox.DropDown.SelectedItem as ComboBoxListData;
                 ReceivedNoPoItem receivedNoPoItem = noPoItem;
-                // The picker text must be a whole number here; a decimal or empty entry throws.
-                noPoItem.deliveredquantity = int.Parse(deliverPicker.PickerEntry.Text);
+                // The picker takes whole numbers only, as the line holds; an empty entry counts as 0.
+                noPoItem.deliveredquantity = double.TryParse(deliverPicker.PickerEntry.Text, out double quantity) ? (int)quantity : 0;
+                bool modalClosed = false;
 
                 // A location must be selected before saving, or this dereference fails.
                 noPoItem.invlocationid = location!.Id;
@@ -872,9 +874,9 @@ namespace Core.Templates.ReceiveWOPO
                 }
                 if (datePicker != null)
                 {
-                    // Expiry is stored as MM/dd/yyyy. The DateTime.Parse that reopens the modal
-                    // reads this format back under the device culture.
-                    expDate = datePicker.Date.Value.ToString("MM/dd/yyyy");
+                    // Expiry is stored as MM/dd/yyyy in the invariant culture, and read back in that
+                    // form when the modal reopens.
+                    expDate = datePicker.Date.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                 }
 
                 ReceivedNoPoItem? existingItem = CheckItemInList(noPoItem, lotNo, expDate);
@@ -894,7 +896,9 @@ namespace Core.Templates.ReceiveWOPO
                         // Passing true keeps the target line's existing serials and appends this
                         // line's serials to them.
                         HandleSerials(existingItem, true);
+                        // RemoveItem closes the modal, so it is not closed again below.
                         RemoveItem(noPoItem.ViewModelId);
+                        modalClosed = true;
                     }
                     else if (isEdit && existingItem.ViewModelId == noPoItem.ViewModelId && noPoItem.deliveredquantity > 0)
                     {
@@ -906,22 +910,24 @@ namespace Core.Templates.ReceiveWOPO
                         existingItem.deliveredquantity += receivedNoPoItem.deliveredquantity;
                         HandleSerials(existingItem, true);
                     }
-                    else
+                    else if (isEdit)
                     {
-                        // A quantity of 0 on a matched line deletes that line. RemoveItem already
-                        // closes the modal, which is why this returns early.
-                        RemoveItem(existingItem.ViewModelId);
+                        // An edit to a quantity of 0 deletes the edited line; a new entry of 0
+                        // leaves the matched line as it is. RemoveItem already closes the modal,
+                        // which is why this returns early.
+                        RemoveItem(noPoItem.ViewModelId);
                         return;
                     }
 
                     existingItem.lotnumber = lotNo;
                     existingItem.expirydate = expDate;
 
+                    // A serialized line keeps the flag HandleSerials set unless its lot is missing.
                     if(lotEntry != null && !StringHelper.StringContainsText(lotEntry.Text))
                     {
                         existingViewItem.DetailMissing = true;
                     }
-                    else
+                    else if (serialButton == null)
                     {
                         existingViewItem.DetailMissing = false;
                     }
@@ -962,7 +968,10 @@ namespace Core.Templates.ReceiveWOPO
                     HandleSerials(noPoItem);
                 }
 
-                Navigation.PopModalAsync();
+                if (!modalClosed)
+                {
+                    Navigation.PopModalAsync();
+                }
                 locationComboBox.DropDown.SelectedItem = null;
             };
 
@@ -1065,7 +1074,7 @@ namespace Core.Templates.ReceiveWOPO
             {
                 // The row is flagged as missing detail until the number of serials equals its
                 // quantity. For example, a quantity of 3 with 2 serials stays flagged.
-                if (model.ReceiveNoPoSerials.FindAll(s => s.tiedToViewModelId == vm2.ViewModelId).Count == vm2.polqty)
+                if (model.ReceiveNoPoSerials.FindAll(s => s.tiedToViewModelId == vm2.ViewModelId).Count == item.deliveredquantity)
                 {
                     vm2.DetailMissing = false;
                 }
