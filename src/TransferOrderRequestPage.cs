@@ -42,7 +42,7 @@ namespace Core
         private ZenObservableCollection<TransferOrderRequest> existingRequests = new ZenObservableCollection<TransferOrderRequest>();
         /// <summary>
         /// Every SwipeView the item template creates is added here so selection changes can open or
-        /// close the matching row by AutomationId; entries are never removed.
+        /// close the matching row by the item it shows; entries are never removed.
         /// </summary>
         ZenObservableCollection<SwipeView> swipeViewList = new ZenObservableCollection<SwipeView>();
 
@@ -147,11 +147,12 @@ namespace Core
         }
 
         /// <summary>
-        /// Raises only this page's own PropertyChanged event; base.OnPropertyChanged is not called
-        /// for these names.
+        /// Raises the base handling, so the page itself follows the change, and then this page's
+        /// own PropertyChanged event.
         /// </summary>
         protected override void OnPropertyChanged(string propertyName)
         {
+            base.OnPropertyChanged(propertyName);
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
@@ -347,8 +348,11 @@ namespace Core
                 VerticalOptions = LayoutOptions.Center
             };
             replenishmentButtonGrid.AddWithSpan(replenishmentOptionLabel, 0, 0, 1, 2);
-            // autoAdjust and manuallyAdust are page fields, so the same two buttons are put into
-            // each new popup, and the auto/manual choice carries over from the last popup.
+            // autoAdjust and manuallyAdust are page fields, so the same two buttons are taken out
+            // of the last popup's grid and put into each new popup, and the auto/manual choice
+            // carries over from the last popup.
+            (autoAdjust.Parent as Grid)?.Remove(autoAdjust);
+            (manuallyAdust.Parent as Grid)?.Remove(manuallyAdust);
             replenishmentButtonGrid.Add(autoAdjust, 0, 1);
             replenishmentButtonGrid.Add(manuallyAdust, 1, 1);
             BoxView boxView2 = new BoxView { Color = ZenColor.PopupLineSeperator, HeightRequest = 1, WidthRequest = 800 };
@@ -655,8 +659,12 @@ namespace Core
                 else
                 {
                     order = TransferOrderReceiveDataAccess.GetOfflineTransferOrderReceive(0, App.Settings.lastcompanyid, item.offlineId);
-                    // The order is dereferenced here, before the null check inside the try below,
-                    // so a receive that cannot be found throws at this point.
+                    // A receive that is no longer stored is not cancelled; the reload drops its row.
+                    if (order == null)
+                    {
+                        ReloadList();
+                        return;
+                    }
                     order.Cancelled = true;
                     order.CancelledDate = DateTime.Now;
                     order.CancelledByUserId = App.LoggedInUser.userid;
@@ -742,8 +750,8 @@ namespace Core
                     HorizontalOptions = LayoutOptions.Fill
                 };
 
-                // Tags each row's SwipeView with its offline id so Requests_SelectionChanged can
-                // find it again in swipeViewList.
+                // Tags each row's SwipeView with its offline id; swipeViewList keeps it for
+                // Requests_SelectionChanged.
                 swipeItem.SetBinding(SwipeView.AutomationIdProperty, "RequestOrReceive.offlineId");
                 swipeViewList.Add(swipeItem);
 
@@ -900,7 +908,7 @@ namespace Core
 
         /// <summary>
         /// Closes the swipe actions of the previously selected row and opens the left items of the
-        /// newly selected one. Rows are matched by the offline id in AutomationId; rows that are
+        /// newly selected one. Rows are matched by the item their SwipeView shows; rows that are
         /// not found, and any exception, are ignored.
         /// </summary>
         void Requests_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -912,15 +920,15 @@ namespace Core
             {
                 if (oldSelection != null)
                 {
-                    // Receives and requests have separate offline ids, so the same number can
-                    // belong to two rows; Find then returns the first SwipeView whose id matches.
-                    var swipe = swipeViewList.Find(sv => sv.AutomationId == oldSelection.RequestOrReceive.offlineId.ToString());
+                    // Matched by the row's item, since a receive and a request can share an
+                    // offline id and a SwipeView of an earlier load can keep an old id.
+                    var swipe = swipeViewList.Find(sv => sv.BindingContext == oldSelection);
                     swipe?.Close(true);
                 }
                 
                 if (currentSelection != null)
                 {
-                    var swipe = swipeViewList.Find(sv => sv.AutomationId == currentSelection.RequestOrReceive.offlineId.ToString());
+                    var swipe = swipeViewList.Find(sv => sv.BindingContext == currentSelection);
                     swipe?.Open(OpenSwipeItem.LeftItems, true);
                 }
             }

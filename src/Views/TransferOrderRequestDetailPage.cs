@@ -248,9 +248,12 @@ namespace Core.Views
 
                     GetItemsUnderPar();
 
-                    // This property is set from the worker thread. The lists filled here feed
-                    // OnAppearing, which may already have run by the time loading ends.
-                    activityIndicator.IsRunning = false;
+                    // The lines found are added on the main thread, and the indicator is stopped
+                    // there after them.
+                    MainThread.BeginInvokeOnMainThread(() =>
+                    {
+                        activityIndicator.IsRunning = false;
+                    });
                 }).ConfigureAwait(continueOnCapturedContext: false);
             }
 
@@ -266,7 +269,10 @@ namespace Core.Views
 
                     GetItems();
 
-                    activityIndicator.IsRunning = false;
+                    MainThread.BeginInvokeOnMainThread(() =>
+                    {
+                        activityIndicator.IsRunning = false;
+                    });
                 }).ConfigureAwait(continueOnCapturedContext: false);
             }
 
@@ -280,7 +286,10 @@ namespace Core.Views
 
                     itemsToReplenish = InventoryDataAccess.GetInventoryBelowParLevelForWarhouse(itemMasterWhs);
 
-                    activityIndicator.IsRunning = false;
+                    MainThread.BeginInvokeOnMainThread(() =>
+                    {
+                        activityIndicator.IsRunning = false;
+                    });
                 }).ConfigureAwait(continueOnCapturedContext: false);
             }
 
@@ -367,8 +376,8 @@ namespace Core.Views
         }
         /// <summary>
         /// Submit has three paths: create a new request, edit a received transfer order, or replace
-        /// an offline-saved request. In every path except a failed edit, the page is popped at the
-        /// end.
+        /// an offline-saved request. In every path except a failed edit, or a create that fails
+        /// neither offline nor with a server message, the page is popped at the end.
         /// </summary>
         async void PageSaveButton_Clicked(object? sender, EventArgs e)
         {
@@ -442,6 +451,12 @@ namespace Core.Views
                 }
                 catch (Exception ex)
                 {
+                    // Any other failure keeps the page open, so the request is not lost.
+                    await new ZenAlert(mTransferOrderRequestErrorHeader, mTransferOrderRequestErrorBody, mOk, "", true).DisplayZenAlert();
+
+                    pageButtonTapped = false;
+                    activityIndicator.IsRunning = false;
+                    return;
                 }
             }
             else
@@ -574,12 +589,11 @@ namespace Core.Views
             // online.
             await OfflineManager.SaveTransferOrderReceivesOffline().ConfigureAwait(false);
 
-            activityIndicator.IsRunning = false;
-
             // Because of ConfigureAwait(false) above, this code may no longer be on the UI thread,
-            // so navigation is marshalled back to the main thread.
+            // so the indicator and navigation are marshalled back to the main thread.
             MainThread.BeginInvokeOnMainThread(async () =>
             {
+                activityIndicator.IsRunning = false;
                 await Navigation.PopAsync();
             });
         }
@@ -649,7 +663,8 @@ namespace Core.Views
 
                 buttonPressed = true;
 
-                item.requestCount = Convert.ToDouble(itemPicker.PickerEntry.Text);
+                // An empty field counts as 0, as the picker's own buttons read it.
+                item.requestCount = string.IsNullOrEmpty(itemPicker.PickerEntry.Text) ? 0 : Convert.ToDouble(itemPicker.PickerEntry.Text);
                 await Navigation.PopModalAsync();
             };
 
@@ -786,7 +801,7 @@ namespace Core.Views
 
                                     var localInventory = InventoryDataAccess.GetInventoryFromWarehouse(App.LoggedInUser.whid, item.imasterid);
                                     var requestedWarehouseInventory = InventoryDataAccess.GetInventoryFromWarehouse(warehouseId, item.imasterid);
-                                    var imwh = itemMasterWhs.Find(imwh => imwh.imasterid == item.imasterid);
+                                    var imwh = itemMasterWhs?.Find(imwh => imwh.imasterid == item.imasterid);
                                     // Items with no warehouse setting get a par level of 0.
                                     var parLevel = imwh != null ? imwh.parlevel : 0;
 
@@ -861,7 +876,7 @@ namespace Core.Views
                 {
                     var localInventory = InventoryDataAccess.GetInventoryFromWarehouse(App.LoggedInUser.whid, itemMaster.imasterid);
                     var requestedWarehouseInventory = InventoryDataAccess.GetInventoryFromWarehouse(warehouseId, itemMaster.imasterid);
-                    var imwh = itemMasterWhs.Find(imwh => imwh.imasterid == itemMaster.imasterid);
+                    var imwh = itemMasterWhs?.Find(imwh => imwh.imasterid == itemMaster.imasterid);
                     var parLevel = imwh != null ? imwh.parlevel : 0;
 
                     OfflineTransferOrderRequestItems found = new OfflineTransferOrderRequestItems
@@ -892,9 +907,9 @@ namespace Core.Views
         }
 
         /// <summary>
-        /// Builds the auto-fill list on the background thread. It adds only non-kit items whose
-        /// stock at the user's warehouse is below par, with the suggested count taken from the
-        /// inventory query.
+        /// Builds the auto-fill list on the background thread, adding each line on the main
+        /// thread. It adds only non-kit items whose stock at the user's warehouse is below par,
+        /// with the suggested count taken from the inventory query.
         /// </summary>
         void GetItemsUnderPar()
         {
@@ -922,10 +937,13 @@ namespace Core.Views
                             iMasterImage = itemMaster.imasterimage
                         };
 
-                        toRequestItems.Add(found);
-                        // Adding to the bound collection from a worker thread. OnAppearing
-                        // rebuilds it from toRequestItems anyway.
-                        TransferRequestItems.Add(found);
+                        // Both lists are changed on the main thread, where OnAppearing rebuilds
+                        // the bound collection from toRequestItems.
+                        MainThread.BeginInvokeOnMainThread(() =>
+                        {
+                            toRequestItems.Add(found);
+                            TransferRequestItems.Add(found);
+                        });
                     }
                 }
             }
@@ -982,8 +1000,11 @@ namespace Core.Views
                         }
                     }
 
-                    toRequestItems.Add(found);
-                    TransferRequestItems.Add(found);
+                    MainThread.BeginInvokeOnMainThread(() =>
+                    {
+                        toRequestItems.Add(found);
+                        TransferRequestItems.Add(found);
+                    });
                 }
             }
             else
@@ -1001,8 +1022,11 @@ namespace Core.Views
                     item.stockAtRequestedWarehouse = localInventory;
                     item.iMasterImage = itemMaster.imasterimage;
                     item.description = itemMaster.imasterdesc;
-                    toRequestItems.Add(item);
-                    TransferRequestItems.Add(item);
+                    MainThread.BeginInvokeOnMainThread(() =>
+                    {
+                        toRequestItems.Add(item);
+                        TransferRequestItems.Add(item);
+                    });
                 }
 
                     

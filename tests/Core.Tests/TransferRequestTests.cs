@@ -44,8 +44,10 @@ namespace Core.Tests
             app.Host.Tap(ZenStrings.Submit);
         }
 
+        /// <summary>Waits for the line's row, which a background load may still be adding, and sets its quantity.</summary>
         static void SetQuantity(TestApp app, string sku, int quantity)
         {
+            Shows(app, sku + " | " + ZenStrings.Request);
             app.Host.Tap(sku);
             app.Host.Type("#0", quantity.ToString());
             app.Host.Tap(ZenStrings.Save);
@@ -129,12 +131,16 @@ namespace Core.Tests
             StartEdit(app, 0, "2026-12-20");
             Shows(app, "WIDGET-100");
             SetQuantity(app, "WIDGET-100", 25);
+            // A cleared quantity is 0.
+            app.Host.Tap("PAINT-RED");
+            app.Host.Type("#0", "");
+            app.Host.Tap(ZenStrings.Save);
             app.Host.Type("#0", "BOLT-M8", submit: true);
             SetQuantity(app, "BOLT-M8", 6);
             app.Host.Tap(ZenStrings.Submit);
 
             Assert.IsType<TransferOrderRequestPage>(app.Host.CurrentPage);
-            Assert.Equal(("1>2 WIDGET-100:25,PAINT-RED:5,BOLT-M8:6", new DateTime(2026, 12, 20), false), Order(app, 1));
+            Assert.Equal(("1>2 WIDGET-100:25,PAINT-RED:0,BOLT-M8:6", new DateTime(2026, 12, 20), false), Order(app, 1));
             Assert.Equal(3, app.Scalar<int>(BaseDb, "select count(*) from transferorderitemreceiveoffline where TransferOrderId = 1"));
         }
 
