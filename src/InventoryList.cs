@@ -348,8 +348,7 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
 
     /// <summary>
     /// Loads stock per location for the item, online first and from the offline store on
-    /// OfflineException. Any other failure leaves the list empty and the dialog still opens,
-    /// showing no locations.
+    /// OfflineException. Any other failure is shown in an alert and no dialog opens.
     /// </summary>
     private async void ShowLocationDialog(InventoryItem imaster)
     {
@@ -363,8 +362,16 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
         {
             splitLocations = OfflineManager.GetSplitInventoryStockAdjustItems(imaster.IMasterId);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MainThread.BeginInvokeOnMainThread(async () =>
+            {
+                itemTapped = false;
+                Spinner.IsRunning = false;
+                Spinner.IsVisible = false;
+                await new ZenAlert(ZenStrings.Error, ex.Message, ZenStrings.Ok).DisplayZenAlert();
+            });
+            return;
         }
 
         var dataTemplate = new DataTemplate(typeof(StockAdjustListCell));
@@ -394,7 +401,7 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
                     Description = itemMaster.imasterdesc,
                     ItemImageSource = @$"{App.Settings.webserviceurl}/customer/{App.Settings.lastcompanyid}/images/items/{itemMaster.imasterimage}",
                     SerialNo = (string.IsNullOrEmpty(ssai.SerialNo)) ? "" : mSerialNo + ssai.SerialNo,
-                    BasicItem = (!string.IsNullOrEmpty(ssai.LotNumber) || expirySplit[0] != "0000-00-00" || !string.IsNullOrEmpty(ssai.SerialNo)) ? false : true,
+                    BasicItem = (!string.IsNullOrEmpty(ssai.LotNumber) || (expirySplit[0] != "" && ssai.ExpiryDate != DateTime.MinValue) || !string.IsNullOrEmpty(ssai.SerialNo)) ? false : true,
                     GridNeedsEditing = (itemMaster.serialized != 0 || itemMaster.perishable != 0 || itemMaster.tracklot != 0) ? true : false,
                     Serialized = ssai.Serialized, 
                     TrackLot = (itemMaster.tracklot != 0) ? true : false,

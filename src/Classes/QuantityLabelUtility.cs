@@ -47,7 +47,7 @@ namespace Core.Classes
                         // its own truncation.
                         Math.Truncate(value);
                         QtyLabel.Margin = new Thickness(10, 0, 0, 0);
-                        return Math.Truncate(value).ToString() + "K+";
+                        return Math.Truncate(qty / 1000).ToString() + "K+";
                     }
                 }
             }

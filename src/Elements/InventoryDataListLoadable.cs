@@ -600,6 +600,7 @@ namespace Core.Elements
                 // List Biundaries
                 currentElements.Start = 0;
                 currentElements.End = maxPartialListAmount;
+                partialInvItems = new List<InventoryItem>();
 
                 ShowInvList(_InventoryItems);   // Show Items List
 

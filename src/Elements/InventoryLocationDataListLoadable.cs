@@ -8,6 +8,7 @@ using Core.Rest;
 using Core.ZenLocalization;
 using System.Threading.Tasks;
 using Core.Lang;
+using Core.Views;
 
 namespace Core.Elements
 {
@@ -85,13 +86,13 @@ namespace Core.Elements
                 }
                 catch (OfflineException oEx)
                 {
-                    // A failure other than offline is swallowed and leaves _InventoryItems as the
-                    // list cleared above, or null on the first load, which makes the loop below
-                    // throw.
                     _InventoryItems = OfflineManager.GetInvetoryItemLocations(IMasterId); // Normal wont take this route
                 }
                 catch (Exception e)
                 {
+                    // A failure other than offline is shown, and the list stays empty: the list
+                    // cleared above, or null on the first load, which makes the loop below throw.
+                    MainThread.BeginInvokeOnMainThread(async () => await new ZenAlert(ZenStrings.Error, e.Message, ZenStrings.Ok).DisplayZenAlert());
                 }
 
                 for (int i = 0; i < _InventoryItems.Count; i++)

@@ -1,5 +1,6 @@
 using Core.Elements;
 using Core.Rest;
+using Core.Views;
 using Core.ZenLocalization;
 
 namespace Core.Tests
@@ -68,6 +69,8 @@ namespace Core.Tests
             Search(app, "IM+4");
             Assert.Contains("Search inventory\": MILK-1L", app.Host.Screen());
             Assert.Equal(new[] { "MILK-1L" }, Skus(app));
+            // Cleared after a search of more than a page: the first page once.
+            Search(app, "bin");
             Search(app, "");
             Assert.Equal(50, Skus(app).Count);
             Assert.IsType<InventoryList>(app.Host.CurrentPage);
@@ -87,6 +90,13 @@ namespace Core.Tests
             Search(app, "SCANNER-X");
             app.Host.Tap("SCANNER-X");
             Assert.Contains("row 2: A-01 | QTY: 1 | " + ZenStrings.SerialNoWithColonAndTrailingSpace + "SN-1003", app.Host.Screen());
+            app.Host.Tap("Close");
+
+            // A server error is shown, not an empty popup.
+            RestManager.ServiceUrl = app.Url + "/none";
+            app.Host.Tap("SCANNER-X");
+            Assert.IsType<ZenAlert>(app.Host.CurrentPage);
+            Assert.Contains(ZenStrings.Error, app.Host.Screen());
         }
 
         [Fact]
@@ -175,6 +185,13 @@ namespace Core.Tests
             Assert.Contains("Location\n  Quantity\n", screen.Replace("\r", ""));
             Assert.Contains("row 0: A-01 | 150", screen);
             Assert.Contains("row 1: A-02 | 50", screen);
+
+            // A server error on the locations is shown, not an empty list.
+            app.Host.Back();
+            app.Host.Tap("BOLT-M8");
+            RestManager.ServiceUrl = app.Url + "/none";
+            app.Host.Tap("Locations");
+            Assert.True(app.Host.WaitUntil(() => app.Host.CurrentPage is ZenAlert), app.Host.Screen());
         }
 
         [Fact]

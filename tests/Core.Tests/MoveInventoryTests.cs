@@ -8,10 +8,14 @@ namespace Core.Tests
     public class MoveInventoryTests
     {
         /// <summary>Signs in as admin, opens Move Inventory and chooses the origin, then swipes to the stock page.</summary>
-        static TestApp OpenAtOrigin(string origin)
+        static TestApp OpenAtOrigin(string origin, bool oneToOne = false)
         {
             var app = new TestApp();
             app.SignIn("admin", "admin123");
+            if (oneToOne)
+            {
+                app.Host.Tap(ZenStrings.EnableOneToOneScanning);
+            }
             app.Host.Tap(ZenStrings.MoveInventory);
             app.Host.Type(ZenStrings.ScanOrSearchLocation, origin);
             app.Host.Tap(origin);
@@ -83,7 +87,7 @@ namespace Core.Tests
         [Fact]
         public void C1_MoveAllClearsMissingSerialsAndStockGoneMeanwhileIsRefused()
         {
-            using var app = OpenAtOrigin("A-01");
+            using var app = OpenAtOrigin("A-01", true);
             // One serial of two leaves the line flagged; moving all clears the flag.
             SetQuantity(app, "SCANNER-X", "2");
             app.Host.Type(string.Format(ZenStrings.ScanSerial, ZenStrings.SerialNumber), "SN-1001", true);
@@ -97,6 +101,8 @@ namespace Core.Tests
             // The picker stops at the stock.
             SetQuantity(app, "BOLT-M8", "500");
             Assert.Contains("BOLT-M8 | 150 / 150", app.Host.Screen());
+            // A scan of a line already at its stock changes nothing; the next tap opens the picker.
+            app.Host.Type("#0", "BOLT-M8");
             SetQuantity(app, "BOLT-M8", "100");
 
             // Another device moves bolts away before this move is sent.

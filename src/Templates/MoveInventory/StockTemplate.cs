@@ -191,6 +191,7 @@ namespace Core.Templates.MoveInventory
                 }
                 else
                 {
+                    fromSearch = false;
                     selectionMade = false;
                     collection.SelectedItem = null;
                     itemComboBox.SearchBar.Focus();
