@@ -198,6 +198,8 @@ namespace Core.Tests
         public void OfflineAdjustmentIsQueuedThenReplayedOnReconnect()
         {
             using var app = OpenInventory();
+            // The local inventory holds exactly fifty items: a full page, but the last.
+            app.Scalar<int>("7/zen_inventory.sqlite", "delete from invitem where imasterid >= 7045");
             // The server cannot be reached: the popup comes from the local inventory.
             RestManager.ServiceUrl = "http://127.0.0.1:1";
             Search(app, "BIN-007");

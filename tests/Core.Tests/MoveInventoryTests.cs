@@ -58,6 +58,7 @@ namespace Core.Tests
             // SCANNER-X by its label, typed key by key as a keyboard-wedge scanner sends it.
             app.Host.Type("#0", "IM+");
             app.Host.Type("#0", "IM+5");
+            Assert.Empty(app.Host.Ui.Errors);
             app.Host.Type("#0", "2");
             app.Host.Tap(ZenStrings.Save);
             app.Host.Type(string.Format(ZenStrings.ScanSerial, ZenStrings.SerialNumber), "SN-1001", true);
