@@ -271,7 +271,8 @@ namespace Core.Elements
                     currentElements.Start = 0;
                     currentElements.End = maxPartialListAmount;
                     partialInvItems.Clear();
-                    filteredInvItems = _InventoryItems;
+                    // A copy, so that clearing the search later never empties the full list.
+                    filteredInvItems = new List<InventoryItem>(_InventoryItems);
 
                     //S - Search sub-words separated by space
                     foreach (var word in searchTerm.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
@@ -592,8 +593,8 @@ namespace Core.Elements
                         _InventoryItems[i].ColorIndex = i;
                 }
 
-                // filteredInvItems may be null or may be _InventoryItems itself, since a search
-                // starts from that list. In that case Clear would empty the full inventory.
+                // filteredInvItems is null before the first search; a search starts from a copy
+                // of _InventoryItems, so Clear never empties the full inventory.
                 try { filteredInvItems.Clear(); }
                 catch (Exception ex) { }
 

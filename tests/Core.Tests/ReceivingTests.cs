@@ -1,3 +1,4 @@
+using Core.Elements;
 using Core.ZenLocalization;
 using Server;
 using System.Globalization;
@@ -137,6 +138,9 @@ namespace Core.Tests
             app.Host.Tap("SCANNER-X");
             app.Host.Type("#0", "2");
             app.Host.Tap("Scan Serial Number");
+            // Return on the untouched box.
+            app.Host.Ui.Invoke(() => ((IVisualTreeElement)app.Host.CurrentPage).GetVisualTreeDescendants().OfType<ZenSearchEntry>().Last().SendCompleted());
+            Assert.Empty(app.Host.Ui.Errors);
             foreach (string serial in new[] { "SN-1001", "sn-9001", "SN-9001", "SN-9002", "SN-9003" })
             {
                 app.Host.Type("#0", serial, submit: true);
@@ -250,7 +254,10 @@ namespace Core.Tests
             app.Host.Type("#3", "3");
             app.Host.Type(ZenStrings.LotNumber, "L-1");
             app.Host.Type("#1", "2027-03-31");
-            Assert.Contains("[Scan Serial Number]", app.Host.Screen());
+            app.Host.Tap("Scan Serial Number");
+            app.Host.Ui.Invoke(() => ((IVisualTreeElement)app.Host.CurrentPage).GetVisualTreeDescendants().OfType<ZenSearchEntry>().Last().SendCompleted());
+            Assert.Empty(app.Host.Ui.Errors);
+            app.Host.Tap(ZenStrings.Done);
             app.Host.Tap(ZenStrings.Save);
             app.Host.Tap("PAINT-RED");
             Assert.Contains("DatePicker: 2027-03-31", app.Host.Screen());
