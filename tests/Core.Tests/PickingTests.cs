@@ -177,7 +177,7 @@ namespace Core.Tests
             // Serials: unknown ones refused, none past the quantity; submit needs one a unit.
             app.Host.Tap(ZenStrings.SerialNumber);
             // Return on the untouched box.
-            app.Host.Ui.Invoke(() => ((IVisualTreeElement)app.Host.CurrentPage).GetVisualTreeDescendants().OfType<ZenSearchEntry>().Last().SendCompleted());
+            app.ReturnOnUntouchedScanBox();
             Assert.Empty(app.Host.Ui.Errors);
             app.Host.Type("Scan Serial Number", "SN-9999", true);
             Assert.Contains("Serial Number not found.", app.Host.Screen());

@@ -1,4 +1,3 @@
-using Core.Elements;
 using Core.ZenLocalization;
 using Server;
 using System.Globalization;
@@ -139,7 +138,7 @@ namespace Core.Tests
             app.Host.Type("#0", "2");
             app.Host.Tap("Scan Serial Number");
             // Return on the untouched box.
-            app.Host.Ui.Invoke(() => ((IVisualTreeElement)app.Host.CurrentPage).GetVisualTreeDescendants().OfType<ZenSearchEntry>().Last().SendCompleted());
+            app.ReturnOnUntouchedScanBox();
             Assert.Empty(app.Host.Ui.Errors);
             foreach (string serial in new[] { "SN-1001", "sn-9001", "SN-9001", "SN-9002", "SN-9003" })
             {
@@ -255,7 +254,7 @@ namespace Core.Tests
             app.Host.Type(ZenStrings.LotNumber, "L-1");
             app.Host.Type("#1", "2027-03-31");
             app.Host.Tap("Scan Serial Number");
-            app.Host.Ui.Invoke(() => ((IVisualTreeElement)app.Host.CurrentPage).GetVisualTreeDescendants().OfType<ZenSearchEntry>().Last().SendCompleted());
+            app.ReturnOnUntouchedScanBox();
             Assert.Empty(app.Host.Ui.Errors);
             app.Host.Tap(ZenStrings.Done);
             app.Host.Tap(ZenStrings.Save);

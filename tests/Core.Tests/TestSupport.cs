@@ -75,6 +75,12 @@ namespace Core.Tests
             Host.WaitIdle();
         }
 
+        /// <summary>Presses return on the last scan box of the top page, which nothing was typed into.</summary>
+        public void ReturnOnUntouchedScanBox()
+        {
+            Host.Ui.Invoke(() => ((IVisualTreeElement)Host.CurrentPage).GetVisualTreeDescendants().OfType<Elements.ZenSearchEntry>().Last().SendCompleted());
+        }
+
         /// <summary>Runs a query on one of the app's SQLite files (path relative to the data folder).</summary>
         public T Scalar<T>(string file, string sql, params object[] args)
         {
