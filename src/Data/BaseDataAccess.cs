@@ -35,12 +35,12 @@ namespace Core.Data
             var DATABASE_NAME = "zen_base.sqlite";
 
 
-            var pp = FileSystem.AppDataDirectory;
+            var appDataDirectory = FileSystem.AppDataDirectory;
 
             // SQLite does not create missing folders, so the folder is made first. This does
             // nothing when the folder already exists.
-            Directory.CreateDirectory(Path.Combine(pp, "offlinestorage"));
-            var dbPath = Path.Combine(pp, "offlinestorage", DATABASE_NAME);
+            Directory.CreateDirectory(Path.Combine(appDataDirectory, "offlinestorage"));
+            var dbPath = Path.Combine(appDataDirectory, "offlinestorage", DATABASE_NAME);
             return dbPath;
         }
 
