@@ -459,7 +459,7 @@ namespace Core
         public static List<TransferOrderReceive> GetTransferOrderReceives()
         {
             int companyId = App.Settings.lastcompanyid;
-            List<TransferOrderReceive> transferOrderReceives = TransferOrderReceiveDataAccess.GetTransferOrderReceives(companyId, (int)App.LoggedInUser.whid);
+            List<TransferOrderReceive> transferOrderReceives = TransferOrderReceiveDataAccess.GetTransferOrderReceives(companyId, App.LoggedInUser.whid);
             foreach(TransferOrderReceive rec in transferOrderReceives)
             {
                 TransferOrderReceiveOffline tor = TransferOrderReceiveDataAccess.GetOfflineTransferOrderReceive(rec.TransferOrderId,companyId,0);
@@ -611,7 +611,7 @@ namespace Core
         {
             try
             {
-                await Task.Run(() => RestManager.ChangeWarehouse(App.LoggedInUser.userid, (int)App.LoggedInUser.whid));
+                await Task.Run(() => RestManager.ChangeWarehouse(App.LoggedInUser.userid, App.LoggedInUser.whid));
             }
             catch (Exception e)
             {
