@@ -18,8 +18,7 @@ namespace Core
     {
         public static List<Order> GetOfflineOrders(bool fullyAllocated = true)
         {   
-            List<Order> offlineOrdersList = CustomerOrderPickDataAccess.GetOfflineOrders(fullyAllocated);
-            return offlineOrdersList;
+            return CustomerOrderPickDataAccess.GetOfflineOrders(fullyAllocated);
         }
 
         private static void CheckCustomerOrderOrderAndItemsExist(Order order, List<CustomerOrderItemAllocation> items,
@@ -283,14 +282,12 @@ namespace Core
 
         public static List<CustomerOrderItemAllocation> GetCustomerOrderItemsAllocationById(int customerOrderId)
         {
-            List<CustomerOrderItemAllocation> offlineItems = CustomerOrderPickDataAccess.GetOfflineCustomerOrderItems(customerOrderId);
-            return offlineItems;
+            return CustomerOrderPickDataAccess.GetOfflineCustomerOrderItems(customerOrderId);
         }
 
         public static List<TransferOrderItemAllocation> GetTransferOrderItemsAllocationById(int transferOrderId)
         {
-            List<TransferOrderItemAllocation> offlineItems = CustomerOrderPickDataAccess.GetOfflineTransferOrderItems(transferOrderId);
-            return offlineItems;
+            return CustomerOrderPickDataAccess.GetOfflineTransferOrderItems(transferOrderId);
         }
 
         public static UserMini GetClaimer(Order order)
@@ -298,11 +295,10 @@ namespace Core
             if (CheckOfflineOrderExists(order))
             {
                 OfflineOrder offlineOrder = CustomerOrderPickDataAccess.GetOfflineOrder(order);
-                UserMini claimer = new UserMini
+                return new UserMini
                 {
                     UserId = offlineOrder.PickClaimerId
                 };
-                return claimer;
             }
             return null;
         }
@@ -321,20 +317,17 @@ namespace Core
 
         public static List<CycleCount> GetCycleCounts()
         {
-            List<CycleCount> cycleCounts = CycleCountLocationCountDataAccess.GetOfflineCycleCounts(false);
-            return cycleCounts;
+            return CycleCountLocationCountDataAccess.GetOfflineCycleCounts(false);
         }
 
         public static List<CycleCountLocation> GetCycleCountLocationsById(int cycleCountId, int offlineCycleCountId = 0)
         {
-            List<CycleCountLocation> cycleCountLocations = CycleCountLocationCountDataAccess.GetOfflineCycleCountLocations(cycleCountId,offlineCycleCountId, false);
-            return cycleCountLocations;
+            return CycleCountLocationCountDataAccess.GetOfflineCycleCountLocations(cycleCountId,offlineCycleCountId, false);
         }
 
         public static List<CycleCountLocation> GetAllCycleCountLocations()
         {
-            List<CycleCountLocation> cycleCountLocations = CycleCountLocationCountDataAccess.GetOfflineCycleCountLocations(0,0, false);
-            return cycleCountLocations;
+            return CycleCountLocationCountDataAccess.GetOfflineCycleCountLocations(0,0, false);
         }
 
         public static UserMini UpdateCycleCountClaim(int ccId, int claimerId, int offCcId = 0)
@@ -435,8 +428,7 @@ namespace Core
 
             try
             {
-                User user = UserDataAccess.GetUserByLoginCredentials(username, newPass);
-                return user;
+                return UserDataAccess.GetUserByLoginCredentials(username, newPass);
             }
             catch (Exception ex)
             {
