@@ -37,7 +37,7 @@ namespace Core.Data
 
         public static OfflineTransferOrderRequest ConvertRestOrderRequestToOffline(Core.Rest.TransferOrderRequest orderRequest)
         {
-            OfflineTransferOrderRequest offlineOrderRequest = new OfflineTransferOrderRequest
+            return new OfflineTransferOrderRequest
             {
                 RequiredBy = orderRequest.requiredBy,
                 originWarehouseId = orderRequest.originWarehouseId,
@@ -47,8 +47,6 @@ namespace Core.Data
                 transferOrderId = orderRequest.TransferOrderId,
                 companyId = App.Settings.lastcompanyid
             };
-
-            return offlineOrderRequest;
         }
 
         public static List<OfflineTransferOrderRequestItems> ConvertRestOrderRequestItemsToOffline(List<Core.Rest.TransferOrderRequestItem> restItems, int offlineOrderRequestId)
@@ -136,9 +134,7 @@ namespace Core.Data
         {
             List<OfflineTransferOrderRequest> orders = GetOfflineTransferOrderRequests();
 
-            List<Core.Rest.TransferOrderRequest> restRequests = ConvertOfflineOrderRequestsToRest(orders);
-
-            return restRequests;
+            return ConvertOfflineOrderRequestsToRest(orders);
         }
 
 	    //delete all
@@ -179,12 +175,10 @@ namespace Core.Data
         {
             lock (locker)
             {
-                EditedOfflineTransferOrderRequest? transferOrderRequest = BaseConn
+                return BaseConn
 	                .Query<EditedOfflineTransferOrderRequest>(
 		                "select * from editedofflinetransferorderrequest where companyId = ? and offlineTransferOrderId = ?",
 		                App.Settings.lastcompanyid, offlineTransferOrderId).FirstOrDefault();
-
-	            return transferOrderRequest;
             }
         }
 
@@ -192,12 +186,9 @@ namespace Core.Data
         {
 	        lock (locker)
 	        {
-		        List<EditedOfflineTransferOrderRequest> transferOrderRequest =
-			        BaseConn.Query<EditedOfflineTransferOrderRequest>(
-				        "select * from editedofflinetransferorderrequest where companyId = ?",
-				        App.Settings.lastcompanyid);
-
-		        return transferOrderRequest;
+		        return BaseConn.Query<EditedOfflineTransferOrderRequest>(
+			        "select * from editedofflinetransferorderrequest where companyId = ?",
+			        App.Settings.lastcompanyid);
 	        }
         }
 
