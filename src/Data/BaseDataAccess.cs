@@ -40,8 +40,7 @@ namespace Core.Data
             // SQLite does not create missing folders, so the folder is made first. This does
             // nothing when the folder already exists.
             Directory.CreateDirectory(Path.Combine(appDataDirectory, "offlinestorage"));
-            var dbPath = Path.Combine(appDataDirectory, "offlinestorage", DATABASE_NAME);
-            return dbPath;
+            return Path.Combine(appDataDirectory, "offlinestorage", DATABASE_NAME);
         }
 
         /// <summary>
