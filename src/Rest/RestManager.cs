@@ -934,8 +934,7 @@ namespace Core.Rest
 						temp = 1
 					};
 
-					var invItemId = InventoryDataAccess.InsertNewInvItem(invItem);
-					item.OfflineInvItemId = invItemId;
+					item.OfflineInvItemId = InventoryDataAccess.InsertNewInvItem(invItem);
 				}
 			}
 
