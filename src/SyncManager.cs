@@ -321,8 +321,7 @@ namespace Core
         private static string GetCheckSum(Byte[] input)
         {
             MD5 md5 = System.Security.Cryptography.MD5.Create();
-            Byte[] inputBytes = input;
-            Byte[] hash = md5.ComputeHash(inputBytes); // create md5 hash
+            Byte[] hash = md5.ComputeHash(input); // create md5 hash
             StringBuilder sb = new StringBuilder(); // SB to catch md5 hash
             for (int i = 0; i < hash.Length; i++) // iterate through string
             {
@@ -340,13 +339,11 @@ namespace Core
         {
             try
             {
-                string filepath = filename;
-
                 using (MemoryStream ms = new MemoryStream())
                 {
                     using (GZipStream zipper = new GZipStream(ms, CompressionMode.Compress))
                     {
-                        using (FileStream fs = new FileStream(filepath, FileMode.Open))
+                        using (FileStream fs = new FileStream(filename, FileMode.Open))
                         {
                             int bufferSize = 2048;
                             byte[] buffer = new byte[bufferSize];
