@@ -268,8 +268,7 @@ namespace Core
                     {
                         // This filters the full locations list, so a shorter text shows again what
                         // it matches.
-                        List<InvLocation> iLocations = locations;
-                        List<InvLocation> searchedLocations = iLocations.FindAll(delegate (InvLocation loc)
+                        List<InvLocation> searchedLocations = locations.FindAll(delegate (InvLocation loc)
                         {
                             // ilname and ildescription are lowercased without null checks, so both
                             // must be non-null for every location.
