@@ -1058,8 +1058,7 @@ class CountModal : ContentPage, INotifyPropertyChanged
         if (itemMaster != null)
 		{
 			var itemImageSource = ItemMasterDataAccess.GetItemImageById(itemMaster.imasterid);
-			var imageString = $"{App.Settings.webserviceurl}/customer/{App.Settings.lastcompanyid}/images/items/{itemImageSource}";
-			ItemImage.Source = imageString;
+			ItemImage.Source = $"{App.Settings.webserviceurl}/customer/{App.Settings.lastcompanyid}/images/items/{itemImageSource}";
 			// The picture spans column 1 and rows 0 to 1, beside the header and SKU.
 			detailContent.Add(ItemImage, 1, 2, 0, 2);
 
