@@ -982,7 +982,7 @@ namespace Core
             {
                 // Counts are removed for every line that shares the IMasterId of the first detail
                 // row, whatever their lot, serial or expiry.
-                var detailItems = (List<ItemMaster>) (object) SKUItemDetailsListLoadable.Table.ItemsSource;
+                var detailItems = (List<ItemMaster>) SKUItemDetailsListLoadable.Table.ItemsSource;
                 if (detailItems.Count > 0)
                 {
                     int tempIMasterId = detailItems[0].IMasterId;
