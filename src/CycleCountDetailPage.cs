@@ -1454,7 +1454,7 @@ namespace Core
         ItemsToSave.Add(itemCount);
     }
 
-    var empty = false;
+    var confirmed = false;
     // A FoundString of "-" marks a line that was never counted. Lines with an Anomaly are left out
     // of the missing set, so they never trigger the missing-items warning.
     var missingItemsList = CycleCountItemList.GroupedItems.FindAll(groupItem =>
@@ -1486,7 +1486,7 @@ namespace Core
             mOk ,mCancel,
             true, false);
         await noItemsSavedAlert.DisplayZenAlert();
-        empty = noItemsSavedAlert.Result;
+        confirmed = noItemsSavedAlert.Result;
     }
     else if (missingItemsList.Count > 0)
     {
@@ -1495,7 +1495,7 @@ namespace Core
             mOk ,mCancel,
             true, false);
         await noItemsSavedAlert.DisplayZenAlert();
-        empty = noItemsSavedAlert.Result;
+        confirmed = noItemsSavedAlert.Result;
     }
     else
     {
@@ -1508,12 +1508,12 @@ namespace Core
             notifyEmailAdded = true;
         }
         await answer.DisplayZenAlert();
-        empty = answer.Result;
+        confirmed = answer.Result;
     }
 
-    // Despite the name, "empty" holds whichever alert was shown and whether the user confirmed it.
+    // "confirmed" holds whether the user confirmed whichever alert was shown.
     // False takes the user back to the page with the save guard cleared.
-    if (empty)
+    if (confirmed)
     {
         activityIndicator.IsRunning = notifyEmailAdded;
         
