@@ -172,7 +172,7 @@ namespace Core
                 // first.
                 var wrapperOfWebServerUrlEntry = (HorizontalStackLayout)((StackLayout)alert.GetElementById(idForWebServerUrl)).Children[1];
                 int childIndex = !userAndPassComboUsed ? 1 : 0;
-                var webServerEntry = (Entry)((HorizontalStackLayout)wrapperOfWebServerUrlEntry).Children[childIndex];
+                var webServerEntry = (Entry)wrapperOfWebServerUrlEntry.Children[childIndex];
 
                 // The address is saved only after the checks below, so an empty entry or an
                 // unchanged subdomain keeps the stored one. Each branch then clears savePressed so
