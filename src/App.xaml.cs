@@ -50,26 +50,26 @@ namespace Core
 
             auth0LoginResult = null;
 
-            string webserviceurl001 = "http://app.pelviria.com";
+            string httpAppUrl = "http://app.pelviria.com";
 
-            string webserviceurl002 = "https://app.pelviria.com";
+            string httpsAppUrl = "https://app.pelviria.com";
 
             System.Net.ServicePointManager.ServerCertificateValidationCallback += CheckCert;
             VersionNumber = AppInfo.Current.VersionString;
 
             if (QuaralixMode)
             {
-                webserviceurl001 = "http://app.quaralix.com";
-                webserviceurl002 = "https://app.quaralix.com";
+                httpAppUrl = "http://app.quaralix.com";
+                httpsAppUrl = "https://app.quaralix.com";
             }
             
             // An empty or missing address falls back to the https app address. It is stored only
             // when a settings row exists.
             if (Settings != null && Settings.webserviceurl != null && Settings.webserviceurl != "")
             {
-                if (Settings.webserviceurl.Equals(webserviceurl001))
+                if (Settings.webserviceurl.Equals(httpAppUrl))
                 {
-                    Settings.webserviceurl = webserviceurl002;
+                    Settings.webserviceurl = httpsAppUrl;
                     Data.DeviceSettingsDataAccess.UpdateSettings(Settings);
                 }
 
@@ -77,13 +77,13 @@ namespace Core
             }
             else if (Settings != null)
             {
-                Settings.webserviceurl = webserviceurl002;
+                Settings.webserviceurl = httpsAppUrl;
                 WebServiceURL = Settings.webserviceurl + "/services/pelviria.php";
                 Data.DeviceSettingsDataAccess.UpdateSettings(Settings);
             }
             else
             {
-                WebServiceURL = webserviceurl002 + "/services/pelviria.php";
+                WebServiceURL = httpsAppUrl + "/services/pelviria.php";
             }
 
             LoginPage loginCallback = new LoginPage

@@ -237,14 +237,14 @@ namespace Core
 
                 //### Build URLS
 
-                string webserviceurl001 = "http://app.pelviria.com";
+                string httpAppUrl = "http://app.pelviria.com";
 
-                string webserviceurl002 = "https://app.pelviria.com";
+                string httpsAppUrl = "https://app.pelviria.com";
 
                 if (App.QuaralixMode)
                 {
-                    webserviceurl001 = "http://app.quaralix.com";
-                    webserviceurl002 = "https://app.quaralix.com";
+                    httpAppUrl = "http://app.quaralix.com";
+                    httpsAppUrl = "https://app.quaralix.com";
                 }
 
                 //Set new URL **********************
@@ -253,9 +253,9 @@ namespace Core
 
                     // The plain http app address is always stored as its https form, the same rule
                     // App applies at startup.
-                    if (newUrl.Equals(webserviceurl001))
+                    if (newUrl.Equals(httpAppUrl))
                     {
-                        settings.webserviceurl = webserviceurl002;
+                        settings.webserviceurl = httpsAppUrl;
                     }
                     else
                     {
