@@ -86,7 +86,7 @@ namespace Core
                 WebServiceURL = httpsAppUrl + "/services/pelviria.php";
             }
 
-            LoginPage loginCallback = new LoginPage
+            LoginPage loginPage = new LoginPage
             {
                 SSOAvailable = false
             };
@@ -123,14 +123,14 @@ namespace Core
 
                     }
                     subdomainSSOEnabled = status != null;
-                    loginCallback.SSOAvailable = subdomainSSOEnabled ? true : false;
+                    loginPage.SSOAvailable = subdomainSSOEnabled ? true : false;
                 }
             });
 
             if (restfulSession == null)
             {
 
-                MainPage = new NavigationPage(loginCallback);
+                MainPage = new NavigationPage(loginPage);
                 MainPage.SetValue(NavigationPage.BarTextColorProperty, ZenColor.NavBarText);
                 MainPage.SetValue(NavigationPage.BarBackgroundColorProperty, ZenColor.NavBarBackground);
             }
