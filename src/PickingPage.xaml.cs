@@ -51,8 +51,8 @@ public class PickingPage : ContentPage
     public PickingPage()
         {
             HideSoftInputOnTapped = true;
-            SettingsToolBarMenu clearHistory = new SettingsToolBarMenu();
-            clearHistory.AddSettingsToolBar(this);
+            SettingsToolBarMenu settingsMenu = new SettingsToolBarMenu();
+            settingsMenu.AddSettingsToolBar(this);
             On<iOS>().SetUseSafeArea(true);
             percentComplete = new List<OrderProgress>();
             transferPercentComplete = new List<OrderProgress>();
