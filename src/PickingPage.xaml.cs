@@ -215,23 +215,19 @@ public class PickingPage : ContentPage
                             App.ReportException(ex);
                         }
 
-                        bool partialOrderCompleted = false;
+                        bool isCompleted = false;
 
-                        // For transfer orders the progress flag and the allocation flag swap roles
-                        // relative to the customer branch: partialOrderCompleted here holds the
-                        // completed state and shows the completed alert, while isCompleted holds
-                        // the all-zero allocation state and shows the partial alert.
                         foreach (OrderProgress op in transferPercentComplete)
                         {
                             if (op.OrderId == order.TransferOrderId)
                             {
                                 if (op.IsCompleted == 1)
                                 {
-                                    partialOrderCompleted = true;
+                                    isCompleted = true;
                                 }
                             }
                         }
-                        bool isCompleted = false;
+                        bool partialOrderCompleted = false;
                         List < TransferOrderItemAllocation > items = new List<TransferOrderItemAllocation>();
                         try
                         {
@@ -249,18 +245,18 @@ public class PickingPage : ContentPage
                         {
                             if (items.FindAll(nonEmptyOrder => nonEmptyOrder.AllocatedQuantity != 0).Count == 0)
                             {
-                                isCompleted = true;
+                                partialOrderCompleted = true;
                             }
                         }
                         if (claimer != null && claimer.UserId != 0 && claimer.UserId != App.LoggedInUser.userid)
                         {
                             await new ZenAlert("", mAlreadyClaimedMessageCO, mOk).DisplayZenAlert();
                         }
-                        else if (partialOrderCompleted == true)
+                        else if (isCompleted == true)
                         {
                             await new ZenAlert("", mAlreadyCompletedMessage, mOk).DisplayZenAlert();
                         }
-                        else if (isCompleted == true)
+                        else if (partialOrderCompleted == true)
                         {
                             await new ZenAlert("", mPartialOrderCompletedMessage, mOk).DisplayZenAlert();
                         }
