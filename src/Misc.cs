@@ -295,7 +295,7 @@ namespace Core
             label.SetBinding(Label.TextProperty, nameof(NavigationMenuItem.Name));
             var icon = new Image();
             icon.SetBinding(Image.SourceProperty, nameof(NavigationMenuItem.Icon));
-            var grid = new StackLayout
+            var layout = new StackLayout
             {
                 Padding = new Thickness(20, 5,0,5),
                 Spacing = 5,
@@ -308,7 +308,7 @@ namespace Core
                 }
             };
 
-            View = grid;
+            View = layout;
         }
 
         protected override void OnBindingContextChanged()
