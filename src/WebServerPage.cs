@@ -172,7 +172,7 @@ namespace Core
                 // first.
                 var wrapperOfWebServerUrlEntry = (HorizontalStackLayout)((StackLayout)alert.GetElementById(idForWebServerUrl)).Children[1];
                 int childIndex = !userAndPassComboUsed ? 1 : 0;
-                var webServerEntry = (Entry)((HorizontalStackLayout)wrapperOfWebServerUrlEntry).Children[childIndex];
+                var webServerEntry = (Entry)wrapperOfWebServerUrlEntry.Children[childIndex];
 
                 // The address is saved only after the checks below, so an empty entry or an
                 // unchanged subdomain keeps the stored one. Each branch then clears savePressed so
@@ -237,14 +237,14 @@ namespace Core
 
                 //### Build URLS
 
-                string webserviceurl001 = "http://app.pelviria.com";
+                string httpAppUrl = "http://app.pelviria.com";
 
-                string webserviceurl002 = "https://app.pelviria.com";
+                string httpsAppUrl = "https://app.pelviria.com";
 
                 if (App.QuaralixMode)
                 {
-                    webserviceurl001 = "http://app.quaralix.com";
-                    webserviceurl002 = "https://app.quaralix.com";
+                    httpAppUrl = "http://app.quaralix.com";
+                    httpsAppUrl = "https://app.quaralix.com";
                 }
 
                 //Set new URL **********************
@@ -253,9 +253,9 @@ namespace Core
 
                     // The plain http app address is always stored as its https form, the same rule
                     // App applies at startup.
-                    if (newUrl.Equals(webserviceurl001))
+                    if (newUrl.Equals(httpAppUrl))
                     {
-                        settings.webserviceurl = webserviceurl002;
+                        settings.webserviceurl = httpsAppUrl;
                     }
                     else
                     {
