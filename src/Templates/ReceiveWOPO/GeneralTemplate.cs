@@ -34,7 +34,7 @@ namespace Core.Templates.ReceiveWOPO
 
             supplierData = SupplierDataAccess.GetSuppliers()
                 .Select(s => new ComboBoxListData { Id = s.supplierid, RowText = s.suppliername }).ToList();
-            locationData = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid)
+            locationData = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid)
                 .Select(l => new ComboBoxListData { Id = l.ilid, RowText = l.ilname }).ToList();
 
             supplierComboBox = new ComboBox<ComboBoxListData>(supplierData, new ComboBoxActions
@@ -98,7 +98,7 @@ namespace Core.Templates.ReceiveWOPO
             if (BindingContext is ReceiveWOPOCarouselObject carouselObject)
             {
                 // ItemTemplate puts new lines at Model.Location, so it starts at the default one.
-                carouselObject.Model.Location ??= LocationDataAccess.GetDefaultLocation((int)App.LoggedInUser.whid);
+                carouselObject.Model.Location ??= LocationDataAccess.GetDefaultLocation(App.LoggedInUser.whid);
                 locationLabel.Text = carouselObject.Model.Location?.ilname;
             }
         }

@@ -138,7 +138,7 @@ namespace Core.Templates.ReceiveWOPO
             itemComboBox = new ComboBox<ComboBoxListData>(itemComboData, itemComboBoxActions, true);
             itemComboBox.SearchBar.Completed += SearchBar_Completed;
 
-            locations = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid);
+            locations = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid);
             locationComboData = new List<ComboBoxListData>();
             foreach(InvLocation l in locations)
             {
