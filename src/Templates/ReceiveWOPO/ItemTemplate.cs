@@ -1129,8 +1129,8 @@ namespace Core.Templates.ReceiveWOPO
         void ItemList_ItemSelected(object? sender, SelectedItemChangedEventArgs e)
         {
             ReceiveNoPOViewModel? vm = e.SelectedItem as ReceiveNoPOViewModel;
-            ReceiveWOPOCarouselObject waWithBleh = (ReceiveWOPOCarouselObject)BindingContext;
-            model = waWithBleh.Model;
+            ReceiveWOPOCarouselObject carouselObject = (ReceiveWOPOCarouselObject)BindingContext;
+            model = carouselObject.Model;
 
             if (vm != null)
             {
