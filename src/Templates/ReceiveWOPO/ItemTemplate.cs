@@ -1137,8 +1137,8 @@ namespace Core.Templates.ReceiveWOPO
                 // Lines are looked up by view id, so every row in the list must still have a model
                 // line.
                 ReceivedNoPoItem receivedNoPoItem = model.ReceiveNoPoItems.Find(i => i.ViewModelId == vm.ViewModelId);
-                ItemMaster? noPoItem = ItemMasterDataAccess.GetItemMasterById(receivedNoPoItem.imasterid);
-                DetailModal(noPoItem, receivedNoPoItem, true);
+                ItemMaster? itemMaster = ItemMasterDataAccess.GetItemMasterById(receivedNoPoItem.imasterid);
+                DetailModal(itemMaster, receivedNoPoItem, true);
             }
             // The selection is cleared so tapping the same row again raises ItemSelected.
             itemList!.SelectedItem = null;
