@@ -1040,8 +1040,8 @@ namespace Core.Templates.ReceiveWOPO
             
             // Items that are not serialized keep no serial records, and the working list is left
             // as it is.
-            ItemMaster item2 = ItemMasterDataAccess.GetItemMasterById(item.imasterid);
-            if (item2.serialized != 1)
+            ItemMaster itemMaster = ItemMasterDataAccess.GetItemMasterById(item.imasterid);
+            if (itemMaster.serialized != 1)
             {
                 return;
             }
