@@ -521,12 +521,12 @@ namespace Core.Views
                                 // Local receive quantities are stored as float, so the double
                                 // requestCount is narrowed here.
                                 offlineRec.Quantity = (float)item.requestCount;
-                                var _1 = TransferOrderReceiveDataAccess.UpdateTransferOrderItemReceive(offlineRec);
+                                _ = TransferOrderReceiveDataAccess.UpdateTransferOrderItemReceive(offlineRec);
 
                             }
                             else
                             {
-                                var _1 = TransferOrderReceiveDataAccess.SaveTransferOrderItemReceive(new TransferOrderItemReceiveExtra(null)
+                                _ = TransferOrderReceiveDataAccess.SaveTransferOrderItemReceive(new TransferOrderItemReceiveExtra(null)
                                 {
                                     Quantity = (float)item.requestCount,
                                     ItemId = item.imasterid,
