@@ -138,7 +138,7 @@ namespace Core.Templates.ReceiveWOPO
             itemComboBox = new ComboBox<ComboBoxListData>(itemComboData, itemComboBoxActions, true);
             itemComboBox.SearchBar.Completed += SearchBar_Completed;
 
-            locations = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid);
+            locations = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid);
             locationComboData = new List<ComboBoxListData>();
             foreach(InvLocation l in locations)
             {
@@ -1040,8 +1040,8 @@ namespace Core.Templates.ReceiveWOPO
             
             // Items that are not serialized keep no serial records, and the working list is left
             // as it is.
-            ItemMaster item2 = ItemMasterDataAccess.GetItemMasterById(item.imasterid);
-            if (item2.serialized != 1)
+            ItemMaster itemMaster = ItemMasterDataAccess.GetItemMasterById(item.imasterid);
+            if (itemMaster.serialized != 1)
             {
                 return;
             }
@@ -1129,16 +1129,16 @@ namespace Core.Templates.ReceiveWOPO
         void ItemList_ItemSelected(object? sender, SelectedItemChangedEventArgs e)
         {
             ReceiveNoPOViewModel? vm = e.SelectedItem as ReceiveNoPOViewModel;
-            ReceiveWOPOCarouselObject waWithBleh = (ReceiveWOPOCarouselObject)BindingContext;
-            model = waWithBleh.Model;
+            ReceiveWOPOCarouselObject carouselObject = (ReceiveWOPOCarouselObject)BindingContext;
+            model = carouselObject.Model;
 
             if (vm != null)
             {
                 // Lines are looked up by view id, so every row in the list must still have a model
                 // line.
                 ReceivedNoPoItem receivedNoPoItem = model.ReceiveNoPoItems.Find(i => i.ViewModelId == vm.ViewModelId);
-                ItemMaster? noPoItem = ItemMasterDataAccess.GetItemMasterById(receivedNoPoItem.imasterid);
-                DetailModal(noPoItem, receivedNoPoItem, true);
+                ItemMaster? itemMaster = ItemMasterDataAccess.GetItemMasterById(receivedNoPoItem.imasterid);
+                DetailModal(itemMaster, receivedNoPoItem, true);
             }
             // The selection is cleared so tapping the same row again raises ItemSelected.
             itemList!.SelectedItem = null;
