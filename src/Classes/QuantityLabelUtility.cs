@@ -26,7 +26,7 @@ namespace Core.Classes
                     ;
                 }
                 // Quantity as a multiple of the current power of ten.
-                double value = ((double)qty / stringValue);
+                double value = (qty / stringValue);
 
                 // The first three passes divide by 1, 10 and 100. Example: 42 / 10 = 4.2, which is
                 // under 10, so "42" is shown unchanged.

@@ -43,7 +43,7 @@ namespace Core.Templates.MoveInventory
         /// </summary>
         internal static ComboBox<ComboBoxListData> LocationComboBox(EventHandler<SelectedItemChangedEventArgs> itemSelected)
         {
-            var locationData = LocationDataAccess.GetLocationsForWarehouse((int)App.LoggedInUser.whid)
+            var locationData = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid)
                 .Select(l => new ComboBoxListData { Id = l.ilid, RowText = l.ilname }).ToList();
 
             ComboBox<ComboBoxListData> locationComboBox = null;
@@ -74,7 +74,7 @@ namespace Core.Templates.MoveInventory
             WeakReferenceMessenger.Default.Send(new SimpleMessage("runIndicator"));
             try
             {
-                await RestManager.GetLocationInventory(data.Id, (int)App.LoggedInUser.whid);
+                await RestManager.GetLocationInventory(data.Id, App.LoggedInUser.whid);
             }
             catch (OfflineException)
             {
