@@ -139,9 +139,8 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
             }
         };
 
-        // The variable named back is the "Next 50" button and next is "Prev 50"; both stay hidden
-        // and disabled until the list enables them.
-        var back = new Button
+        // Both paging buttons stay hidden and disabled until the list enables them.
+        loadMoreItems = new Button
         {
             IsEnabled = false,
             IsVisible = false,
@@ -151,9 +150,8 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
             WidthRequest = 120,
             CornerRadius = 5
         };
-        loadMoreItems = back;
             
-        var next = new Button
+        loadPrevious = new Button
         {
             IsEnabled = false,
             IsVisible = false,
@@ -163,7 +161,6 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
             WidthRequest = 120,
             CornerRadius = 5
         };
-        loadPrevious = next;
 
         // PressedOnce is a static flag on the list type; clearing it before each page change, and
         // in OnDisappearing, lets the next paging request run.
