@@ -489,14 +489,14 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
     /// </summary>
     private void UnexpectedBtn_Pressed(InventoryItem imaster)
     {
-        var items = ItemMasterDataAccess.GetItemMasterById(imaster.IMasterId);
+        var itemMaster = ItemMasterDataAccess.GetItemMasterById(imaster.IMasterId);
         // Assumes the logged-in user's warehouse has a default location; defaultLocation is used
         // without a null check.
         var defaultLocation = LocationDataAccess.GetDefaultLocation(App.LoggedInUser.whid);
         sai = new Core.Views.Elements.DataLists.Cells.StockAdjustItem()
         {
-            ItemId = items.imasterid, 
-            Sku = items.imastersku, 
+            ItemId = itemMaster.imasterid, 
+            Sku = itemMaster.imastersku, 
             Expected = "", 
             Location = defaultLocation.ilname, 
             InvId = defaultLocation.ilid, 
@@ -505,15 +505,15 @@ public class InventoryList : ContentPage, INotifyPropertyChanged
             ExactDate = DateTime.MinValue, 
             Damaged = 0, 
             Found = 0, 
-            Description = items.imasterdesc, 
-            ItemImageSource = @$"{App.Settings.webserviceurl}/customer/{App.Settings.lastcompanyid}/images/items/{items.imasterimage}", 
+            Description = itemMaster.imasterdesc, 
+            ItemImageSource = @$"{App.Settings.webserviceurl}/customer/{App.Settings.lastcompanyid}/images/items/{itemMaster.imasterimage}", 
             SerialNo = "", 
-            BasicItem = (items.serialized != 0 || items.perishable != 0 || items.tracklot != 0)? false : true,
-            GridNeedsEditing = (items.serialized != 0 || items.perishable != 0 || items.tracklot != 0)? true : false,
-            Serialized = (items.serialized != 0)? true : false,
-            Perishable = (items.perishable != 0)? true : false,
-            TrackLot = (items.tracklot != 0)? true : false,
-            ClientId = items.clientid.ToString(),
+            BasicItem = (itemMaster.serialized != 0 || itemMaster.perishable != 0 || itemMaster.tracklot != 0)? false : true,
+            GridNeedsEditing = (itemMaster.serialized != 0 || itemMaster.perishable != 0 || itemMaster.tracklot != 0)? true : false,
+            Serialized = (itemMaster.serialized != 0)? true : false,
+            Perishable = (itemMaster.perishable != 0)? true : false,
+            TrackLot = (itemMaster.tracklot != 0)? true : false,
+            ClientId = itemMaster.clientid.ToString(),
             ClientName = "",
             Parent = imaster,
             ItemInStock = true
