@@ -31,7 +31,7 @@ namespace Core.Elements
             }
         }
 
-        private int end = 50;
+        private int end = InventoryDataListLoadable.maxPartialListAmount;
 
         public InvListElementsIndex()
         {

@@ -27,7 +27,7 @@ namespace Core.Elements
         /// These statics are shared by every instance; the Reset message resets them, but this
         /// class never reads them.
         /// </summary>
-        public static int endList = 50;
+        public static int endList = maxPartialListAmount;
         public static int startList = 0;
 
         public static bool ExecutedInit = false;
