@@ -205,7 +205,7 @@ namespace Core.Templates.MoveInventory
                     MoveInventorySerialLayout layout = new MoveInventorySerialLayout(SerialDataAccess.GetSerialsForItemMasterAndLocationId(item.itemId, model.originLocationId), item.quantity, item.serials);
                     PopupElement popup = new PopupElement(layout, true, true);
 
-                    layout.CloseButton.Clicked += async (o, i) =>
+                    layout.CloseButton.Clicked += async (closeSender, closeEvent) =>
                     {
                         WeakReferenceMessenger.Default.Send(new SimpleMessage("removeFocus"));
 
@@ -277,7 +277,7 @@ namespace Core.Templates.MoveInventory
                 TextColor = Colors.White
             };
 
-            setAll.Clicked += (im, @in) =>
+            setAll.Clicked += (setAllSender, setAllEvent) =>
             {
                 picker.PickerEntry.Text = picker.PickerEntry.Max.ToString();
             };
@@ -297,7 +297,7 @@ namespace Core.Templates.MoveInventory
                 TextColor = Colors.White
             };
 
-            save.Clicked += async (@is, on) =>
+            save.Clicked += async (saveSender, saveEvent) =>
             {
                 picker.PickerEntry.Unfocus();
                 bool shownSerialPanel = false;
@@ -315,7 +315,7 @@ namespace Core.Templates.MoveInventory
 
                     PopupElement popup = new PopupElement(layout, true, true);
 
-                    layout.CloseButton.Clicked += async (c, d) =>
+                    layout.CloseButton.Clicked += async (closeSender, closeEvent) =>
                     {
 
                         WeakReferenceMessenger.Default.Send(new SimpleMessage("removeFocus"));
@@ -373,7 +373,7 @@ namespace Core.Templates.MoveInventory
                 TextColor = Colors.White
             };
 
-            cancel.Clicked += async (or, po) =>
+            cancel.Clicked += async (cancelSender, cancelEvent) =>
             {
                 picker.PickerEntry.Unfocus();
                 selectionMade = false;
