@@ -51,7 +51,7 @@ namespace Core.Elements
         /// </summary>
         private bool _Modified = false;                     // Cleanup (Clears Search)
         private AutoCompleteView InventorySAYT;             // Search Box Items Sugestion
-        private ZenSearchBar orderSearchBar;                //  Search Box
+        private ZenSearchBar inventorySearchBar;            //  Search Box
         private Command<object> CellSelectedSkuCommand;     // On Selecting an Item in the Sugestion Box, will run this
         private InvListElementsIndex currentElements;
 
@@ -69,7 +69,7 @@ namespace Core.Elements
         /// <summary>
         /// The search bar the page shows: the focus guard of the search and a reload read it.
         /// </summary>
-        public ZenSearchBar SearchBar { set => orderSearchBar = value; }
+        public ZenSearchBar SearchBar { set => inventorySearchBar = value; }
 
         public InventoryDataListLoadable(Page page, InvListElementsIndex elementsStartAndEnd) : base()
         {
@@ -94,7 +94,7 @@ namespace Core.Elements
             });
 
             // New Searchbox
-            orderSearchBar = new ZenSearchBar(mSearchInventoryPlaceholder, true);
+            inventorySearchBar = new ZenSearchBar(mSearchInventoryPlaceholder, true);
 
             // --------------------------------------
             // Setting colors for List and background
@@ -118,7 +118,7 @@ namespace Core.Elements
                     Padding = new Thickness(0),
                     Children =
                         {
-                            orderSearchBar,
+                            inventorySearchBar,
                         }
                 };
             }
@@ -132,7 +132,7 @@ namespace Core.Elements
                     Padding = new Thickness(0),
                     Children =
                         {
-                            orderSearchBar,
+                            inventorySearchBar,
                             Barcode,
                         }
                 };
@@ -242,7 +242,7 @@ namespace Core.Elements
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
                     // Clearing the text can trigger search handlers before the list is shown.
-                    orderSearchBar.Entry.Text = "";
+                    inventorySearchBar.Entry.Text = "";
                     ShowInvList(_InventoryItems);
 
                     _Table.EndRefresh(); 
@@ -304,7 +304,7 @@ namespace Core.Elements
                     }
 
                     // If No Sku, Description, and was not focused, then it can be subject to search by other group of parameters
-                    if (filteredInvItems.Count == 0 && !orderSearchBar.Entry.IsFocused)
+                    if (filteredInvItems.Count == 0 && !inventorySearchBar.Entry.IsFocused)
                     {
                         //S - If still empty try searching by SKU:
                         List<ItemMaster> FoundItems = ItemMasterDataAccess.GetItemMasterBySKU(searchTerm);
