@@ -564,23 +564,23 @@ namespace Core
                         //Run offline path
                         case 1:
                             {
-                                //Make the main getty object
-                                CycleCount getty = new CycleCount();
+                                //Make the main offline cycle count object
+                                CycleCount offlineCycleCount = new CycleCount();
                                 // Offline counts have no server id yet; MadeOffline below marks
                                 // this one for later sync.
-                                getty.CycleCountId = 0;    //Always going to be zero in the offline version of this command... But anywho...
-                                getty.Company = new CompanyMini() { CompanyId = App.Settings.lastcompanyid };
-                                getty.Warehouse = new WarehouseMini() { WarehouseId = App.LoggedInUser.whid, WarehouseName = (Data.WarehouseDataAccess.GetWarehouse(App.LoggedInUser.whid)).whname, };
-                                getty.User = new UserMini() { UserId = App.LoggedInUser.userid, UserName = App.LoggedInUser.userloginname };
-                                getty.Claimed = false;
-                                getty.DateStarted = DateTime.Now;
-                                getty.InProgress = true;
-                                getty.Completed = false;
-                                getty.Approved = false;
-                                getty.CompletedLocationCount = 0;
-                                getty.MadeOffline = true;
+                                offlineCycleCount.CycleCountId = 0;    //Always going to be zero in the offline version of this command... But anywho...
+                                offlineCycleCount.Company = new CompanyMini() { CompanyId = App.Settings.lastcompanyid };
+                                offlineCycleCount.Warehouse = new WarehouseMini() { WarehouseId = App.LoggedInUser.whid, WarehouseName = (Data.WarehouseDataAccess.GetWarehouse(App.LoggedInUser.whid)).whname, };
+                                offlineCycleCount.User = new UserMini() { UserId = App.LoggedInUser.userid, UserName = App.LoggedInUser.userloginname };
+                                offlineCycleCount.Claimed = false;
+                                offlineCycleCount.DateStarted = DateTime.Now;
+                                offlineCycleCount.InProgress = true;
+                                offlineCycleCount.Completed = false;
+                                offlineCycleCount.Approved = false;
+                                offlineCycleCount.CompletedLocationCount = 0;
+                                offlineCycleCount.MadeOffline = true;
 
-                                List<Core.Rest.CycleCountLocation> gettylocations = new List<Core.Rest.CycleCountLocation>();
+                                List<Core.Rest.CycleCountLocation> offlineCycleCountLocations = new List<Core.Rest.CycleCountLocation>();
                                 //Get the actual location we are about to save - this could be a security issue if someone has modified the lcoations list somehow without permission
                                 List<InvLocation> actualLocations = LocationDataAccess.GetTreeListForIdList(locationIds);
                                 //This is used so we don't preload locations just because they are in the treeview with their parents - strange I know
@@ -611,25 +611,25 @@ namespace Core
                                     {
                                         Core.Rest.CycleCountLocation cycleCountLocation = new CycleCountLocation()
                                         {
-                                            CycleCountId = getty.CycleCountId, CycleCountLocationId = 0, Completed = false, Items = itemMasters, Location = new Rest.LocationMini()
+                                            CycleCountId = offlineCycleCount.CycleCountId, CycleCountLocationId = 0, Completed = false, Items = itemMasters, Location = new Rest.LocationMini()
                                             {
                                                 Id = location.ilid,
                                                 Name = location.ilname
                                             }
                                         };
 
-                                        gettylocations.Add(cycleCountLocation);
+                                        offlineCycleCountLocations.Add(cycleCountLocation);
                                     }
                                 }
 
                                 // If every picked location was empty, nothing is saved and
                                 // savePressed is cleared so the user can pick again.
-                                if (gettylocations.Count > 0)
+                                if (offlineCycleCountLocations.Count > 0)
                                 {
-                                    getty.CycleCountLocations = gettylocations;
-                                    getty.LocationCount = gettylocations.Count;
+                                    offlineCycleCount.CycleCountLocations = offlineCycleCountLocations;
+                                    offlineCycleCount.LocationCount = offlineCycleCountLocations.Count;
 
-                                    OfflineManager.SaveCycleCountOffline(getty);
+                                    OfflineManager.SaveCycleCountOffline(offlineCycleCount);
                                     MainThread.BeginInvokeOnMainThread(async () =>
                                     {
                                         await Navigation.PopModalAsync();
