@@ -5,7 +5,7 @@ using IdentityModel.OidcClient;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Networking;
-using Network3 = Microsoft.Maui.Networking;
+using Networking = Microsoft.Maui.Networking;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -193,7 +193,7 @@ namespace Core
         {
             GainAccessToRest = "-12345";
             //net access connected or local database
-            if (Network3.Connectivity.NetworkAccess == Network3.NetworkAccess.Internet)
+            if (Networking.Connectivity.NetworkAccess == Networking.NetworkAccess.Internet)
             {
                 var count = default(List<CycleCount>);
                 try
